@@ -1,0 +1,12 @@
+using Lorvodor.Ecr.Payments.Sdk.Messaging;
+using Lorvodor.Ecr.Payments.Sdk.Models;
+using Lorvodor.Ecr.Payments.Sdk.Models.Result;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Messaging
+{
+    public class CancelTransactionResponse : EcrResponseBase<CancelTransactionRequest>
+    { 
+        public PaymentGatewayTransaction PaymentGatewayTransaction { get; set; }
+        public int CurrentEcrSequentialNumber { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Lorvodor.Ecr.Payments.Sdk.Models;
+using Lorvodor.Ecr.Payments.Sdk.Models.Result;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Messaging
+{
+    public class ActivateCardResponse : EcrResponseBase<ActivateCardRequest>
+    { 
+        public PaymentGatewayTransaction PaymentGatewayTransaction { get; set; }
+        public int CurrentEcrSequentialNumber { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using Lorvodor.Ecr.Payments.Sdk.Messaging;
+using Lorvodor.Ecr.Payments.Sdk.Models;
+using Lorvodor.Ecr.Payments.Sdk.Models.Result;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Messaging
+{
+    public class CloseDayResponse : EcrResponseBase<CloseDayRequest>
+    { 
+        public PaymentGatewayTransaction PaymentGatewayTransaction { get; set; }
+    }
+}

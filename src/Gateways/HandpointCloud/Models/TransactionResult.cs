@@ -1,0 +1,9 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud.Models
+{
+    public class TransactionResult
+    {
+        public string statusMessage { get; set; }
+        public string transactionResultId { get; set; }
+        public string transactionReference { get; set; }
+    }
+}

@@ -1,0 +1,62 @@
+ using System;
+ using Lorvodor.Ecr.Payments.Sdk.Attributes;
+ using Lorvodor.Ecr.Payments.Sdk.Models;
+ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers;
+using Lorvodor.Ecr.Payments.Sdk.Enums;
+using Newtonsoft.Json;
+
+ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Messaging
+ {
+     public class JaldavanZalsatecErrorResponseB : IJaldavanZalsatecResponse
+     {
+         /// <summary>
+         /// Maximum length of Identifier is 2 Bytes
+         /// </summary>
+         [EcrField(Ordinal = 1, Length = 2, UseFieldSeparator = false)]
+         public String Identifier { get; set; }
+
+         /// <summary>
+         /// Maximum length of EcrTerminalId is 2 Bytes
+         /// </summary>
+         [EcrField(Ordinal = 2, Length = 2, UseFieldSeparator = false)]
+         public String EcrTerminalId { get; set; }
+
+         /// <summary>
+         /// Maximum length of SourceId is 2 Bytes
+         /// </summary>
+         [EcrField(Ordinal = 3, Length = 2, UseFieldSeparator = false)]
+         public String SourceId { get; set; }
+
+         /// <summary>
+         /// Maximum length of SequentialNumber is 4 Bytes
+         /// </summary>
+         [EcrField(Ordinal = 4, Length = 4, UseFieldSeparator = false, PadLeft = true, LeftPaddingCharacter = '0')]
+         public String SequentialNumber { get; set; }
+
+         /// <summary>
+         /// Display message. If the length of this is 16, the controller is expected to display the message 
+         /// for 4 seconds (invalid transac- tion) else if the length is 25, the display messages for 5 seconds.
+         /// </summary>
+         [EcrField(Ordinal = 5, Length = 25, UseFieldSeparator = false)]
+         public String DisplayMessage { get; set; }
+
+         public JaldavanZalsatecErrorResponseB()
+         {
+             Identifier = "22";
+         }
+
+        public PaymentGatewayTransaction ToPaymentGatewayTransaction(POS pos, int TerminalId)
+        {
+            return new PaymentGatewayTransaction()
+            {
+                AuthorizationProvider = PaymentGatewayType.JaldavanZalsatec,
+                PosId = pos.Id,
+                TerminalId = TerminalId,
+                TransactionResult = PaymentGatewayResultCode.AuthorizationFailed,
+                TransactionResultInfo = string.Format("{0}|{1}", DisplayMessage, Identifier),
+                TransactionDisclaimer = DisplayMessage,
+                CardExtraInfo = JsonConvert.SerializeObject(this)
+            };
+        }
+    }
+ }

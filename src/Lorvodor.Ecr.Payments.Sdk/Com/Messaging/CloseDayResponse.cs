@@ -1,0 +1,20 @@
+using Lorvodor.Ecr.Payments.Sdk.Com.Models;
+using Newtonsoft.Json;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Com.Messaging
+{
+    public class CloseDayResponse
+    {
+        public PaymentGatewayTransaction PaymentGatewayTransaction { get; set; }
+
+        public bool Success { get; set; }
+        public string ErrorMessage { get; set; }
+
+        public string SerializeToJson()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+
+    }
+
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Com.Models
+{
+	public class PaymentGatewayExtraInfo
+	{
+		public string Uid { get; set; }
+		public long LastTransactionId { get; set; }
+		public DateTime? LastInvoiceDateTime { get; set; }
+		public string LorvodorEpayTipConfiguration { get; set; }
+		public byte? LorvodorEpayOfflineCashlessEcrData { get; set; }
+		public string LorvodorEpayPaymentRestriction { get; set; }
+	}
+}

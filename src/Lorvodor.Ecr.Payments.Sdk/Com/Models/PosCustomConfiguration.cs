@@ -1,0 +1,13 @@
+using System;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Com.Models
+{
+	public class PosCustomConfiguration
+	{
+		public string Name { get; set; }
+		public string StringValue { get; set; }
+		public decimal? DecimalValue { get; set; }
+		public byte[] Blob { get; set; }
+		public DateTime? DateTimeValue { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Com.Models
+{
+	public class SaveOrderResult
+	{
+		public string PaymentGatewayAuthorizationMessage { get; set; }
+
+		public int PaymentGatewayResultCode { get; set; }
+
+		public bool Failed { get; set; }
+
+		public string ErrorMessage { get; set; }
+	}
+}

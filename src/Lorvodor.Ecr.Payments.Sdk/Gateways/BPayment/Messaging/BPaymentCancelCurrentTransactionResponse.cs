@@ -1,0 +1,24 @@
+using Lorvodor.Ecr.Payments.Sdk.Attributes;
+using Lorvodor.Ecr.Payments.Sdk.Enums;
+using Lorvodor.Ecr.Payments.Sdk.Models;
+using Newtonsoft.Json;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging
+{
+    public partial class BPaymentCancelCurrentTransactionResponse : IBPaymentResponse
+    {
+        [EcrField(Ordinal = 1, Length = 2, UseFieldSeparator = false)]
+        public string Identifier { get; set; }
+
+        [EcrField(Ordinal = 2, Length = 6, UseFieldSeparator = false)]
+        public string IdentifierExtension { get; set; }
+
+        [EcrField(Ordinal = 3, Length = 25, UseFieldSeparator = false)]
+        public string DisplayMessage { get; set; }
+
+        public BPaymentCancelCurrentTransactionResponse()
+        {
+            Identifier = "24";
+        }
+    }
+}

@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging;
+using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Models;
+using Lorvodor.Ecr.Payments.Sdk.Helpers.Events;
+using Lorvodor.Ecr.Payments.Sdk.Models;
+using Newtonsoft.Json;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
+{
+    internal class EPayTcpDevice : EPayDevice
+    {
+        private TcpClient _client;
+        private NetworkStream _networkStream;
+        private EcrSdkLogFactory _logFactory;
+        private IEventAggregator _eventAggregator;
+
+        public EPayTcpDevice(PaymentGatewayDeviceConfiguration deviceConfiguration, EcrSdkLogFactory logFactory, IEventAggregator eventAggregator)
+        {
+            _deviceConfiguration = deviceConfiguration;
+
+            _client = new TcpClient();
+            _client.SendTimeout = 31000;
+            _client.ReceiveTimeout = 31000;
+            _client.Connect(_deviceConfiguration.TcpConfiguration.IpAddress, _deviceConfiguration.TcpConfiguration.IpPort.Value);
+
+            _networkStream = _client.GetStream();
+            _logFactory = logFactory;
+            _eventAggregator = eventAggregator;
+        }
+
+        public override object? SendRequest(object request)
+        {
+            _logFactory?.Invoke(Enums.EcrSdkLogLevel.Debug, "EPayTcpDevice.SendRequest", null, null);
+            _logFactory?.Invoke(Enums.EcrSdkLogLevel.Debug, $"Preparing to send:\r\n{JsonConvert.SerializeObject(request, Formatting.Indented)}", null, null);
+
+            string messageToSend = Serialize(request, false);
+            
+            _logFactory?.Invoke(Enums.EcrSdkLogLevel.Debug, $"Sent:\r\n{messageToSend}", null, null);
+            var sendBytes = System.Text.Encoding.UTF8.GetBytes(messageToSend);
+            _networkStream.Write(sendBytes, 0, sendBytes.Length);
+
+            // Wait for response
+            string receivedMessage = "";
+
+            _eventAggregator.Publish(new EcrDeviceEvent(Enums.EcrDeviceEventType.TransactionStarted));
+
+            while (true)
+            {
+                var receivedBytes = new byte[BUFFER_SIZE];
+
+                int receivedBytesCount = _networkStream.Read(receivedBytes, 0, BUFFER_SIZE);
+
+                // Convert byte array to string
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    ms.Write(receivedBytes, 0, receivedBytesCount);
+
+                    var response = System.Text.Encoding.UTF8.GetString(ms.ToArray());
+
+                    // For some messages, the response can contain more than one message sent together in one batch
+                    // Batch of messages is always closed with the 3 (Message-End character) - do not alter or close with any other character!
+                    // When this happens, this should be considered as one batch and processed as such
+                    var messages = SplitToMessages(response, (char)3);
+                    foreach (var message in messages)
+                    {
+                        // Continue only if batch is closed
+                        if (message[message.Length - 1] != (char)3)
+                        {
+                            receivedMessage += message;
+                            break;
+                        }
+
+                        // Adding finished batch to the previously aggregated messages so no data is lost
+                        var receivedMessageToProcess = receivedMessage + message;
+
+                        // Clearing previous data
+                        receivedMessage = "";
+
+                        _logFactory?.Invoke(Enums.EcrSdkLogLevel.Debug, $"Received:\r\n{receivedMessageToProcess}", null, null);
+
+                        // Parsing identifier code from string
+                        string identifier = receivedMessageToProcess.Substring(1, 3);
+
+                        // Convert value of identifierCode into message Type
+                        System.Type type = ResponseIdentifierToType(identifier);
+
+                        if (type != null)
+                        {
+                            // Deserialize this particular message
+                            object infoMessage = Deserialize(type, receivedMessageToProcess, false);
+
+                            // Informational message
+                            if (infoMessage is UnsolicitedInfoMessage infoM)
+                            {
+                                _eventAggregator.Publish(new EcrDeviceEvent(Enums.EcrDeviceEventType.TransactionInProgress, infoM.Message));
+                            }
+                            // Card reader status message
+                            else if (infoMessage is UnsolicitedCardReaderStatus cardReaderStatus) {
+                                PublishCardReaderStatusEvent(cardReaderStatus);
+                            }
+                            // Unsolicited pinpad message
+                            else if (infoMessage is UnsolicitedPinpadMessage pinpadMessage) {
+                                PublishPinpadStatusEvent(pinpadMessage);
+                            }
+                            // Transaction response
+                            else if (infoMessage is TransactionResponse transactionResponse) {
+                                PublishTransactionResponseEvent(transactionResponse);
+                            }
+                            // Transaction error response (like missing parameter or something)
+                            else if (infoMessage is ErrorMessageResponse errorMessage) {
+                                _eventAggregator.Publish(new EcrDeviceEvent(Enums.EcrDeviceEventType.TransactionFailed, errorMessage.Message));
+                            }
+
+                            // Common for all outputs
+                            _logFactory?.Invoke(Enums.EcrSdkLogLevel.Debug, $"Deserialized response:\r\n{JsonConvert.SerializeObject(infoMessage, Newtonsoft.Json.Formatting.Indented)}", null, null);
+
+                            if(
+                                infoMessage is TransactionResponse ||
+                                infoMessage is ErrorMessageResponse ||
+                                infoMessage is TerminalStatusCheckResponse ||
+                                infoMessage is TransactionConfirmResponse ||
+                                infoMessage is TransactionConfirmResponse ||
+                                infoMessage is LorvodorEpayOfflineCashless.Messaging.BalanceInquiryResponse ||
+                                infoMessage is LorvodorEpayOfflineCashless.Messaging.ModifyBalanceResponse)
+                            {
+                                return infoMessage;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private void PublishCardReaderStatusEvent(UnsolicitedCardReaderStatus infoMessage)
+        {
+            if (infoMessage.Status != null && CardReaderStatusesV1.Messages.TryGetValue(infoMessage.Status, out var message))
+            {
+                _eventAggregator.Publish(new EcrDeviceEvent(Enums.EcrDeviceEventType.TransactionInProgress, message));
+            }
+
+            if (infoMessage.StatusV2 != null && CardReaderStatusesV2.Messages.TryGetValue(infoMessage.StatusV2, out var messageV2))
+            {
+                _eventAggregator.Publish(new EcrDeviceEvent(Enums.EcrDeviceEventType.TransactionInProgress, messageV2));
+            }
+        }
+
+        private void PublishPinpadStatusEvent(UnsolicitedPinpadMessage infoMessage)
+        {
+            if (infoMessage.Status != null && PinPadStatuses.Messages.TryGetValue(infoMessage.Status, out var message))
+            {
+                Enums.EcrDeviceEventType eventType = infoMessage.Status switch
+                {
+                    "1" => Enums.EcrDeviceEventType.TransactionFailed,
+                    "2" => Enums.EcrDeviceEventType.WaitingForUserInput,
+                    "4" => Enums.EcrDeviceEventType.TransactionCanceled, // Aborted by operator
+                    "5" => Enums.EcrDeviceEventType.WaitingForUserInput, // Incorrect PIN
+                    "6" => Enums.EcrDeviceEventType.TransactionInProgress, // One more try
+                    "7" => Enums.EcrDeviceEventType.WaitingForUserInput, // Press green or red button
+                    _ => Enums.EcrDeviceEventType.CustomEvent,
+                };
+                _eventAggregator.Publish(new EcrDeviceEvent(eventType, message));
+            }
+        }
+
+        private void PublishTransactionResponseEvent(TransactionResponse infoMessage)
+        {
+            if (infoMessage.PINEventStatus != null && PINEventStatus.Messages.TryGetValue(infoMessage.PINEventStatus, out var message))
+            {
+                _eventAggregator.Publish(new EcrDeviceEvent(Enums.EcrDeviceEventType.PinOk, message));
+            }
+
+            Enums.EcrDeviceEventType eventType;
+            switch (infoMessage.TransactionStatus)
+            {
+                case "1":
+                    eventType = Enums.EcrDeviceEventType.TransactionCompleted;
+                    break;
+                case "2":
+                    eventType = Enums.EcrDeviceEventType.TransactionFailed;
+                    break;
+                case "3":
+                    eventType = Enums.EcrDeviceEventType.CustomEvent;
+                    break;
+                case "4":
+                    eventType = Enums.EcrDeviceEventType.CustomEvent;
+                    break;
+                default:
+                    return;
+            }
+            _eventAggregator.Publish(new EcrDeviceEvent(eventType));
+        }
+
+        public override void Dispose()
+        {
+            _client.Close();
+        }
+    }
+}

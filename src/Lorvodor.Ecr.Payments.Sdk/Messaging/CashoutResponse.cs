@@ -1,0 +1,10 @@
+using Lorvodor.Ecr.Payments.Sdk.Models;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Messaging
+{
+    public class CashoutResponse : EcrResponseBase<CashoutRequest>
+    {
+        public PaymentGatewayTransaction PaymentGatewayTransaction { get; set; }
+        public int CurrentEcrSequentialNumber { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Messaging
+{
+    public abstract class EcrSdkRequestBase
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+using Lorvodor.Ecr.Payments.Sdk.Models;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Messaging
+{
+    public class TopUpResponse : EcrResponseBase<TopUpRequest>
+    {
+        public PaymentGatewayTransaction PaymentGatewayTransaction { get; set; }
+        public int CurrentEcrSequentialNumber { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using Lorvodor.Ecr.Payments.Sdk.Models.Transactions;
+using Lorvodor.Ecr.Payments.Sdk.Printing.Slips.Enums;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
+{
+    public partial class TestSlipBuilder : SlipBuilderBase
+    {
+        public TestSlipBuilder(string countryCode, bool isDebugMode = false) : base(countryCode, isDebugMode)
+        {
+        }
+
+        public override bool HasSeparateSlipForMerchant => true;
+    }
+}

@@ -1,0 +1,27 @@
+using Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine.Models;
+using Lorvodor.Ecr.Payments.Sdk.Helpers.Converters;
+using Newtonsoft.Json;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine.Messaging
+{
+    public class VneDeletePendingPaymentRequest
+    {
+        public VneDeletePendingPaymentRequest()
+        {
+            Command = VnePaymentCommand.DeletePendingPayment;
+        }
+
+        [JsonProperty("tipo")]
+        [JsonConverter(typeof(IntEnumConverter))]
+        public VnePaymentCommand Command { get; private set; }
+
+        [JsonProperty("id")]
+        public string UniqueTransactionId { get; set; }
+
+        [JsonProperty("tipo_annullamento")]
+        public int CancellationMode { get; set; }
+
+        [JsonProperty("opName")]
+        public string OperatorName { get; set; }
+    }
+}

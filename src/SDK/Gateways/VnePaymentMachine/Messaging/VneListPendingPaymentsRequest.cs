@@ -1,0 +1,21 @@
+using Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine.Models;
+using Lorvodor.Ecr.Payments.Sdk.Helpers.Converters;
+using Newtonsoft.Json;
+
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine.Messaging
+{
+    public class VneListPendingPaymentsRequest
+    {
+        public VneListPendingPaymentsRequest()
+        {
+            Command = VnePaymentCommand.ListPendingPayments;
+        }
+
+        [JsonProperty("tipo")]
+        [JsonConverter(typeof(IntEnumConverter))]
+        public VnePaymentCommand Command { get; private set; }
+
+        [JsonProperty("opName")]
+        public string OperatorName { get; set; }
+    }
+}

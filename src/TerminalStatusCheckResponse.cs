@@ -1,0 +1,23 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging
+{
+    using Lorvodor.Ecr.Payments.Sdk.Attributes;
+    using Lorvodor.Ecr.Payments.Sdk.Enums;
+    using Lorvodor.Ecr.Payments.Sdk.Helpers;
+    using Lorvodor.Ecr.Payments.Sdk.Models;
+
+    [EcrResponseIdentifier("040")]
+    public class TerminalStatusCheckResponse
+    {
+        [EcrField(Ordinal = 1, Length = 3)]
+        public string Identifier { get; set; }
+
+        [EcrField(Ordinal = 2)]
+        public string TerminalId { get; set; }
+
+        [EcrField(Ordinal = 3)]
+        public string TerminalStatus { get; set; }
+
+        [EcrField(Ordinal = 4)]
+        public string Status { get; set; }
+    }
+}

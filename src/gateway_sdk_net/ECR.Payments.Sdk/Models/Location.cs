@@ -1,0 +1,7 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Models
+{
+    public class Location
+    {
+        public string Name { get; set; }
+    }
+}
