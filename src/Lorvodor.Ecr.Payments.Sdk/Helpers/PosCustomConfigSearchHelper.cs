@@ -73,7 +73,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
             return false;
         }
 
-        public static List<PosCustomConfiguration> GetPosCustomConfigurationsFromJson(string json) 
+        public static List<PosCustomConfiguration> GetPosCustomConfigurationsFromJson(this string json) 
         {
             try
             {

@@ -61,6 +61,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways
             return _paymentGateway.TopUp(request);
         }
 
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            return _paymentGateway.ActivateCard(request);
+        }
+
         public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
         {
             return _paymentGateway.ExecuteCommand(request);

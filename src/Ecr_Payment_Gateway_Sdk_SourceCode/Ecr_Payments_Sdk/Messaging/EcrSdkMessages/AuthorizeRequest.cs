@@ -1,5 +1,4 @@
 using Lorvodor.Ecr.Payments.Sdk.Models;
-using Lorvodor.Ecr.Payments.Sdk.Models.Resource;
 using Lorvodor.Ecr.Payments.Sdk.Models.Settings;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Lorvodor.Ecr.Payments.Sdk.Models;
-using Lorvodor.Ecr.Payments.Sdk.Models.Resource;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Messaging
 {

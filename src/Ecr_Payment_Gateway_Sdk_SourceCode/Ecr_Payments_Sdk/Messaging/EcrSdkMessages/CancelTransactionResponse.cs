@@ -1,6 +1,5 @@
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models;
-using Lorvodor.Ecr.Payments.Sdk.Models.Result;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Messaging
 {

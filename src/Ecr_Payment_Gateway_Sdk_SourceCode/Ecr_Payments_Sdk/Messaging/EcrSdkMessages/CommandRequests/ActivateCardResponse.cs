@@ -1,5 +1,4 @@
 using Lorvodor.Ecr.Payments.Sdk.Models;
-using Lorvodor.Ecr.Payments.Sdk.Models.Result;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Messaging
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Lorvodor.Ecr.Payments.Sdk.Models;
-using Lorvodor.Ecr.Payments.Sdk.Models.Resource;
 using Lorvodor.Ecr.Payments.Sdk.Models.Settings;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Messaging

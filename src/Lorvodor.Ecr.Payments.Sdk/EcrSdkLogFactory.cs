@@ -1,0 +1,7 @@
+using Lorvodor.Ecr.Payments.Sdk.Enums;
+using System;
+
+namespace Lorvodor.Ecr.Payments.Sdk
+{
+    public delegate void EcrSdkLogFactory(EcrSdkLogLevel logLevel, string logMessage, object logObject = null, Exception logException = null);
+}

@@ -1,0 +1,6 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Helpers.Events
+{
+    public abstract class EventBase
+    {
+    }
+}

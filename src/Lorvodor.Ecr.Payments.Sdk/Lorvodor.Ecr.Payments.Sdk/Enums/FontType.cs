@@ -1,0 +1,8 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Enums
+{
+    public enum FontType
+    {
+        Regular,
+        X2
+    }
+}

@@ -1,0 +1,10 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Enums
+{
+    public enum PaymentGatewayInterfaceType
+    {
+        Serial,
+        Tcp,
+        DLL,
+        Handheld
+    }
+}

@@ -1,0 +1,41 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Enums
+{
+    public enum PaymentGatewayType
+    {
+        Test,
+        BPayment,
+        Cashlogy,
+        JaldavanZalsatec,
+        JaldavanZalsatecV2,
+        Glownet,
+        KEKS,
+        M2PAY,
+        LORVODOREpay,
+        LORVODOREpayOfflineCashless,
+        ECR,
+        MstartCashless,
+        MstartVirtualPos,
+        ZalsatecZaba,
+        ZalsatecPoba,
+        PBZ,
+        PBZ_SLIP,
+        SETTLE,
+        SIX,
+        SixPaymentsV2,
+        TenzorCashless,
+        TrilixNfc,
+        TrilixDigitalGoods,
+        ZabaVerifone,
+        HandpointCloud,
+        ZalsatecNLB,
+        VnePaymentMachine,
+        LorvodorEpayOnlineCashless,
+        WordlineTapOnMobile,
+        LorvodorSoftPOS,
+        VivaPay,
+        M2PaySoftPOS,
+        StudentMZaba,
+        ZalsatecIKB,
+        SolnenorTestPG
+    }
+}

@@ -1,0 +1,9 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Enums
+{
+    public enum RowAlign
+    {
+        Left,
+        Center,
+        Right
+    }
+}
