@@ -10,6 +10,32 @@ namespace Lorvodor.Ecr.Payments.Sdk
         {
             switch (paymentGatewayType)
             {
+                // Zalsatec family (issue 4)
+
+                // JaldavanZalsatec v1, B-Payment, ZabaVerifone (issue 5)
+
+                // Lorvodor ePay family (issue 6)
+
+                // Cashlogy, Tenzor, PBZ (issue 7)
+
+                // HTTP services (issue 8)
+
+                // WCF services (issue 9)
+
+                // SIX, Trilix (issue 10)
+
+                // Types with no gateway class
+                case PaymentGatewayType.ECR:
+                case PaymentGatewayType.MstartCashless:
+                case PaymentGatewayType.MstartVirtualPos:
+                case PaymentGatewayType.SETTLE:
+                case PaymentGatewayType.StudentMZaba:
+                case PaymentGatewayType.WordlineTapOnMobile:
+                case PaymentGatewayType.LorvodorSoftPOS:
+                case PaymentGatewayType.VivaPay:
+                case PaymentGatewayType.M2PaySoftPOS:
+                case PaymentGatewayType.Test:
+                case PaymentGatewayType.SolnenorTestPG:
                 default:
                     throw new NotSupportedException($"Payment gateway type {paymentGatewayType} is not supported.");
             }

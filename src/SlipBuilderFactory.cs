@@ -74,6 +74,8 @@ namespace Lorvodor.Ecr.Payments.Sdk
                     return new LorvodorSoftPOSSlipBuilder(countryCode, isDebugMode);
                 case PaymentGatewayType.StudentMZaba:
                     return new StudentMZabaSlipBuilder(countryCode, isDebugMode);
+                case PaymentGatewayType.VivaPay:
+                    return new VivaPaySlipBuilder(countryCode, isDebugMode);
                 case PaymentGatewayType.SolnenorTestPG:
                     return new TestSlipBuilder(countryCode, isDebugMode);
                 default:

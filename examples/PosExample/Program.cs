@@ -23,8 +23,14 @@ static class Program
         {
             if (args.Length == 0) { Console.WriteLine("usage: PosExample catalogue | <type> <operation> [amount] [device] [Key=Value...] | slip <type> <transaction.json> [merchant] [copy]"); return 2; }
             if (args[0] == "catalogue") { Console.WriteLine(new ComPaymentGatewayAdapter().GetPaymentGatewaysInfoJson()); return 0; }
+            var type = (PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true);
             var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
             var country = settings.TryGetValue("country", out var c) ? c : "HR";
+            if (args[0] == "slip")
+            {
+                PrintSlip(type, country, JsonConvert.DeserializeObject<PaymentGatewayTransaction>(File.ReadAllText(args[2])), args.Contains("merchant"), args.Contains("copy"));
+                return 0;
+            }
             return Run((PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[0], true), args[1], args.Skip(2).Where(a => !a.Contains("=")).ToArray(), settings, country);
         }
         catch (Exception ex)
@@ -79,6 +85,7 @@ static class Program
         if (transaction != null)
         {
             if (operation == "pay") File.WriteAllText(LastTransactionFile, JsonConvert.SerializeObject(transaction));
+            PrintSlip(type, country, transaction, false, false);
         }
         return 0;
     }
@@ -94,5 +101,16 @@ static class Program
             default: config.InterfaceType = PaymentGatewayInterfaceType.DLL; break;
         }
         return config;
+    }
+
+    static void PrintSlip(PaymentGatewayType type, string country, PaymentGatewayTransaction transaction, bool merchant, bool copy)
+    {
+        var slips = new ComSlipBuilderAdapter(type, country, false);
+        var slip = slips.BuildSlip(new BuildSlipRequest { PaymentGatewayTransaction = transaction, RowLength = 40, IsCopy = copy, SlipRecipientType = merchant ? SlipRecipientType.Merchant : SlipRecipientType.Customer, PosCustomConfigurations = new PosCustomConfiguration[0] });
+        if (!slip.Success) { Console.WriteLine("slip error: " + slip.ErrorMessage); return; }
+        Console.WriteLine("slip:");
+        foreach (var command in Newtonsoft.Json.Linq.JObject.Parse(slip.PrintDocument)["Commands"])
+            Console.WriteLine((int)command["PrintDocumentComandType"] == (int)Lorvodor.Ecr.Payments.Sdk.Models.Printing.PrintDocumentCommandType.AddDashRow ? "| " + new string('-', 40)
+                : "| " + string.Join(" ", command.Children<Newtonsoft.Json.Linq.JProperty>().Where(p => p.Name != "PrintDocumentComandType" && p.Value.Type == Newtonsoft.Json.Linq.JTokenType.String).Select(p => (string)p.Value)));
     }
 }

@@ -3,5 +3,5 @@ using System;
 
 namespace Lorvodor.Ecr.Payments.Sdk
 {
-    public delegate void EcrSdkLogFactory(EcrSdkLogLevel logLevel, string logMessage, object logObject = null, Exception logException = null);
+    public delegate void EcrSdkLogFactory(EcrSdkLogLevel logLevel, string logMessage, object exceptionData = null, Exception exception = null);
 }

@@ -6,17 +6,9 @@ using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
-using Lorvodor.Ecr.Payments.Sdk.Services.EventAggregator;
-using Lorvodor.Ecr.Payments.Sdk.Services.EventAggregators.Messages;
-using Lorvodor.Ecr.Payments.Sdk.Services.Logging;
-using Lorvodor.Ecr.Payments.Sdk.Services.Network;
-using Lorvodor.Ecr.Payments.Sdk.Services.QueuedRequests;
-using Lorvodor.Ecr.Payments.Sdk.Services.QueuedRequests.Messaging.Requests;
-using Lorvodor.Ecr.Payments.Sdk.Services.QueuedRequests.Messaging.Responses;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using Ecr.Common;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay

@@ -123,10 +123,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 switch (trn.TransactionType)
                 {
                     case PaymentGatewayTransactionType.Sale:
-                        transactionType = PaymentGatewayTransaction.SaleShortCaps;
+                        transactionType = Resources.PaymentGatewayTransaction.SaleShortCaps;
                         break;
                     case PaymentGatewayTransactionType.Storno:
-                        transactionType = PaymentGatewayTransaction.SaleCancellationCaps;
+                        transactionType = Resources.PaymentGatewayTransaction.SaleCancellationCaps;
                         break;
                 }
 
@@ -172,7 +172,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         string.IsNullOrEmpty(tsi) ? "" : string.Format("TSI {0}", tsi));
                 }
 
-                BuildTwoColumnRow(trn.MaskedCardId, PaymentGatewayTransaction.ValidUntil + " **/**");
+                BuildTwoColumnRow(trn.MaskedCardId, Resources.PaymentGatewayTransaction.ValidUntil + " **/**");
 
                 var logo = GetContactLessLogo();
 
@@ -183,19 +183,19 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 BuildTextRow(transactionType);
                 BuildTwoColumnRow(
-                    $"{PaymentGatewayTransaction.AccountingPeriod} {trn.AccountingPeriod}",
-                    $"{PaymentGatewayTransaction.ReceiptNumber} {trn.TransactionNumberString}");
+                    $"{Resources.PaymentGatewayTransaction.AccountingPeriod} {trn.AccountingPeriod}",
+                    $"{Resources.PaymentGatewayTransaction.ReceiptNumber} {trn.TransactionNumberString}");
 
-                BuildTextRow($"{PaymentGatewayTransaction.Date_Time}: {trn.DateTime}");
+                BuildTextRow($"{Resources.PaymentGatewayTransaction.Date_Time}: {trn.DateTime}");
 
                 BuildTwoColumnRowSplittableCommand(
-                   $"{PaymentGatewayTransaction.TransactionSequenceFull} {cardExtraInfo?.SPDHSequanceNumber}",
-                   $"{PaymentGatewayTransaction.AuthorizationCode} {trn.AuthorizationCode}");
+                   $"{Resources.PaymentGatewayTransaction.TransactionSequenceFull} {cardExtraInfo?.SPDHSequanceNumber}",
+                   $"{Resources.PaymentGatewayTransaction.AuthorizationCode} {trn.AuthorizationCode}");
 
                 // number of installments, 0- special case
                 if (installmentsNumber.HasValue && installmentsNumber.Value != 0)
                 {
-                    BuildTextRow($"{PaymentGatewayTransaction.NumberOfInstallments}: {installmentsNumber}");
+                    BuildTextRow($"{Resources.PaymentGatewayTransaction.NumberOfInstallments}: {installmentsNumber}");
                 }
 
                 if (cardExtraInfo != null && !cardExtraInfo.FullReponseCode.IsNullOrEmpty())
@@ -257,15 +257,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     }
                     else if (cardExtraInfo != null && cardExtraInfo.PINFlag == "1")
                     {
-                        BuildCenteredTextRow(PaymentGatewayTransaction.AuthorizedByPin, FontType.Regular, RowStyle.X2);
+                        BuildCenteredTextRow(Resources.PaymentGatewayTransaction.AuthorizedByPin, FontType.Regular, RowStyle.X2);
                     }
 
-                    BuildCenteredTextRow(PaymentGatewayTransaction.ChargeMyAccountForAmount);
+                    BuildCenteredTextRow(Resources.PaymentGatewayTransaction.ChargeMyAccountForAmount);
                 }
 
                 BuildNewLine();
                 BuildDashRow();
-                BuildCenteredTextRow(PaymentGatewayTransaction.PleaseSaveReceipt);
+                BuildCenteredTextRow(Resources.PaymentGatewayTransaction.PleaseSaveReceipt);
 
                 if (!string.IsNullOrEmpty(emvCrytogram))
                 {

@@ -1,4 +1,3 @@
-using Ecr.Common;
 using Lorvodor.Ecr.Payments.Sdk.Attributes;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Models;
@@ -8,11 +7,6 @@ using Newtonsoft.Json;
 using System;
 using System.Globalization;
 using System.Linq;
-using Lorvodor.Ecr.Payments.Sdk.Interfaces;
-using Lorvodor.Ecr.Payments.Sdk.Services.Network;
-using Lorvodor.Ecr.Payments.Sdk.Services;
-using Lorvodor.Ecr.Payments.Sdk.Services.Logging;
-using Lorvodor.Ecr.Payments.Sdk.Services.EventAggregator;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging

@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
-using Lorvodor.Ecr.Payments.Sdk.EnumNames;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
-using Lorvodor.Ecr.Payments.Sdk.Extensions;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorSoftPOS;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models;
@@ -118,16 +116,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     if (transaction.CardDataSource == PaymentGatewayCardDataSource.Contactless)
                     {
-                        transactionTypeName = PaymentGatewayTransaction.SaleContactlessCaps;
+                        transactionTypeName = Resources.PaymentGatewayTransaction.SaleContactlessCaps;
                     }
                     else
                     {
-                        transactionTypeName = PaymentGatewayTransaction.SaleShortCaps;
+                        transactionTypeName = Resources.PaymentGatewayTransaction.SaleShortCaps;
                     }
                 }
                 else if (transaction.TransactionType == PaymentGatewayTransactionType.Storno)
                 {
-                    transactionTypeName = PaymentGatewayTransaction.StornoCaps;
+                    transactionTypeName = Resources.PaymentGatewayTransaction.StornoCaps;
                 }
 
                 BuildTwoColumnRow(transactionTypeName, $"EXP.: **/**");
@@ -150,24 +148,24 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     srrn = softPosResponse.TransRespDataObject.PublicData.ReferNo;
                 }
 
-                BuildTwoColumnRow($"{PaymentGatewayTransaction.DateCaps}: {transaction.DateTime:dd.MM.yyyy.}",
-                    $"{PaymentGatewayTransaction.TimeCaps}: {transaction.DateTime:HH:mm:ss}");
+                BuildTwoColumnRow($"{Resources.PaymentGatewayTransaction.DateCaps}: {transaction.DateTime:dd.MM.yyyy.}",
+                    $"{Resources.PaymentGatewayTransaction.TimeCaps}: {transaction.DateTime:HH:mm:ss}");
 
-                BuildTextRow($"{PaymentGatewayTransaction.AccountingPeriodCaps}: {transaction.AccountingPeriod}",
+                BuildTextRow($"{Resources.PaymentGatewayTransaction.AccountingPeriodCaps}: {transaction.AccountingPeriod}",
                     FontType.Regular, null, RowAlign.Left);
 
-                BuildTextRow($"{PaymentGatewayTransaction.ReceiptNumberCaps}: {transaction.TransactionId}",
+                BuildTextRow($"{Resources.PaymentGatewayTransaction.ReceiptNumberCaps}: {transaction.TransactionId}",
                     FontType.Regular, null, RowAlign.Left);
 
                 BuildTextRow($"RRN: {transaction.TransactionNumberString}", FontType.Regular, null,
                     RowAlign.Left);
 
-                BuildTextRow($"{PaymentGatewayTransaction.TransactionIdCapsShort}: " +
+                BuildTextRow($"{Resources.PaymentGatewayTransaction.TransactionIdCapsShort}: " +
                              $"{transaction.TransactionSequence}", FontType.Regular, null, RowAlign.Left);
 
                 BuildTextRow($"SRRN: {srrn}", FontType.Regular, null, RowAlign.Left);
 
-                BuildTextRow($"{PaymentGatewayTransaction.AuthorizationCodeCaps}: {transaction.AuthorizationCode}",
+                BuildTextRow($"{Resources.PaymentGatewayTransaction.AuthorizationCodeCaps}: {transaction.AuthorizationCode}",
                     FontType.Regular, null, RowAlign.Left);
 
                 int transactionCurrencyShortcut;
@@ -177,8 +175,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     BuildNewLine();
 
-                    BuildTwoColumnRow($"{PaymentGatewayTransaction.DCCStan}: {transaction.DCCStanNbr}",
-                        $"{PaymentGatewayTransaction.AmountCaps}: {transaction.Amount:0.00} {transaction.Currency}");
+                    BuildTwoColumnRow($"{Resources.PaymentGatewayTransaction.DCCStan}: {transaction.DCCStanNbr}",
+                        $"{Resources.PaymentGatewayTransaction.AmountCaps}: {transaction.Amount:0.00} {transaction.Currency}");
 
                     decimal exchangeRate = 0;
 
@@ -187,10 +185,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         exchangeRate = decimal.Parse(transaction.DccExchangeRate, CultureInfo.InvariantCulture) / 100;
                     }
 
-                    BuildTwoColumnRow("", $"{PaymentGatewayTransaction.ExchangeRateCaps}: {exchangeRate:f5}");
+                    BuildTwoColumnRow("", $"{Resources.PaymentGatewayTransaction.ExchangeRateCaps}: {exchangeRate:f5}");
 
                     BuildTwoColumnRow("",
-                        $"{PaymentGatewayTransaction.TransactionAmountCaps}: {transaction.DccAmount:0.00} {transaction.ForeignCurrency}");
+                        $"{Resources.PaymentGatewayTransaction.TransactionAmountCaps}: {transaction.DccAmount:0.00} {transaction.ForeignCurrency}");
 
                     BuildNewLine();
 
@@ -220,10 +218,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (transaction.TipAmount != null && transaction.TipAmount != decimal.Zero)
                 {
-                    BuildTwoColumnRow($"{PaymentGatewayTransaction.BillCaps}",
+                    BuildTwoColumnRow($"{Resources.PaymentGatewayTransaction.BillCaps}",
                         $"{currencyNameShort}{transaction.Amount - transaction.TipAmount:0.00}");
 
-                    BuildTwoColumnRow($"{PaymentGatewayTransaction.TipCaps}",
+                    BuildTwoColumnRow($"{Resources.PaymentGatewayTransaction.TipCaps}",
                         $"{currencyNameShort}{transaction.TipAmount:0.00}");
 
                     BuildNewLine();
@@ -236,12 +234,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (transaction.TransactionResult == PaymentGatewayResultCode.Success)
                 {
-                    BuildTextRow(PaymentGatewayTransaction.ApprovedCaps, FontType.Regular, RowStyle.X2,
+                    BuildTextRow(Resources.PaymentGatewayTransaction.ApprovedCaps, FontType.Regular, RowStyle.X2,
                         RowAlign.Center);
                 }
                 else
                 {
-                    BuildTextRow(PaymentGatewayTransaction.DeclinedCaps, FontType.Regular, RowStyle.X2,
+                    BuildTextRow(Resources.PaymentGatewayTransaction.DeclinedCaps, FontType.Regular, RowStyle.X2,
                         RowAlign.Center);
                 }
 
@@ -252,10 +250,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     if (transaction.RequiresSignature)
                     {
-                        BuildTextRow(PaymentGatewayTransaction.ChargeMyAccountForAmount, FontType.Regular, null,
+                        BuildTextRow(Resources.PaymentGatewayTransaction.ChargeMyAccountForAmount, FontType.Regular, null,
                             RowAlign.Center);
 
-                        BuildTextRow(PaymentGatewayTransaction.SignatureCaps, FontType.Regular, RowStyle.X2,
+                        BuildTextRow(Resources.PaymentGatewayTransaction.SignatureCaps, FontType.Regular, RowStyle.X2,
                             RowAlign.Center);
 
                         BuildNewLine();
@@ -268,16 +266,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         if (softPosResponse != null &&
                             (transaction.CardholderVerificationMethod == "2" || transaction.CardholderVerificationMethod == "3"))
                         {
-                            BuildTextRow(PaymentGatewayTransaction.AuthorizedByPin, FontType.Regular, null,
+                            BuildTextRow(Resources.PaymentGatewayTransaction.AuthorizedByPin, FontType.Regular, null,
                                 RowAlign.Center);
                         }
                         else if (softPosResponse != null && transaction.CardholderVerificationMethod == "0")
                         {
-                            BuildTextRow(PaymentGatewayTransaction.PinSignatureNotRequiredCaps, FontType.Regular, null,
+                            BuildTextRow(Resources.PaymentGatewayTransaction.PinSignatureNotRequiredCaps, FontType.Regular, null,
                                 RowAlign.Center);
                         }
 
-                        BuildTextRow(PaymentGatewayTransaction.ChargeMyAccountForAmount, FontType.Regular, null,
+                        BuildTextRow(Resources.PaymentGatewayTransaction.ChargeMyAccountForAmount, FontType.Regular, null,
                             RowAlign.Center);
                     }
                 }
@@ -295,7 +293,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 BuildDashRow();
 
-                BuildTextRow(PaymentGatewayTransaction.PleaseRetainForPersonalRecords,
+                BuildTextRow(Resources.PaymentGatewayTransaction.PleaseRetainForPersonalRecords,
                     FontType.Regular, null, RowAlign.Center);
 
                 BuildNewLine();

@@ -5,7 +5,6 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Models;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
-using Lorvodor.Ecr.Payments.Sdk.Models.Extensions;
 using System;
 using System.Collections.Generic;
 

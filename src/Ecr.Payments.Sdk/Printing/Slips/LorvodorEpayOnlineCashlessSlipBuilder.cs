@@ -6,8 +6,6 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOnlineCashless.Models;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
-using Lorvodor.Ecr.Payments.Sdk.Printing.Models;
-using Lorvodor.Ecr.Payments.Sdk.Printing.Models.Commands;
 using Lorvodor.Ecr.Payments.Sdk.Resources;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
@@ -75,21 +73,21 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 }
                 BuildNewLine();
 
-                BuildTextRow(paymentGatewayTransaction.CardCompanyName, align: RowAlign.Left, rowStyle: RowStyle.X2);
+                BuildTextRow(paymentGatewayTransaction.CardCompanyName, rowAlign: RowAlign.Left, rowStyle: RowStyle.X2);
                 var entryMode = "C";
                 if (paymentGatewayTransaction.CardDataSource == PaymentGatewayCardDataSource.Contactless) entryMode = "CL";
                 else if (paymentGatewayTransaction.CardDataSource == PaymentGatewayCardDataSource.MagneticStripe) entryMode = "D";
-                BuildTextRow(string.Format("{0} {1}", paymentGatewayTransaction.CardId, entryMode), align: RowAlign.Left);
+                BuildTextRow(string.Format("{0} {1}", paymentGatewayTransaction.CardId, entryMode), rowAlign: RowAlign.Left);
                 
                 if (cardExtraInfo != null && cardExtraInfo.IsEMVTransaction == "1")
                 {
                     if (!string.IsNullOrEmpty(paymentGatewayTransaction.AID))
                     {
-                        BuildTextRow(string.Format("AID: {0}", paymentGatewayTransaction.AID), align: RowAlign.Left);
+                        BuildTextRow(string.Format("AID: {0}", paymentGatewayTransaction.AID), rowAlign: RowAlign.Left);
                     }
                     if (!string.IsNullOrEmpty(cardExtraInfo.EMVApplicationName))
                     {
-                        BuildTextRow(string.Format("APN: {0}", cardExtraInfo.EMVApplicationName), align: RowAlign.Left);
+                        BuildTextRow(string.Format("APN: {0}", cardExtraInfo.EMVApplicationName), rowAlign: RowAlign.Left);
                     }
 
                 }
@@ -143,7 +141,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 
                 if (paymentGatewayTransaction.Amount != 0.00M)
                 {
-                    BuildTextRow($"{currencyLabel}{paymentGatewayTransaction.Amount:0.00}", align: RowAlign.Right, rowStyle: RowStyle.X2);
+                    BuildTextRow($"{currencyLabel}{paymentGatewayTransaction.Amount:0.00}", rowAlign: RowAlign.Right, rowStyle: RowStyle.X2);
                     BuildNewLine();
                 }
 
@@ -249,7 +247,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     BuildNewLine();
                     BuildDashRow();
-                    BuildTextWithWordWrapCommand(paymentGatewayTransaction.SlipText, align: RowAlign.Left);
+                    BuildTextWithWordWrapCommand(paymentGatewayTransaction.SlipText, rowAlign: RowAlign.Left);
                     BuildDashRow();
                     BuildNewLine();
                 }
@@ -260,12 +258,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (cardExtraInfo != null && cardExtraInfo.IsEMVTransaction == "1" && cardExtraInfo.EMVCryptoInfoData != null)
                 {
-                    BuildTextRow($"{cardExtraInfo.EMVCryptoInfoData}:{cardExtraInfo.EMVIssuerApplicationData}", align: RowAlign.Left);
+                    BuildTextRow($"{cardExtraInfo.EMVCryptoInfoData}:{cardExtraInfo.EMVIssuerApplicationData}", rowAlign: RowAlign.Left);
                 }
 
                 if (cardExtraInfo != null)
                 {
-                    BuildTextRow($"RC:{cardExtraInfo.AuthorizationReturnCode}", align: RowAlign.Left);
+                    BuildTextRow($"RC:{cardExtraInfo.AuthorizationReturnCode}", rowAlign: RowAlign.Left);
                 }
 
                 response.PrintDocument = PrintDocument;

@@ -1,5 +1,4 @@
 using Lorvodor.Ecr.Payments.Sdk.Attributes;
-using Lorvodor.Ecr.Payments.Sdk.Exceptions;
 using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Devices;

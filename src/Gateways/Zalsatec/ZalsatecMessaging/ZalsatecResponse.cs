@@ -205,7 +205,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging
             if (logger != null)
                 logger.Invoke(
                     EcrSdkLogLevel.Debug,
-                    nameof(JaldavanZalsatecV2) + "." + nameof(ToPaymentGatewayTransaction) );
+                    nameof(ZalsatecResponse) + "." + nameof(ToPaymentGatewayTransaction) );
 
             var result = new PaymentGatewayTransaction()
             {

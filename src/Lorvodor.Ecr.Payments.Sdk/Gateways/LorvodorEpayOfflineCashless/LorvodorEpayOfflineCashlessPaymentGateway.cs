@@ -1,4 +1,3 @@
-using Lorvodor.Ecr.Payments.Sdk.Core;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging;

@@ -7,7 +7,6 @@ using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
-using Lorvodor.Ecr.Payments.Sdk.Messaging.Interfaces;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec
 {

@@ -142,11 +142,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     var text2 = "I have chosen to use currency conversion provided by {0}.";
                     var text3 = "Exchange rate provided by {0} includes all applicable fees in accordance with banks tariff.";
 
-                    BuildRowsWithWordWrap(string.Format(text1, t.Currency, t.ForeignCurrency), align: RowAlign.Left);
+                    BuildRowsWithWordWrap(string.Format(text1, t.Currency, t.ForeignCurrency), rowAlign: RowAlign.Left);
                     BuildNewLine();
-                    BuildRowsWithWordWrap(string.Format(text2, t.AcquirerName), align: RowAlign.Center);
+                    BuildRowsWithWordWrap(string.Format(text2, t.AcquirerName), rowAlign: RowAlign.Center);
                     BuildNewLine();
-                    BuildRowsWithWordWrap(string.Format(text3, t.AcquirerName), align: RowAlign.Center);
+                    BuildRowsWithWordWrap(string.Format(text3, t.AcquirerName), rowAlign: RowAlign.Center);
                 }
 
                 var currencyLabel = "";

@@ -50,7 +50,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     {
                         foreach (var merchantHeader in m2paySlipResponse.MerchantHeaders)
                         {
-                            BuildTextRow(merchantHeader, FontType.Regular, align: RowAlign.Center);
+                            BuildTextRow(merchantHeader, FontType.Regular, rowAlign: RowAlign.Center);
                         }
 
                         BuildDashRow();
@@ -69,7 +69,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         txResult = M2PaySoftPos.StatusDeclined;
                     }
 
-                    BuildTextRow($"{txResult}:", FontType.Regular, align: RowAlign.Center);
+                    BuildTextRow($"{txResult}:", FontType.Regular, rowAlign: RowAlign.Center);
 
                     string txType = null;
 
@@ -86,7 +86,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         txType = tx.TransactionType.ToString();
                     }
 
-                    BuildTextRow(txType, FontType.Regular, align: RowAlign.Center);
+                    BuildTextRow(txType, FontType.Regular, rowAlign: RowAlign.Center);
                     BuildNewLine();
                     BuildTwoColumnRow(txDateTime.ToString("dd.MM.yyyy"), txDateTime.ToString("HH:mm:ss"));
 
@@ -177,7 +177,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     if (!tx.TransactionDisclaimer.IsNullOrEmpty())
                     {
                         BuildDashRow();
-                        BuildTextRow(tx.TransactionDisclaimer, FontType.Regular, align: RowAlign.Center);
+                        BuildTextRow(tx.TransactionDisclaimer, FontType.Regular, rowAlign: RowAlign.Center);
                         BuildDashRow();
                     }
                 }
@@ -196,7 +196,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         txResult = M2PaySoftPos.StatusDeclined;
                     }
 
-                    BuildTextRow($"{txResult}:", FontType.Regular, align: RowAlign.Center);
+                    BuildTextRow($"{txResult}:", FontType.Regular, rowAlign: RowAlign.Center);
 
                     string txType = null;
 
@@ -213,7 +213,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         txType = tx.TransactionType.ToString();
                     }
 
-                    BuildTextRow(txType, FontType.Regular, align: RowAlign.Center);
+                    BuildTextRow(txType, FontType.Regular, rowAlign: RowAlign.Center);
                     BuildNewLine();
                     BuildTwoColumnRow(txDateTime.ToString("dd.MM.yyyy"), txDateTime.ToString("HH:mm:ss"));
 
@@ -258,7 +258,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     if (!tx.TransactionDisclaimer.IsNullOrEmpty())
                     {
                         BuildDashRow();
-                        BuildTextRow(tx.TransactionDisclaimer, FontType.Regular, align: RowAlign.Center);
+                        BuildTextRow(tx.TransactionDisclaimer, FontType.Regular, rowAlign: RowAlign.Center);
                         BuildDashRow();
                     }
                 }

@@ -1,5 +1,3 @@
-using Lorvodor.Ecr.Payments.Sdk.Models.Transactions;
-using Lorvodor.Ecr.Payments.Sdk.Printing.Slips.Enums;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 {

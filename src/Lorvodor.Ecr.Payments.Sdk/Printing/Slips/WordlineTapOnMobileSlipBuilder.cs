@@ -2,7 +2,6 @@ using System;
 using System.Drawing.Printing;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.WordlineTapOnMobile;
-using Lorvodor.Ecr.Payments.Sdk.Handlers;
 using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Resources;
@@ -73,7 +72,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                         BuildDashRow();
 
                                         BuildTextRow(shopInfo.name, FontType.Regular,
-                                            align: RowAlign.Left);
+                                            rowAlign: RowAlign.Left);
 
                                         if (!shopInfo.address.IsNullOrWhiteSpace())
                                         {
@@ -87,18 +86,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                         else if(!shopInfo.zipCode.IsNullOrEmpty())
                                         {
                                             BuildTextRow(shopInfo.zipCode, FontType.Regular,
-                                                align: RowAlign.Left);
+                                                rowAlign: RowAlign.Left);
                                         } else if (!shopInfo.city.IsNullOrEmpty())
                                         {
                                             BuildTextRow(shopInfo.city, FontType.Regular,
-                                                align: RowAlign.Left);
+                                                rowAlign: RowAlign.Left);
                                         }
                                          
 
                                         if (!shopInfo.country.IsNullOrEmpty())
                                         {
                                             BuildTextRow(shopInfo.country, FontType.Regular,
-                                                align: RowAlign.Left);
+                                                rowAlign: RowAlign.Left);
                                         }
 
                                         BuildDashRow();
@@ -112,19 +111,19 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 if (json.ShouldPrintElement("timestamp", isSmall))
                                 {
                                     BuildTextRow($"{transaction.DateTime:dd.MM.yyyy. HH:mm:ss}", FontType.Regular,
-                                        align: RowAlign.Left);
+                                        rowAlign: RowAlign.Left);
                                 }
 
                                 if (json.ShouldPrintElement("brandName", isSmall))
                                 {
                                     BuildTextRow(transactionResponse.applicationLabel, FontType.Regular,
-                                        align: RowAlign.Left);
+                                        rowAlign: RowAlign.Left);
                                 }
 
                                 if (json.ShouldPrintElement("maskedPan", isSmall))
                                 {
                                     BuildTextRow(json.maskedPan, FontType.Regular,
-                                        align: RowAlign.Left);
+                                        rowAlign: RowAlign.Left);
                                 }
 
                                 if (transaction.TransactionType == PaymentGatewayTransactionType.Sale)
@@ -175,7 +174,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                     }
                                 }
                                 BuildTextRow($"{PaymentGatewayTransaction.TransactionDetails}:", FontType.Regular,
-                                    align: RowAlign.Left);
+                                    rowAlign: RowAlign.Left);
 
                                 if (json.ShouldPrintElement("transactionStatus", isSmall) && additionalData != null)
                                 {
@@ -199,7 +198,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                                 if (transaction.CardDataSource == PaymentGatewayCardDataSource.Contactless)
                                 {
-                                    BuildTextRow("Contactless", FontType.Regular, align: RowAlign.Left);
+                                    BuildTextRow("Contactless", FontType.Regular, rowAlign: RowAlign.Left);
                                 }
 
                                 if (!json.cardDataInput.IsNullOrEmpty())
@@ -253,7 +252,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                     !transactionResponse.brandName.IsNullOrEmpty())
                                 {
                                     string brandName = transactionResponse.brandName.Replace("WPI_BRAND_NAME_", "");
-                                    BuildTextRow(brandName, FontType.Regular, align: RowAlign.Left);
+                                    BuildTextRow(brandName, FontType.Regular, rowAlign: RowAlign.Left);
                                 }
 
                                 BuildDashRow();
@@ -264,15 +263,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 BuildDashRow();
 
                                 BuildTextRow($"{PaymentGatewayTransaction.TransactionDetails}", FontType.Regular,
-                                    align: RowAlign.Left);
+                                    rowAlign: RowAlign.Left);
                                 BuildTwoColumnRow($"{PaymentGatewayTransaction.Date_Time}:",
                                     $"{transaction.DateTime:dd.MM.yyyy. HH:mm:ss}");
                                 BuildTwoColumnRow("POS ID:", transactionResponse.terminalIdentifier);
                                 BuildTwoColumnRow("MID:", transactionResponse.merchantIdentifier);
                                 BuildTextRow("GUID:", FontType.Regular,
-                                    align: RowAlign.Left);
+                                    rowAlign: RowAlign.Left);
                                 BuildTextRow(transaction.TransactionGuid.ToString(), FontType.Regular,
-                                    align: RowAlign.Left);
+                                    rowAlign: RowAlign.Left);
 
                                 if (!transactionResponse.errorCondition.IsNullOrEmpty())
                                 {
@@ -289,18 +288,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                                 if(!transactionResponse.remark.IsNullOrEmpty()){
                                     BuildDashRow();
-                                    BuildTextRow($"{transactionResponse.remark}", FontType.Regular, align: RowAlign.Center);
+                                    BuildTextRow($"{transactionResponse.remark}", FontType.Regular, rowAlign: RowAlign.Center);
                                     BuildDashRow();
                                 }
 
                                 BuildTextRow($"{PaymentGatewayTransaction.Declined}", FontType.Regular,
-                                    rowStyle: RowStyle.X2, align: RowAlign.Center);
-                                BuildTextRow("---", FontType.Regular, align: RowAlign.Center);
+                                    rowStyle: RowStyle.X2, rowAlign: RowAlign.Center);
+                                BuildTextRow("---", FontType.Regular, rowAlign: RowAlign.Center);
                                 BuildTextRow("Transaction", FontType.Regular, rowStyle: RowStyle.X2,
-                                    align: RowAlign.Center);
+                                    rowAlign: RowAlign.Center);
 
                                 BuildTextRow("Declined", FontType.Regular, rowStyle: RowStyle.X2,
-                                    align: RowAlign.Center);
+                                    rowAlign: RowAlign.Center);
                                 BuildDashRow();
                             }
                         }
@@ -308,15 +307,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         {
                             BuildDashRow();
                             BuildTextRow($"{PaymentGatewayTransaction.TransactionDetails}", FontType.Regular,
-                                align: RowAlign.Left);
+                                rowAlign: RowAlign.Left);
                             BuildTwoColumnRow($"{PaymentGatewayTransaction.Date_Time}:",
                                 $"{transaction.DateTime:dd.MM.yyyy. HH:mm:ss}");
                             BuildTwoColumnRow("POS ID:", transactionResponse.terminalIdentifier);
                             BuildTwoColumnRow("MID:", transactionResponse.merchantIdentifier);
                             BuildTextRow("GUID:", FontType.Regular,
-                                align: RowAlign.Left);
+                                rowAlign: RowAlign.Left);
                             BuildTextRow(transaction.TransactionGuid.ToString(), FontType.Regular,
-                                align: RowAlign.Left);
+                                rowAlign: RowAlign.Left);
 
                             if (!transactionResponse.errorCondition.IsNullOrEmpty())
                             {
@@ -334,18 +333,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                             if (!transactionResponse.remark.IsNullOrEmpty())
                             {
                                 BuildDashRow();
-                                BuildTextRow($"{transactionResponse.remark}", FontType.Regular, align: RowAlign.Center);
+                                BuildTextRow($"{transactionResponse.remark}", FontType.Regular, rowAlign: RowAlign.Center);
                                 BuildDashRow();
                             }
 
                             BuildTextRow($"{PaymentGatewayTransaction.Declined}", FontType.Regular,
-                                rowStyle: RowStyle.X2, align: RowAlign.Center);
-                            BuildTextRow("---", FontType.Regular, align: RowAlign.Center);
+                                rowStyle: RowStyle.X2, rowAlign: RowAlign.Center);
+                            BuildTextRow("---", FontType.Regular, rowAlign: RowAlign.Center);
                             BuildTextRow("Transaction", FontType.Regular, rowStyle: RowStyle.X2,
-                                align: RowAlign.Center);
+                                rowAlign: RowAlign.Center);
 
                             BuildTextRow("Declined", FontType.Regular, rowStyle: RowStyle.X2,
-                                align: RowAlign.Center);
+                                rowAlign: RowAlign.Center);
                             BuildDashRow();
                         }
                     }
@@ -353,35 +352,35 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     {
                         BuildDashRow();
                         BuildTextRow($"{PaymentGatewayTransaction.TransactionDetails}", FontType.Regular,
-                            align: RowAlign.Left);
+                            rowAlign: RowAlign.Left);
                         BuildTwoColumnRow($"{PaymentGatewayTransaction.Date_Time}:",
                             $"{transaction.DateTime:dd.MM.yyyy. HH:mm:ss}");
                         BuildTwoColumnRow("POS ID:", transaction.PaymentGatewayDeviceId);
                         BuildTextRow("GUID:", FontType.Regular,
-                            align: RowAlign.Left);
+                            rowAlign: RowAlign.Left);
                         BuildTextRow(transaction.TransactionGuid.ToString(), FontType.Regular,
-                            align: RowAlign.Left);
+                            rowAlign: RowAlign.Left);
 
 
                         if (!transaction.TransactionDisclaimer.IsNullOrEmpty())
                         {
                             BuildDashRow();
-                            BuildTextRow($"{transaction.TransactionDisclaimer}", FontType.Regular, align: RowAlign.Center);
+                            BuildTextRow($"{transaction.TransactionDisclaimer}", FontType.Regular, rowAlign: RowAlign.Center);
                             BuildDashRow();
                         }
                         else
                         {
                             BuildDashRow();
-                            BuildTextRow("Error while deserializing response", FontType.Regular, align: RowAlign.Center);
+                            BuildTextRow("Error while deserializing response", FontType.Regular, rowAlign: RowAlign.Center);
                             BuildDashRow();
                         }
 
                         BuildTextRow($"{PaymentGatewayTransaction.Declined}", FontType.Regular,
-                            rowStyle: RowStyle.X2, align: RowAlign.Center);
-                        BuildTextRow("---", FontType.Regular, align: RowAlign.Center);
-                        BuildTextRow("Transaction", FontType.Regular, rowStyle: RowStyle.X2, align: RowAlign.Center);
+                            rowStyle: RowStyle.X2, rowAlign: RowAlign.Center);
+                        BuildTextRow("---", FontType.Regular, rowAlign: RowAlign.Center);
+                        BuildTextRow("Transaction", FontType.Regular, rowStyle: RowStyle.X2, rowAlign: RowAlign.Center);
 
-                        BuildTextRow("Declined", FontType.Regular, rowStyle: RowStyle.X2, align: RowAlign.Center);
+                        BuildTextRow("Declined", FontType.Regular, rowStyle: RowStyle.X2, rowAlign: RowAlign.Center);
                         BuildDashRow();
                     }
                 }
@@ -389,28 +388,28 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     BuildDashRow();
                     BuildTextRow($"{PaymentGatewayTransaction.TransactionDetails}", FontType.Regular,
-                        align: RowAlign.Left);
+                        rowAlign: RowAlign.Left);
                     BuildTwoColumnRow($"{PaymentGatewayTransaction.Date_Time}:",
                         $"{transaction.DateTime:dd.MM.yyyy. HH:mm:ss}");
                     BuildTwoColumnRow("POS ID:", transaction.PaymentGatewayDeviceId);
                     BuildTextRow("GUID:", FontType.Regular,
-                        align: RowAlign.Left);
+                        rowAlign: RowAlign.Left);
                     BuildTextRow(transaction.TransactionGuid.ToString(), FontType.Regular,
-                        align: RowAlign.Left);
+                        rowAlign: RowAlign.Left);
 
                     if (!transaction.TransactionDisclaimer.IsNullOrEmpty())
                     {
                         BuildDashRow();
-                        BuildTextRow($"{transaction.TransactionDisclaimer}", FontType.Regular, align: RowAlign.Center);
+                        BuildTextRow($"{transaction.TransactionDisclaimer}", FontType.Regular, rowAlign: RowAlign.Center);
                         BuildDashRow();
                     }
 
                     BuildTextRow($"{PaymentGatewayTransaction.Declined}", FontType.Regular, rowStyle: RowStyle.X2,
-                        align: RowAlign.Center);
-                    BuildTextRow("---", FontType.Regular, align: RowAlign.Center);
-                    BuildTextRow("Transaction", FontType.Regular, rowStyle: RowStyle.X2, align: RowAlign.Center);
+                        rowAlign: RowAlign.Center);
+                    BuildTextRow("---", FontType.Regular, rowAlign: RowAlign.Center);
+                    BuildTextRow("Transaction", FontType.Regular, rowStyle: RowStyle.X2, rowAlign: RowAlign.Center);
 
-                    BuildTextRow("Declined", FontType.Regular, rowStyle: RowStyle.X2, align: RowAlign.Center);
+                    BuildTextRow("Declined", FontType.Regular, rowStyle: RowStyle.X2, rowAlign: RowAlign.Center);
                     BuildDashRow();
                 }
 

@@ -4,7 +4,6 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models;
-using Lorvodor.Ecr.Payments.Sdk.Printing.Print;
 using Lorvodor.Ecr.Payments.Sdk.Resources;
 using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
 using System;
@@ -185,7 +184,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 BuildTwoColumnRowSplittableCommand(
                     string.Format("{0} {1}", PaymentGatewayTransaction.TransactionSequenceFull, zalsatecResponse != null ? zalsatecResponse.SPDHSequanceNumber : ""),
                     string.Format("{0} {1}", PaymentGatewayTransaction.AuthorizationCode, transaction.AuthorizationCode),
-                    splittable: false);
+                    forceTwoColumns: true);
 
                 if (installmentsNumber.HasValue && installmentsNumber.Value != 0)
                 {

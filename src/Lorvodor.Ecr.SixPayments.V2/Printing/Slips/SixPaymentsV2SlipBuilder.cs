@@ -46,7 +46,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                     if (model.TransactionResultInfo.Length <= 20)
                     {
-                        BuildCenteredTextRow(model.TransactionResultInfo, fontRowStyle: RowStyle.X2);
+                        BuildCenteredTextRow(model.TransactionResultInfo, rowStyle: RowStyle.X2);
                     }
                     else
                     {

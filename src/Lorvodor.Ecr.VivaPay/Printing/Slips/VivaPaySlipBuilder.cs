@@ -36,10 +36,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (model.TransactionResult != Enums.PaymentGatewayResultCode.Success)
                 {
-                    BuildCenteredTextRow("Odbijeno", fontRowStyle: RowStyle.X2);
+                    BuildCenteredTextRow("Odbijeno", rowStyle: RowStyle.X2);
                     BuildCenteredTextRow("---");
-                    BuildCenteredTextRow("Transaction", fontRowStyle: RowStyle.X2);
-                    BuildCenteredTextRow("Declined", fontRowStyle: RowStyle.X2);
+                    BuildCenteredTextRow("Transaction", rowStyle: RowStyle.X2);
+                    BuildCenteredTextRow("Declined", rowStyle: RowStyle.X2);
                 }
 
                 BuildCenteredTextRow(model.DateCreated.Value.ToString("d.M.yyyy") + "-" + model.DateCreated.Value.ToString("H:mm"));
@@ -58,15 +58,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (model.TransactionType == Enums.PaymentGatewayTransactionType.Sale)
                 {
-                    BuildCenteredTextRow("Prodaja/Sale:", fontRowStyle: RowStyle.X2);
+                    BuildCenteredTextRow("Prodaja/Sale:", rowStyle: RowStyle.X2);
                 }
                 else if (model.TransactionType == Enums.PaymentGatewayTransactionType.Storno)
                 {
-                    BuildCenteredTextRow("Storno/Cancel:", fontRowStyle: RowStyle.X2);
+                    BuildCenteredTextRow("Storno/Cancel:", rowStyle: RowStyle.X2);
                 }
 
                 var currency = CountrySettingsFactory.GetCountrySettings(CountryCode).GetValute(model.DateTime);
-                BuildCenteredTextRow($"{model.Amount:0.00} {currency}", fontRowStyle: RowStyle.X2);
+                BuildCenteredTextRow($"{model.Amount:0.00} {currency}", rowStyle: RowStyle.X2);
                 BuildNewLine();
 
                 if (model.TransactionResult == Enums.PaymentGatewayResultCode.Success)
@@ -117,7 +117,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (model.TransactionNumberString != null)
                 {
-                    BuildTwoColumnRow("Order Code:" + model.TransactionNumberString);
+                    BuildTwoColumnRow("Order Code:", model.TransactionNumberString);
                 }
 
                 BuildDashRow();

@@ -33,13 +33,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (model.TransactionType == PaymentGatewayTransactionType.Sale)
                 {
-                    BuildCenteredTextRow(PaymentGatewayTransaction.PaymentStatus, fontRowStyle: RowStyle.X2);
-                    BuildCenteredTextRow("Payment status", fontRowStyle: RowStyle.X2);
+                    BuildCenteredTextRow(PaymentGatewayTransaction.PaymentStatus, rowStyle: RowStyle.X2);
+                    BuildCenteredTextRow("Payment status", rowStyle: RowStyle.X2);
                 }
                 else if (model.TransactionType == PaymentGatewayTransactionType.Storno)
                 {
-                    BuildCenteredTextRow(PaymentGatewayTransaction.RefundStatus, fontRowStyle: RowStyle.X2);
-                    BuildCenteredTextRow("Refund status", fontRowStyle: RowStyle.X2);
+                    BuildCenteredTextRow(PaymentGatewayTransaction.RefundStatus, rowStyle: RowStyle.X2);
+                    BuildCenteredTextRow("Refund status", rowStyle: RowStyle.X2);
                 }
 
                 BuildDashRow();
@@ -87,7 +87,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 }
 
                                 BuildDashRow();
-                                BuildCenteredTextRow(vnePoolPaymentStatusResponse.PaymentDetails.Status, fontRowStyle: RowStyle.X2);
+                                BuildCenteredTextRow(vnePoolPaymentStatusResponse.PaymentDetails.Status, rowStyle: RowStyle.X2);
                             }
                         }
                         catch (Exception exc)
@@ -116,7 +116,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                             }
 
                             BuildDashRow();
-                            BuildCenteredTextRow(result.RefundStatus, fontRowStyle: RowStyle.X2);
+                            BuildCenteredTextRow(result.RefundStatus, rowStyle: RowStyle.X2);
                         }
                         catch (Exception exc)
                         {

@@ -1,7 +1,6 @@
 using Lorvodor.Ecr.Payments.Sdk.Enums;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Messaging;
-using Lorvodor.Ecr.Payments.Sdk.Interfaces;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;

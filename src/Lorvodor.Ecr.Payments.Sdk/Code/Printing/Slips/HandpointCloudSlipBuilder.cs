@@ -86,15 +86,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
             BuildDashRow();
 
-            BuildTextRow(transactionResponse.merchantName, FontType.Regular, alignment: RowAlign.Center);
-            BuildTextRow(transactionResponse.merchantAddress, FontType.Regular, alignment: RowAlign.Center);
+            BuildTextRow(transactionResponse.merchantName, FontType.Regular, rowAlign: RowAlign.Center);
+            BuildTextRow(transactionResponse.merchantAddress, FontType.Regular, rowAlign: RowAlign.Center);
 
             BuildDashRow();
 
             BuildTwoColumnRow($"{paymentGatewayTransaction.DateTime:dd.MM.yyyy.}", $"{paymentGatewayTransaction.DateTime:HH:mm:ss}");
 
-            BuildTextRow($"{transactionResponse.finStatus.GetResource(rm, nameof(transactionResponse.finStatus), transactionResponse.finStatus)}:", FontType.Regular, rowStyle: RowStyle.Bold, alignment: RowAlign.Center);
-            BuildTextRow($"{transactionResponse.type.GetResource(rm, nameof(transactionResponse.type), transactionResponse.type)}", FontType.Regular, rowStyle: RowStyle.Bold, alignment: RowAlign.Center);
+            BuildTextRow($"{transactionResponse.finStatus.GetResource(rm, nameof(transactionResponse.finStatus), transactionResponse.finStatus)}:", FontType.Regular, rowStyle: RowStyle.Bold, rowAlign: RowAlign.Center);
+            BuildTextRow($"{transactionResponse.type.GetResource(rm, nameof(transactionResponse.type), transactionResponse.type)}", FontType.Regular, rowStyle: RowStyle.Bold, rowAlign: RowAlign.Center);
 
             if (paymentGatewayTransaction.TipAmount == null || paymentGatewayTransaction.TipAmount == 0 || isVoid)
             {
@@ -150,16 +150,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
             if (slipRecipientType == SlipRecipientType.Merchant)
             {
-                BuildTextRow($"** {Resources.Handpoint.MerchantCopy} **", FontType.Regular, alignment: RowAlign.Center);
+                BuildTextRow($"** {Resources.Handpoint.MerchantCopy} **", FontType.Regular, rowAlign: RowAlign.Center);
             }
             else
             {
-                BuildTextRow($"** {Resources.Handpoint.CustomerCopy} **", FontType.Regular, alignment: RowAlign.Center);
+                BuildTextRow($"** {Resources.Handpoint.CustomerCopy} **", FontType.Regular, rowAlign: RowAlign.Center);
             }
 
             BuildDashRow();
 
-            BuildTextRow($"{Resources.Handpoint.EmvCode}", FontType.Regular, rowStyle: RowStyle.Bold, alignment: RowAlign.Center);
+            BuildTextRow($"{Resources.Handpoint.EmvCode}", FontType.Regular, rowStyle: RowStyle.Bold, rowAlign: RowAlign.Center);
 
             if (!isVoid)
             {
@@ -182,13 +182,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
             BuildTwoColumnRow($"{Resources.Handpoint.Date}: {paymentGatewayTransaction.DateTime:dd.MM.yyyy.}", $"{Resources.Handpoint.Time}: {paymentGatewayTransaction.DateTime:HH:mm:ss}");
 
             BuildNewLine();
-            BuildTextRow("Transaction GUID: ", FontType.Regular, alignment: RowAlign.Left);
-            BuildTextRow($"{paymentGatewayTransaction.TransactionGuid}", FontType.Regular, alignment: RowAlign.Left);
+            BuildTextRow("Transaction GUID: ", FontType.Regular, rowAlign: RowAlign.Left);
+            BuildTextRow($"{paymentGatewayTransaction.TransactionGuid}", FontType.Regular, rowAlign: RowAlign.Left);
 
             if (transactionResponse != null)
             {
                 BuildDashRow();
-                BuildTextRow(transactionResponse.finStatus.GetResource(Resources.Handpoint.ResourceManager, nameof(transactionResponse.finStatus), transactionResponse.finStatus), FontType.Regular, rowStyle: RowStyle.Bold, alignment: RowAlign.Center);
+                BuildTextRow(transactionResponse.finStatus.GetResource(Resources.Handpoint.ResourceManager, nameof(transactionResponse.finStatus), transactionResponse.finStatus), FontType.Regular, rowStyle: RowStyle.Bold, rowAlign: RowAlign.Center);
                 BuildDashRow();
             }
             else

@@ -64,12 +64,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (!string.IsNullOrEmpty(paymentGatewayTransaction.TransactionId))
                 {
-                    BuildTwoColumnRowSplittableCommand(Resources.PaymentGatewayTransaction.TransactionID + ": ", paymentGatewayTransaction.TransactionId, isSplittable: false);
+                    BuildTwoColumnRowSplittableCommand(Resources.PaymentGatewayTransaction.TransactionID + ": ", paymentGatewayTransaction.TransactionId, forceTwoColumns: true);
                 }
 
                 if (!string.IsNullOrEmpty(paymentGatewayTransaction.TransactionNumberString))
                 {
-                    BuildTwoColumnRowSplittableCommand(Resources.PaymentGatewayTransaction.TransactionNumberString + ": ", paymentGatewayTransaction.TransactionNumberString, isSplittable: false);
+                    BuildTwoColumnRowSplittableCommand(Resources.PaymentGatewayTransaction.TransactionNumberString + ": ", paymentGatewayTransaction.TransactionNumberString, forceTwoColumns: true);
                 }
 
                 if (isCopy)
@@ -80,15 +80,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 if (paymentGatewayTransaction.TransactionType == PaymentGatewayTransactionType.Storno)
                 {
                     BuildDashRow();
-                    BuildTextRow(Resources.PaymentGatewayTransaction.StornoCaps, FontType.Regular, alignment: RowAlign.Left);
+                    BuildTextRow(Resources.PaymentGatewayTransaction.StornoCaps, FontType.Regular, rowAlign: RowAlign.Left);
                     BuildDashRow();
                 }
 
-                BuildTextRow(Resources.PaymentGatewayTransaction.AmountCaps, FontType.Regular, alignment: RowAlign.Left, rowStyle: RowStyle.X2);
+                BuildTextRow(Resources.PaymentGatewayTransaction.AmountCaps, FontType.Regular, rowAlign: RowAlign.Left, rowStyle: RowStyle.X2);
 
                 string currency = CountrySettingsFactory.GetCountrySettings(CountryCode).GetValuteISO4217(paymentGatewayTransaction.AccountingDate);
 
-                BuildTextRow(string.Format("{0:0.00} {1}", paymentGatewayTransaction.Amount, currency), FontType.Regular, alignment: RowAlign.Right, rowStyle: RowStyle.X2);
+                BuildTextRow(string.Format("{0:0.00} {1}", paymentGatewayTransaction.Amount, currency), FontType.Regular, rowAlign: RowAlign.Right, rowStyle: RowStyle.X2);
 
                 if (paymentGatewayTransaction.TransactionType == PaymentGatewayTransactionType.Sale)
                 {

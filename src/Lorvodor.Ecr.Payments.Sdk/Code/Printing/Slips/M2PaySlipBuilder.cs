@@ -44,7 +44,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     var lines = paymentGatewayTransaction.TransactionDisclaimer.Split("\r\n".ToCharArray());
                     foreach (var line in lines)
                     {
-                        BuildTextRow(line, FontType.Regular, alignment: RowAlign.Left);
+                        BuildTextRow(line, FontType.Regular, rowAlign: RowAlign.Left);
                     }
                 }
 
@@ -60,7 +60,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     var lines = paymentGatewayTransaction.SlipText.Split("\r\n".ToCharArray());
                     foreach (var line in lines)
                     {
-                        BuildTextRow(line, FontType.Regular, alignment: RowAlign.Left);
+                        BuildTextRow(line, FontType.Regular, rowAlign: RowAlign.Left);
                     }
                 }
 

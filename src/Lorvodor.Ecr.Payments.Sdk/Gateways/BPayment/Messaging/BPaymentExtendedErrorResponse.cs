@@ -2,7 +2,6 @@ using Lorvodor.Ecr.Payments.Sdk.Attributes;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Settings.Countries;
-using Lorvodor.Ecr.Payments.Sdk.Models.Utils;
 using Newtonsoft.Json;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging

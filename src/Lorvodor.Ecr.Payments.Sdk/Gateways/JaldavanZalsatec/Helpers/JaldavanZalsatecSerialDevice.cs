@@ -1,7 +1,7 @@
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
 {
     using Messaging;
-    using Models.Devices;
+    using Lorvodor.Ecr.Payments.Sdk.Models.Devices;
     using Lorvodor.Ecr.Payments.Sdk.Attributes;
     using Lorvodor.Ecr.Payments.Sdk.Enums;
     using Newtonsoft.Json;

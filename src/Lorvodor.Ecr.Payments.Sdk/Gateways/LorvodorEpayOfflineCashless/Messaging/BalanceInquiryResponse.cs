@@ -4,7 +4,6 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless.Messagi
     using Lorvodor.Ecr.Payments.Sdk.Enums;
     using Lorvodor.Ecr.Payments.Sdk.Models;
     using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
-    using Lorvodor.Ecr.Payments.Sdk.Serializers;
     using Newtonsoft.Json;
     using System;
 

@@ -5,8 +5,6 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless.Messagi
     using Lorvodor.Ecr.Payments.Sdk.Helpers;
     using Lorvodor.Ecr.Payments.Sdk.Models;
     using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
-    using Lorvodor.Ecr.Payments.Sdk.Serializers;
-    using Lorvodor.Ecr.Payments.Sdk.Sockets;
     using Newtonsoft.Json;
 
     class ModifyBalanceRequest

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
-using Lorvodor.Ecr.Payments.Sdk.Gateways.NexGo.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Helpers.Events;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 

@@ -6,7 +6,6 @@ using Lorvodor.Ecr.Payments.Sdk.Enums;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging;
 using Newtonsoft.Json;
 using RJCP.IO.Ports;
-using Lorvodor.Ecr.Payments.Sdk.Extensions;
 using Lorvodor.Ecr.Payments.Sdk.Helpers.Events;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Devices;

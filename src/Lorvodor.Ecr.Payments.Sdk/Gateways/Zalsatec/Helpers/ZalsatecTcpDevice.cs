@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Runtime.Remoting.Messaging;
 using System.Text;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
-using Lorvodor.Ecr.Payments.Sdk.Extensions;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Helpers.Events;
 using Lorvodor.Ecr.Payments.Sdk.Models;
