@@ -17,7 +17,9 @@ namespace Terminals
             TerminalEnd = terminalEnd;
             File.Delete(sdkEnd);
             File.Delete(terminalEnd);
-            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link=\"{sdkEnd}\" pty,raw,echo=0,link=\"{terminalEnd}\"") { UseShellExecute = false });
+            // Mono splits the arguments like a POSIX shell (single quotes keep them as they are), and socat reads a
+            // backslash as an escape: double them so a link such as "\\.\COM5" keeps its name.
+            _socat = Process.Start(new ProcessStartInfo("socat", $"'pty,raw,echo=0,link={sdkEnd.Replace(@"\", @"\\")}' 'pty,raw,echo=0,link={terminalEnd.Replace(@"\", @"\\")}'") { UseShellExecute = false });
             var deadline = DateTime.Now.AddSeconds(10);
             while (!(File.Exists(sdkEnd) && File.Exists(terminalEnd)))
             {
