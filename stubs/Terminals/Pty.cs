@@ -17,9 +17,8 @@ namespace Terminals
             TerminalEnd = terminalEnd;
             File.Delete(sdkEnd);
             File.Delete(terminalEnd);
-            // Mono splits the arguments like a POSIX shell (single quotes keep them as they are), and socat reads a
-            // backslash as an escape: double them so a link such as "\\.\COM5" keeps its name.
-            _socat = Process.Start(new ProcessStartInfo("socat", $"'pty,raw,echo=0,link={sdkEnd.Replace(@"\", @"\\")}' 'pty,raw,echo=0,link={terminalEnd.Replace(@"\", @"\\")}'") { UseShellExecute = false });
+            // Mono splits the arguments by shell rules and socat unescapes its addresses: each halves the backslashes of "\\.\COM5".
+            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link=\"{sdkEnd.Replace(@"\", @"\\\\")}\" pty,raw,echo=0,link=\"{terminalEnd.Replace(@"\", @"\\\\")}\"") { UseShellExecute = false });
             var deadline = DateTime.Now.AddSeconds(10);
             while (!(File.Exists(sdkEnd) && File.Exists(terminalEnd)))
             {
