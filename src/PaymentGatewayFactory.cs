@@ -21,6 +21,10 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 // HTTP services (issue 8)
 
                 // WCF services (issue 9)
+                case PaymentGatewayType.Glownet:
+                    return new Gateways.Glownet.GlownetPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.M2PAY:
+                    return new Gateways.M2Pay.M2PayPaymentGateway(countryCode, isDebugMode);
 
                 // SIX, Trilix (issue 10)
 

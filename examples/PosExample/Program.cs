@@ -23,11 +23,11 @@ static class Program
         {
             if (args.Length == 0) { Console.WriteLine("usage: PosExample catalogue | <type> <operation> [amount] [device] [Key=Value...] | slip <type> <transaction.json> [merchant] [copy]"); return 2; }
             if (args[0] == "catalogue") { Console.WriteLine(new ComPaymentGatewayAdapter().GetPaymentGatewaysInfoJson()); return 0; }
-            var type = (PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true);
             var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
             var country = settings.TryGetValue("country", out var c) ? c : "HR";
             if (args[0] == "slip")
             {
+                var type = (PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true);
                 PrintSlip(type, country, JsonConvert.DeserializeObject<PaymentGatewayTransaction>(File.ReadAllText(args[2])), args.Contains("merchant"), args.Contains("copy"));
                 return 0;
             }
@@ -56,7 +56,7 @@ static class Program
         switch (operation)
         {
             case "pay":
-                var pay = adapter.Authorize(new AuthorizeRequest { AccountingDate = DateTime.Now, AuthorizeAmount = amount, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo });
+                var pay = adapter.Authorize(new AuthorizeRequest { AccountingDate = DateTime.Now, AuthorizeAmount = amount, Order = new Order { PaymentMethod = new PaymentMethod { Id = 1, Name = "Card" } }, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo });
                 transaction = pay.PaymentGatewayTransaction; response = pay; break;
             case "cancel":
                 var cancel = adapter.CancelTransaction(new CancelTransactionRequest { AccountingDate = DateTime.Now, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo,

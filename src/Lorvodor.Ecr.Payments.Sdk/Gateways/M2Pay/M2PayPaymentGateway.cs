@@ -189,5 +189,42 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.M2Pay
         }
 
         #endregion
+
+        public override TopUpResponse TopUp(TopUpRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override CardStatusResponse CardStatus(CardStatusRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override CashoutResponse Cashout(CashoutRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override InitializeResponse Initialize(InitializeRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override CloseDayResponse CloseDay(CloseDayRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new System.NotSupportedException();
+        }
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
     }
 }
