@@ -23,6 +23,14 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 // WCF services (issue 9)
 
                 // SIX, Trilix (issue 10)
+                case PaymentGatewayType.SIX:
+                    return new Gateways.SixPayments.SixPaymentsPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.SixPaymentsV2:
+                    return new Gateways.SixPayments.SixPaymentsPaymentV2Gateway(countryCode, isDebugMode);
+                case PaymentGatewayType.TrilixNfc:
+                    return new Gateways.TrilixNfc.TrilixNfcPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.TrilixDigitalGoods:
+                    return new Gateways.TrilixDigitalGoods.TrilixDigitalGoodsPaymentGateway(countryCode, isDebugMode);
 
                 // Types with no gateway class
                 case PaymentGatewayType.ECR:

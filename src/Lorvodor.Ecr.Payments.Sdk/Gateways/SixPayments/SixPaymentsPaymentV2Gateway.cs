@@ -648,7 +648,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                 IEnumerable<PosCustomConfiguration> posCustomConfigurations = request.PosCustomConfigurations;
                 bool useLocalCurrencyAmount = request.DccUseLocalCurrency;
                 PaymentGatewayDeviceConfiguration deviceConfiguration = request.DeviceConfiguration;
-                bool isDccEnabled = posCustomConfigurations.GetBoolValue("SixPayments.DCC", defaultValue: true);
+                bool isDccEnabled = posCustomConfigurations.GetBoolValue("SixPayments.DCC", DefaultValue: true);
                 int ecrSequentialNumber = request.EcrSequentialNumber;
 
                 if (request.DeviceConfiguration == null)
@@ -748,7 +748,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                 int ecrSequentialNumber = request.EcrSequentialNumber;
                 var terminalId = deviceConfiguration.TerminalId;
 
-                bool isDccEnabled = posCustomConfigurations.GetBoolValue("SixPayments.DCC", defaultValue: true);
+                bool isDccEnabled = posCustomConfigurations.GetBoolValue("SixPayments.DCC", DefaultValue: true);
                 decimal reversalAmount = request.Transaction.Amount * (-1);
 
                 paymentGatewayTransaction = GetTerminalSession(terminalId, deviceConfiguration, isDccEnabled).DoTransaction(TransactionType.Reversal, reversalAmount, CURRENCY_CODE, request.AccountingDate, userId, pos?.Id, null, originalTransaction);
@@ -806,7 +806,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                 var deviceConfiguration = request.DeviceConfiguration;
 
                 var posCustomConfigurations = request.PosCustomConfigurations;
-                var isDccEnabled = posCustomConfigurations?.GetBoolValue("SixPayments.DCC", defaultValue: true) != false;
+                var isDccEnabled = posCustomConfigurations?.GetBoolValue("SixPayments.DCC", DefaultValue: true) != false;
 
                 var terminalSession = GetTerminalSession(terminalId, deviceConfiguration, isDccEnabled);
                 terminalSession.Activate();
@@ -863,7 +863,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                 POS pos = request.POS;
 
                 var posCustomConfigurations = request.PosCustomConfigurations;
-                var isDccEnabled = posCustomConfigurations?.GetBoolValue("SixPayments.DCC", defaultValue: true) != false;
+                var isDccEnabled = posCustomConfigurations?.GetBoolValue("SixPayments.DCC", DefaultValue: true) != false;
 
                 session = GetTerminalSession(terminalId, deviceConfiguration, isDccEnabled);
                 paymentGatewayTransaction = session.DoBalance(pos.Id, userId);

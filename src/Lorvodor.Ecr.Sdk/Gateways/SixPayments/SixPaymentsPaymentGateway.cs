@@ -501,6 +501,41 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
             return response;
         }
 
+        public override CardStatusResponse CardStatus(CardStatusRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override CashoutResponse Cashout(CashoutRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override TopUpResponse TopUp(TopUpRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new System.NotSupportedException();
+        }
+
         private PaymentGatewayTransaction GetPaymentGatewayTransaction(tk_eft.Driver driver, int result)
         {
             var resultInfo = new StringBuilder();
