@@ -3,7 +3,8 @@
 // maker's): connect, open the device, run a debit (with the DCC query/accept/reject steps) or a reversal, commit it to
 // the device's journal, close the day and print the balance. Rules: a debit whose cents are 99 is declined (603), 98 is
 // cancelled by the cardholder (604), 97 times out (101); DCC is offered for 100.00 or more (USD at 1.0850); a reversal
-// needs a reference this terminal issued (607 otherwise). The journal lives as long as the process.
+// needs a reference this terminal issued (607 otherwise). Close ends the shift; Balance prints the period's totals and
+// starts the next period. The journal lives as long as the process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -145,12 +146,7 @@ namespace tk_eft
         {
             if (!_open)
                 return Fail(DriverConstants.EFT_ERR_NOT_OPEN, "Device not open");
-            lock (Sync)
-            {
-                ReceiptText = Totals("DAY CLOSED");
-                Journal().Clear();
-                BookingPeriod = (++Periods[TerminalId]).ToString();
-            }
+            ReceiptText = Lines($"Terminal {TerminalId}", $"SHIFT CLOSED period {BookingPeriod}");
             return Ok();
         }
 
@@ -159,7 +155,11 @@ namespace tk_eft
             if (!_open)
                 return Fail(DriverConstants.EFT_ERR_NOT_OPEN, "Device not open");
             lock (Sync)
+            {
                 ReceiptText = Totals("BALANCE");
+                Journal().Clear();
+                Periods[TerminalId]++;
+            }
             return Ok();
         }
 
