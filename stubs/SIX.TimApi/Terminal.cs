@@ -24,7 +24,7 @@ namespace SIX.TimApi
             public bool Activated;
             public int ActSeqCounter;
             public int Period = 1;
-            public int Sequence;
+            public int Sequence = (int)DateTime.Now.TimeOfDay.TotalSeconds;
             public string Currency = "";
             public readonly Dictionary<string, decimal> Journal = new Dictionary<string, decimal>();
         }

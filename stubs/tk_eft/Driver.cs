@@ -73,7 +73,7 @@ namespace tk_eft
         {
             if (!_connected)
                 return Fail(DriverConstants.EFT_ERR_NOT_CONNECTED, "Driver not connected");
-            if (!int.TryParse(DeviceId, out var device) || device <= 0)
+            if (!int.TryParse(DeviceId, out var device) || device < 0)
                 return Fail(DriverConstants.EFT_ERR_NOT_OPEN, $"Unknown device '{DeviceId}'");
             _open = true;
             TerminalId = "21" + device.ToString("000000");
