@@ -19,6 +19,12 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 // Cashlogy, Tenzor, PBZ (issue 7)
 
                 // HTTP services (issue 8)
+                case PaymentGatewayType.HandpointCloud:
+                    return new Gateways.HandpointCloud.HandpointCloudPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.KEKS:
+                    return new Gateways.KEKS.KeksPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.VnePaymentMachine:
+                    return new Gateways.VnePaymentMachine.VnePaymentGateway(countryCode, isDebugMode);
 
                 // WCF services (issue 9)
 

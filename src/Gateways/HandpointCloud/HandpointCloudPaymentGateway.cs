@@ -24,11 +24,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
         private int _responseCheckIntervalMs = 200;
         private int _slipFetchingRetries = 5;
         private int _slipFetchingDelayMs = 2000;
+        private string _baseUrl;
         private const string CurrencyCodeKey = "HandpointCloud.CurrencyCode";
         private const string IsSandboxModeKey = "HandpointCloud.SandboxMode";
         private const string ResponseTimeoutSecondsKey = "HandpointCloud.ResponseTimeoutSeconds";
         private const string ResponseCheckIntervalMsKey = "HandpointCloud.ResponseCheckIntervalMs";
         private const string EnableVerboseLoggingKey = "HandpointCloud.EnableVerboseLogging";
+        private const string BaseUrlKey = "HandpointCloud.BaseUrl";
 
         public HandpointCloudPaymentGateway(string countryCode, bool isDebugMode)
             : base(countryCode, isDebugMode)
@@ -74,7 +76,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
                     AuthorizationProvider = PaymentGatewayType.HandpointCloud
                 };
 
-                var client = new HandpointRestServiceClient(srSifra, _responseTimeoutSeconds, _responseCheckIntervalMs, _isSandboxMode, _verboseLoggingEnabled, Logger);
+                var client = new HandpointRestServiceClient(srSifra, _responseTimeoutSeconds, _responseCheckIntervalMs, _isSandboxMode, _verboseLoggingEnabled, Logger, _baseUrl);
                 var reference = Guid.NewGuid().ToString();
                 Models.Tipconfiguration tipConfiguration = null;
                 if (!string.IsNullOrWhiteSpace(extraInfo.LorvodorEpayTipConfiguration))
@@ -212,7 +214,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
                     TerminalId = deviceConfiguration.TerminalId,
                 };
 
-                var client = new HandpointRestServiceClient(srSifra, _responseTimeoutSeconds, _responseCheckIntervalMs, _isSandboxMode, _verboseLoggingEnabled, Logger);
+                var client = new HandpointRestServiceClient(srSifra, _responseTimeoutSeconds, _responseCheckIntervalMs, _isSandboxMode, _verboseLoggingEnabled, Logger, _baseUrl);
                 var amount = (int)(transaction.Amount * 100);
                 var transactionMatchingResult = true;
                 var transactionMatchingMessage = default(string);
@@ -343,6 +345,51 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
             return response;
         }
 
+        public override TopUpResponse TopUp(TopUpRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashoutResponse Cashout(CashoutRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CardStatusResponse CardStatus(CardStatusRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override InitializeResponse Initialize(InitializeRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CloseDayResponse CloseDay(CloseDayRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new NotImplementedException();
+        }
+
         private void SetConfiguration(IEnumerable<PosCustomConfiguration> posCustomConfigurations)
         {
             //Provera da li je podešena valuta transakcije
@@ -403,6 +450,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
             }
 
             LogInformation($"HandpointCloud: verbose loging enabled: {_verboseLoggingEnabled}");
+
+            //adresa servisa umjesto fiksnih (npr. lokalni zamjenski servis)
+            _baseUrl = posCustomConfigurations.FirstOrDefault(x => x.Name == BaseUrlKey)?.StringValue;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
     public class KeksPaymentGateway : PaymentGatewayBase
     {
         private readonly string _cardCompanyName = "KEKS";
-        private readonly string _endpoint;
+        private string _endpoint;
 
         private enum StatusCodes
         {
@@ -31,6 +31,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
         private int _requestTimeout;
 
 		private const string KEKS_PAY_TRANSACTION_TIMEOUT = "KeksPay.TransactionTimeout";
+		private const string KEKS_PAY_ENDPOINT = "KeksPay.Endpoint";
 
 		public override PaymentGatewayType PaymentGatewayType => PaymentGatewayType.KEKS;
 
@@ -76,6 +77,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
                 LogInformation("Keks.Authorize");
 
                 ValidateRequest(request);
+                SetEndpoint(posCustomConfigurations);
 
                 //KeksPay.TransactionTimeout
                 var kekspayTimeout = posCustomConfigurations?.FirstOrDefault(x => x.Name == KEKS_PAY_TRANSACTION_TIMEOUT);
@@ -230,6 +232,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
             try
             {
                 ValidateRequest(request);
+                SetEndpoint(request.PosCustomConfigurations);
 
                 PaymentGatewayDeviceConfiguration deviceConfiguration = request.DeviceConfiguration;
                 PaymentGatewayTransaction original = request.Transaction;
@@ -318,6 +321,59 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
             }
 
             return response;
+        }
+
+        public override TopUpResponse TopUp(TopUpRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashoutResponse Cashout(CashoutRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CardStatusResponse CardStatus(CardStatusRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override InitializeResponse Initialize(InitializeRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CloseDayResponse CloseDay(CloseDayRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new NotImplementedException();
+        }
+
+        private void SetEndpoint(IEnumerable<PosCustomConfiguration> posCustomConfigurations)
+        {
+            //KeksPay.Endpoint replaces the fixed endpoint (e.g. a local stand-in)
+            var endpoint = posCustomConfigurations?.FirstOrDefault(x => x.Name == KEKS_PAY_ENDPOINT);
+            if (endpoint != null && !string.IsNullOrWhiteSpace(endpoint.StringValue))
+                _endpoint = endpoint.StringValue;
         }
 
         private void ValidateRequest(AuthorizeRequest request)

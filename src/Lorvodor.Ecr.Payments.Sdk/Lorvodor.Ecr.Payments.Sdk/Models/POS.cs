@@ -5,5 +5,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Models
 		public int Id { get; set; }
 		public string Name { get; set; }
 		public Location Location { get; set; }
+
+		public enum SaveTransactionResult
+		{
+			Unsusccesstful,
+			Timeout,
+			Susccessful
+		}
 	}
 }

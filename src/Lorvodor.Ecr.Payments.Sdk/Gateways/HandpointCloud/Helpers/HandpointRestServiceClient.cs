@@ -33,7 +33,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud.Helpers
 
         public HandpointRestServiceClient(string apiKey, int? responseTimeout = 180,
             int checkResponseIntervalMs = 200, bool isSandboxMode = false, bool verboseLoggingEnabled = false,
-            EcrSdkLogFactory logFactory = null)
+            EcrSdkLogFactory logFactory = null, string baseUrl = null)
         {
             if (string.IsNullOrWhiteSpace(apiKey))
                 throw new ArgumentNullException(nameof(apiKey));
@@ -42,6 +42,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud.Helpers
 
             _baseUrl = isSandboxMode ? SANDBOX_URL : PRODUCTION_URL;
             _baseStatusUrl = isSandboxMode ? STATUS_SANDBOX_URL : STATUS_PRODUCTION_URL;
+            if (!string.IsNullOrWhiteSpace(baseUrl))
+                _baseUrl = _baseStatusUrl = baseUrl;
 
             _checkResponseIntervalMs = checkResponseIntervalMs;
             _responseTimeoutSeconds = responseTimeout;
@@ -258,7 +260,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud.Helpers
         /// <param name="transaction">Empty transaction</param>
         /// <param name="transactionReponse">Transaction response from Handpoint Cloud</param>
         /// <returns></returns>
-        public PaymentGatewayTransaction MapToPaymentGatewayTransaction(PaymentGatewayTransaction transaction, TransactionResponse transactionReponse)
+        public Sdk.Models.PaymentGatewayTransaction MapToPaymentGatewayTransaction(Sdk.Models.PaymentGatewayTransaction transaction, TransactionResponse transactionReponse)
         {
             if (transactionReponse != null)
             {

@@ -25,7 +25,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
         string _apiUrl = string.Empty;
         private EcrSdkLogFactory _logger = null;
 
-        public SettleWebService(string AukaUser, string AukaMerchant, string PrivateKeyPemString, string TID, bool IsIntegrator, EcrSdkLogFactory logger, string countryCode, bool isDebugMode = true)
+        public SettleWebService(string AukaUser, string AukaMerchant, string PrivateKeyPemString, string TID, bool IsIntegrator, EcrSdkLogFactory logger, string countryCode, bool isDebugMode = true, string apiUrl = null)
         {
             _aukaUser = AukaUser;
             _aukaMerchant = AukaMerchant;
@@ -35,6 +35,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
             _countryCode = countryCode;
             _isDebugMode = isDebugMode;
             _apiUrl = _isDebugMode? "https://api.sandbox.settle.eu/merchant/v1/" : "https://api.settle.eu/merchant/v1/";
+            if (!string.IsNullOrWhiteSpace(apiUrl))
+                _apiUrl = apiUrl;
             
             _logger = logger;
         }
@@ -49,7 +51,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
             {
                 action = "SALE",
                 amount = (long)(amount * 100),
-                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accountingDate: transactionAccountingDate),
+                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accuntingDate: transactionAccountingDate),
                 allow_credit = true,
                 pos_tid = transactionId,
                 pos_id = _tid,
@@ -65,7 +67,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
             {
                 action = "ABORT",
                 amount = (long)(amount * 100),
-                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accountingDate: transactionAccountingDate),
+                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accuntingDate: transactionAccountingDate),
                 allow_credit = true,
                 pos_tid = transactionId,
                 pos_id = _tid,
@@ -80,7 +82,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
             {
                 action = "CAPTURE",
                 amount = (long)(amount * 100),
-                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accountingDate: transactionAccountingDate),
+                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accuntingDate: transactionAccountingDate),
                 allow_credit = true,
                 pos_tid = transactionId,
                 pos_id = _tid,
@@ -97,7 +99,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
             {
                 action = "REFUND",
                 amount = (long)(amount * 100),
-                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accountingDate: transactionAccountingDate),
+                currency = CountrySettingsFactory.GetCountrySettings(_countryCode).GetValuteISO4217(accuntingDate: transactionAccountingDate),
                 allow_credit = true,
                 pos_tid = transactionId,
                 pos_id = _tid,

@@ -615,6 +615,51 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 
 		}
 
+		public override TopUpResponse TopUp(TopUpRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override CashoutResponse Cashout(CashoutRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override CardStatusResponse CardStatus(CardStatusRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override InitializeResponse Initialize(InitializeRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override CloseDayResponse CloseDay(CloseDayRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override PaymentGatewayCommand[] GetCommandList()
+		{
+			throw new NotImplementedException();
+		}
+
 		private bool DeletePendingPayment(string uniqueTransactionId, VnePaymentMachineClient client, string operatorName, out VnePoolPaymentStatusResponse paymentStatusResponse)
 		{
 			LogInformation($"Trying to delete pending payment ID: {uniqueTransactionId}");
