@@ -15,6 +15,12 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 // JaldavanZalsatec v1, B-Payment, ZabaVerifone (issue 5)
 
                 // Lorvodor ePay family (issue 6)
+                case PaymentGatewayType.LORVODOREpay:
+                    return new Gateways.LorvodorEpay.LorvodorEpayPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.LORVODOREpayOfflineCashless:
+                    return new Gateways.LorvodorEpayOfflineCashless.LorvodorEpayOfflineCashlessPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.LorvodorEpayOnlineCashless:
+                    return new Gateways.LorvodorEpayOnlineCashless.LorvodorEpayOnlineCashlessPaymentGateway(countryCode, isDebugMode);
 
                 // Cashlogy, Tenzor, PBZ (issue 7)
 

@@ -528,6 +528,18 @@ public class LorvodorEpayOnlineCashlessPaymentGateway : PaymentGatewayBase
 		return response;
 	}
 
+	public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+		=> throw new NotImplementedException();
+
+	public override InitializeResponse Initialize(InitializeRequest request)
+		=> throw new NotImplementedException();
+
+	public override CloseDayResponse CloseDay(CloseDayRequest request)
+		=> throw new NotImplementedException();
+
+	public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+		=> throw new NotImplementedException();
+
 	public override PaymentGatewayCommand[] GetCommandList()
 		=> new PaymentGatewayCommand[0];
 

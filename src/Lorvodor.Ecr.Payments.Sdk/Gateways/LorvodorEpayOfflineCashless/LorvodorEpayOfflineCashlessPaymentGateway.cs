@@ -604,5 +604,33 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless
 
 			return gt;
 		}
+
+		public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override InitializeResponse Initialize(InitializeRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override CloseDayResponse CloseDay(CloseDayRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+		{
+			throw new NotImplementedException();
+		}
+
+		public override PaymentGatewayCommand[] GetCommandList()
+			=> new PaymentGatewayCommand[0];
 	}
 }
