@@ -34,7 +34,7 @@ namespace Rebex.Net
 
         public void Send(string text)
         {
-            Log("Sending " + text);
+            Log($"Sending a text message of {text.Length} characters");
             _socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
         }
 
@@ -53,7 +53,7 @@ namespace Rebex.Net
             var pending = _pending ?? ReceiveTextAsync();
             _pending = null;
             var text = pending.GetAwaiter().GetResult();
-            Log("Received " + text);
+            Log($"Received a text message of {text.Length} characters");
             return (T)(object)text;
         }
 

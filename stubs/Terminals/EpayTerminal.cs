@@ -344,6 +344,7 @@ namespace Terminals
             r[35] = online ? "0" : "2";
             r[41] = online ? "" : "MASTERCARD";
             r[42] = online ? "" : "0";
+            r[43] = online ? Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"cardType\":\"CASHLESS\"}")) : "";
             r[45] = "1";
             r[48] = "Zagreb";
             r[49] = "10000";

@@ -47,7 +47,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
 
                 var status = adapter.CardStatus(Epay.Status(Epay.Tcp(Type, 43030))).PaymentGatewayTransaction;
                 Assert.Equal((PaymentGatewayTransactionType.Balance, 17.60m), (status.TransactionType, status.Balance));
-                Assert.Contains("12.40", Epay.SlipText(Type, pay).Replace(",", "."));
+                Assert.Contains("17.60_EUR", Epay.SlipText(Type, pay).Replace(",", "."));
             }
         }
 
