@@ -17,6 +17,10 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 // Lorvodor ePay family (issue 6)
 
                 // Cashlogy, Tenzor, PBZ (issue 7)
+                case PaymentGatewayType.Cashlogy: return new Gateways.Cashlogy.CashlogyPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.TenzorCashless: return new Gateways.Tenzor.TenzorCashlessPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.PBZ: return new Gateways.PBZ.PBZPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.PBZ_SLIP: return new Gateways.PBZ.PBZSlipPaymentGateway(countryCode, isDebugMode);
 
                 // HTTP services (issue 8)
 

@@ -50,11 +50,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
       bool deviceInitializationExecuted = false)
     {
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.SendCommand", (Exception) null, (object) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.SendCommand", (object) null, (Exception) null);
       this.InitializeSocket(pgConfig);
       byte[] bytes = Encoding.ASCII.GetBytes(command);
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, string.Format("Sending command: {0} to TerminalId {1}", (object) command, (object) pgConfig.TerminalId), (Exception) null, (object) null);
+        this._logger(EcrSdkLogLevel.Information, string.Format("Sending command: {0} to TerminalId {1}", (object) command, (object) pgConfig.TerminalId), (object) null, (Exception) null);
       this._socketPool[pgConfig.TerminalId].Send(bytes);
       byte[] buffer = new byte[50];
       this._socketPool[pgConfig.TerminalId].Receive(buffer);
@@ -62,15 +62,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
       if (input.IsNullOrEmpty())
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, string.Format("No response from Cashlogy device on TerminalId {0}", (object) pgConfig.TerminalId), (Exception) null, (object) null);
+          this._logger(EcrSdkLogLevel.Information, string.Format("No response from Cashlogy device on TerminalId {0}", (object) pgConfig.TerminalId), (object) null, (Exception) null);
         throw new Exception(string.Format("Nema odgovora od Cashlogy uređaja"));
       }
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, string.Format("Response: {0} from TerminalId {1}", (object) input, (object) pgConfig.TerminalId), (Exception) null, (object) null);
+        this._logger(EcrSdkLogLevel.Information, string.Format("Response: {0} from TerminalId {1}", (object) input, (object) pgConfig.TerminalId), (object) null, (Exception) null);
       if (!deviceInitializationExecuted && input.Contains("ILLEGAL"))
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, string.Format("Device on TerminalId {0} not initialized", (object) pgConfig.TerminalId), (Exception) null, (object) null);
+          this._logger(EcrSdkLogLevel.Information, string.Format("Device on TerminalId {0} not initialized", (object) pgConfig.TerminalId), (object) null, (Exception) null);
         string str = this.Initialize(pgConfig);
         if (!str.IsNullOrEmpty() && str.StartsWith("#0#"))
           return this.SendCommand(command, pgConfig, true);
@@ -88,7 +88,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
     public ExecuteCommandResponse Initialize(EcrSdkLogFactory logger, ExecuteCommandRequest request)
     {
       this.LoggerInit(logger);
-      string str = this.Initialize(((BaseRequest) request).DeviceConfiguration);
+      string str = this.Initialize(request.DeviceConfiguration);
       if (str.IsNullOrEmpty())
         return new ExecuteCommandResponse()
         {
@@ -107,7 +107,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
     private string Initialize(PaymentGatewayDeviceConfiguration pgConfig)
     {
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Initialize", (Exception) null, (object) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Initialize", (object) null, (Exception) null);
       try
       {
         string response = (string) null;
@@ -117,18 +117,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
           if (!response.IsNullOrEmpty() && response.StartsWith("#0#"))
           {
             if (this._logger != null)
-              this._logger(EcrSdkLogLevel.Information, "Device initialized", (Exception) null, (object) null);
+              this._logger(EcrSdkLogLevel.Information, "Device initialized", (object) null, (Exception) null);
             return response;
           }
           Thread.Sleep(2000);
         }
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, "Failed to initialize device", (Exception) null, (object) null);
+          this._logger(EcrSdkLogLevel.Information, "Failed to initialize device", (object) null, (Exception) null);
       }
       catch (Exception ex)
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Error, "Unable to initialize cashlogy device: {0}", ex, (object) null);
+          this._logger(EcrSdkLogLevel.Error, "Unable to initialize cashlogy device: {0}", (object) null, ex);
       }
       return (string) null;
     }
@@ -137,12 +137,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
     {
       this.LoggerInit(logger);
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Close", (Exception) null, (object) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Close", (object) null, (Exception) null);
       try
       {
-        this.SendCommand(closeCommand, ((BaseRequest) request).DeviceConfiguration);
+        this.SendCommand(closeCommand, request.DeviceConfiguration);
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, "Device closed", (Exception) null, (object) null);
+          this._logger(EcrSdkLogLevel.Information, "Device closed", (object) null, (Exception) null);
         return new ExecuteCommandResponse()
         {
           Success = true,
@@ -153,7 +153,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
       catch (Exception ex)
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Error, "Unable to Close cashlogy device: {0}", ex, (object) null);
+          this._logger(EcrSdkLogLevel.Error, "Unable to Close cashlogy device: {0}", (object) null, ex);
         return new ExecuteCommandResponse()
         {
           Success = false,
@@ -163,7 +163,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
       }
       finally
       {
-        this.DisposeSocket(((BaseRequest) request).DeviceConfiguration);
+        this.DisposeSocket(request.DeviceConfiguration);
       }
     }
 
@@ -183,7 +183,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
     {
       this.LoggerInit(logger);
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.OpenBackOffice", (Exception) null, (object) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.OpenBackOffice", (object) null, (Exception) null);
       try
       {
         PosCustomConfiguration customConfiguration = ((IEnumerable<PosCustomConfiguration>) request.PosCustomConfigurations).FirstOrDefault<PosCustomConfiguration>((Func<PosCustomConfiguration, bool>) (x => x.Name == CashlogyBackOfficeConfigName));
@@ -191,7 +191,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
         {
           string logMessage = "Unable to read Cashlogy back office command from Custom Config";
           if (this._logger != null)
-            this._logger(EcrSdkLogLevel.Error, logMessage, (Exception) null, (object) null);
+            this._logger(EcrSdkLogLevel.Error, logMessage, (object) null, (Exception) null);
           return new ExecuteCommandResponse()
           {
             Success = false,
@@ -199,7 +199,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
             Request = request
           };
         }
-        this.SendCommand(customConfiguration.StringValue, ((BaseRequest) request).DeviceConfiguration);
+        this.SendCommand(customConfiguration.StringValue, request.DeviceConfiguration);
         return new ExecuteCommandResponse()
         {
           Success = true,
@@ -210,7 +210,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
       catch (Exception ex)
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Error, "Unable to open cashlogy back office: {0}", ex, (object) null);
+          this._logger(EcrSdkLogLevel.Error, "Unable to open cashlogy back office: {0}", (object) null, ex);
         return new ExecuteCommandResponse()
         {
           Success = false,

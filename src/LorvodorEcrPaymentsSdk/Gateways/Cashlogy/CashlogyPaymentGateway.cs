@@ -7,6 +7,7 @@ using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BaseResponse = Lorvodor.Ecr.Payments.Sdk.Messaging.EcrResponseBase<Lorvodor.Ecr.Payments.Sdk.Messaging.CancelTransactionRequest>;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
 {
@@ -148,6 +149,41 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
           Name = cashlogyDeviceCommand.ToString()
         });
       return paymentGatewayCommandList.ToArray();
+    }
+
+    public override CardStatusResponse CardStatus(CardStatusRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public override CashoutResponse Cashout(CashoutRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public override TopUpResponse TopUp(TopUpRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public override InitializeResponse Initialize(InitializeRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public override CloseDayResponse CloseDay(CloseDayRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+    {
+      throw new NotImplementedException();
     }
   }
 }

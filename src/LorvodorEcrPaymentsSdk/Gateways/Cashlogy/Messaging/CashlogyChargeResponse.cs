@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BaseTransaction = Lorvodor.Ecr.Payments.Sdk.Models.PaymentGatewayTransaction;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Messaging
 {
@@ -54,7 +55,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Messaging
       ((BaseTransaction) gatewayTransaction).PosId = new int?(pos.Id);
       ((BaseTransaction) gatewayTransaction).TerminalId = new int?(TerminalId);
       ((BaseTransaction) gatewayTransaction).CardCompanyName = PaymentGatewayType.Cashlogy.ToString();
-      ((BaseTransaction) gatewayTransaction).AuthorizationProvider = new PaymentGatewayType?(PaymentGatewayType.Cashlogy);
+      ((BaseTransaction) gatewayTransaction).AuthorizationProvider = PaymentGatewayType.Cashlogy;
       ((BaseTransaction) gatewayTransaction).TransactionType = PaymentGatewayTransactionType.Sale;
       if (this.Status.Contains("CANCEL"))
       {

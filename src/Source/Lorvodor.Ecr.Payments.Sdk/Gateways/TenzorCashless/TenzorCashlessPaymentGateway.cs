@@ -551,6 +551,36 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
             return response;
         }
 
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override InitializeResponse Initialize(InitializeRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CloseDayResponse CloseDay(CloseDayRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
         #region Private methods
 
         private PaymentGatewayTransaction CancelTopUp(PaymentGatewayTransaction transaction, POS pos, PaymentGatewayDeviceConfiguration configuration, DateTime accountingDate, int UserId, int? terminalId = null, bool printOnOrderman = false, PaymentGatewayExtraInfo extraInfo = null)

@@ -1,0 +1,7 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Enums
+{
+    public enum PriceListCurrency
+    {
+        EUR,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
+{
+  public enum CashlogyDeviceCommand
+  {
+    Initialize,
+    Close,
+    BackOffice,
+  }
+}

@@ -1,0 +1,6 @@
+namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Messaging
+{
+  public interface ICashlogyResponse
+  {
+  }
+}
