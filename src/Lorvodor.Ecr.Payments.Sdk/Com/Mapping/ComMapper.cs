@@ -374,7 +374,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Com.Mapping
                 comRequest.TerminalId,
                 comRequest.PrintOnOrderman,
                 comRequest.EcrSequentialNumber,
-                MapToModel(comRequest.ExtraInfo));
+                MapToModel(comRequest.ExtraInfo)) { AccountingDate = comRequest.AccountingDate };
         }
 
         public static Com.Messaging.CancelTransactionResponse MapToResponse(this Sdk.Messaging.CancelTransactionResponse response)
