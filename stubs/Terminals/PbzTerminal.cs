@@ -3,8 +3,8 @@
 // then identifier+value FS per field; field 1 holds subfields (letter+value) separated by RS.
 //   dotnet run --project stubs/Terminals -- pbz <tty>      (the SDK opens the other end as \\.\COM<n>)
 // Sale (00): approved (status 000, response code 000) with an invoice number counting up from 1; amount ending in .99
-// declined (response code 076), .98 cancelled on the terminal (status 500); .97 approved, but the first reply carries a
-// wrong LRC (the SDK must NAK it and get it again). Void (07) of an approved sale's invoice (field G): approved with the
+// declined (response code 076), .98 cancelled on the terminal (status 500); .97 approved, but the first reply is spoiled
+// (says 076 under the approval's LRC: the SDK must NAK it and take the repeated one). Void (07) of an approved sale's invoice (field G): approved with the
 // sale's amount; an unknown or already voided invoice: response code 055. A request with a wrong LRC is NAKed.
 using System;
 using System.Collections.Generic;
@@ -65,11 +65,13 @@ namespace Terminals
                     Send(new[] { ACK });
                     var request = Latin2.GetString(body.ToArray(), 0, body.Count - 1);
                     var corrupt = request.Contains(FS + "A") && Field(request, "A").EndsWith("97");
-                    var reply = Frame(Answer(request));
+                    var answer = Answer(request);
+                    var reply = Frame(answer);
                     for (int attempt = 0; attempt < 3; attempt++)
                     {
-                        var sent = (byte[])reply.Clone();
-                        if (corrupt && attempt == 0) sent[sent.Length - 1] ^= 0xFF;
+                        // the spoiled copy says "declined" but keeps the LRC of the approval
+                        var sent = corrupt && attempt == 0 ? Frame(answer.Replace(FS + "J000", FS + "J076")) : reply;
+                        if (sent != reply) sent[sent.Length - 1] = reply[reply.Length - 1];
                         Send(sent);
                         if (_port.ReadByte() == ACK) break;
                     }
