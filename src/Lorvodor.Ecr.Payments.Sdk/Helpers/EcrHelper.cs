@@ -11,7 +11,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
 {
     using Lorvodor.Ecr.Payments.Sdk.Resources.Store;
 
-    public class EcrHelper
+    public static class EcrHelper
     {
         public static Dictionary<string, string> ErrorCodes = new Dictionary<string, string>()
         {
@@ -22,7 +22,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
             { "00", "Uspješna transakcija" },
         };
 
-        public static string GetMessageFromEcrResponse(AuthorisationResponse ecrResponse)
+        public static string GetMessageFromEcrResponse(this AuthorisationResponse ecrResponse)
         {
             var transactionTitle = new StringBuilder();
 
@@ -133,7 +133,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
             };
         }
 
-        public static PaymentGatewayTransaction FromECRAuthorizationResponse(AuthorisationResponse response)
+        public static PaymentGatewayTransaction FromECRAuthorizationResponse(this AuthorisationResponse response)
         {           
             var visaResponse = "";
             if (!string.IsNullOrEmpty(response.VisaTicketISOResponse))

@@ -1,0 +1,193 @@
+// Stand-in for the composers, decomposers and communication interfaces of the mStart ECR_API library (vendor library,
+// not served by any registry). The wire format is the stand-in's own, shared with stubs/Terminals/MstartTerminal.cs:
+// a message body is its type name and then Name=Value fields (UTF-8, set fields only), separated by FS (0x1C);
+// enums go by member name, dates as yyyyMMddHHmmss, booleans as 1/0.
+// Over TCP a body is preceded by its length as two bytes, high byte first; over serial it is framed
+// STX body ETX LRC, the LRC being the XOR of the body's bytes and ETX.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace ECR_API.Message.Composer
+{
+    public abstract class MessageComposer
+    {
+        public const char FS = '\x1C';
+
+        public byte[] Compose(E2PMessage message)
+        {
+            var fields = message.GetType().GetProperties()
+                .Select(p => new { p.Name, Value = p.GetValue(message) })
+                .Where(f => f.Value != null)
+                .Select(f => f.Name + "=" + Format(f.Value));
+            return Frame(Encoding.UTF8.GetBytes(string.Join(FS.ToString(), new[] { message.GetType().Name }.Concat(fields))));
+        }
+
+        private static string Format(object value)
+        {
+            if (value is DateTime dateTime) return dateTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+            if (value is bool flag) return flag ? "1" : "0";
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        protected abstract byte[] Frame(byte[] body);
+    }
+
+    public class TCPMessageComposer : MessageComposer
+    {
+        protected override byte[] Frame(byte[] body)
+        {
+            return new[] { (byte)(body.Length >> 8), (byte)body.Length }.Concat(body).ToArray();
+        }
+    }
+
+    public class SerialMessageComposer : MessageComposer
+    {
+        public const byte STX = 0x02, ETX = 0x03;
+
+        protected override byte[] Frame(byte[] body)
+        {
+            var lrc = body.Aggregate(ETX, (x, b) => (byte)(x ^ b));
+            return new[] { STX }.Concat(body).Concat(new[] { ETX, lrc }).ToArray();
+        }
+    }
+}
+
+namespace ECR_API.Message.Decomposer
+{
+    using ECR_API.Message.Composer;
+
+    /// <summary>Collects received bytes and takes whole messages out of them.</summary>
+    public abstract class MessageDecomposer
+    {
+        protected readonly List<byte> Buffer = new List<byte>();
+
+        public void Add(byte[] data, int count)
+        {
+            Buffer.AddRange(data.Take(count));
+        }
+
+        /// <summary>Next whole message received, or null; throws FormatException for a damaged one.</summary>
+        public P2EMessage Next()
+        {
+            var body = TakeBody();
+            return body == null ? null : Decompose(Encoding.UTF8.GetString(body));
+        }
+
+        protected abstract byte[] TakeBody();
+
+        private static P2EMessage Decompose(string body)
+        {
+            var parts = body.Split(MessageComposer.FS);
+            var type = typeof(P2EMessage).Assembly.GetType("ECR_API.Message.P2E." + parts[0]);
+            if (type == null) throw new FormatException("Unknown message " + parts[0]);
+            var message = Activator.CreateInstance(type);
+            foreach (var field in parts.Skip(1).Select(p => p.Split(new[] { '=' }, 2)))
+            {
+                var property = type.GetProperty(field[0]);
+                if (property == null || field.Length < 2) throw new FormatException("Unknown field " + field[0] + " in " + parts[0]);
+                var valueType = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                property.SetValue(message, valueType.IsEnum ? Enum.Parse(valueType, field[1])
+                    : valueType == typeof(DateTime) ? DateTime.ParseExact(field[1], "yyyyMMddHHmmss", CultureInfo.InvariantCulture)
+                    : valueType == typeof(bool) ? field[1] == "1"
+                    : Convert.ChangeType(field[1], valueType, CultureInfo.InvariantCulture));
+            }
+            return (P2EMessage)message;
+        }
+    }
+
+    public class TCPMessageDecomposer : MessageDecomposer
+    {
+        protected override byte[] TakeBody()
+        {
+            if (Buffer.Count < 2) return null;
+            int length = Buffer[0] << 8 | Buffer[1];
+            if (Buffer.Count < 2 + length) return null;
+            var body = Buffer.Skip(2).Take(length).ToArray();
+            Buffer.RemoveRange(0, 2 + length);
+            return body;
+        }
+    }
+
+    public class SerialMessageDecomposer : MessageDecomposer
+    {
+        protected override byte[] TakeBody()
+        {
+            int start = Buffer.IndexOf(SerialMessageComposer.STX);
+            if (start < 0) { Buffer.Clear(); return null; }
+            int end = Buffer.IndexOf(SerialMessageComposer.ETX, start);
+            if (end < 0 || end + 1 >= Buffer.Count) return null;
+            var body = Buffer.Skip(start + 1).Take(end - start - 1).ToArray();
+            var lrc = Buffer[end + 1];
+            Buffer.RemoveRange(0, end + 2);
+            if (body.Aggregate(SerialMessageComposer.ETX, (x, b) => (byte)(x ^ b)) != lrc) throw new FormatException("LRC error");
+            return body;
+        }
+    }
+}
+
+namespace ECR_API.Communication
+{
+    /// <summary>The link to the terminal: opened as a stream, closed on disconnect.</summary>
+    public abstract class CommunicationInterface
+    {
+        public abstract Stream Open();
+
+        public abstract void Close();
+    }
+
+    public class TCPCommunicationInterface : CommunicationInterface
+    {
+        private readonly IPAddress _address;
+        private readonly int _port;
+        private TcpClient _client;
+
+        public TCPCommunicationInterface(IPAddress address, int port)
+        {
+            _address = address;
+            _port = port;
+        }
+
+        public override Stream Open()
+        {
+            _client = new TcpClient();
+            _client.Connect(_address, _port);
+            return _client.GetStream();
+        }
+
+        public override void Close()
+        {
+            _client?.Close();
+        }
+    }
+
+    /// <summary>Opens the port as the path "\\.\COM{n}" with a plain stream (as the SDK's RJCP stand-in does), so a
+    /// link of that name in the working folder to a socat pty reaches a stand-in terminal; a pty takes no line settings.</summary>
+    public class SerialCommunicationInterface : CommunicationInterface
+    {
+        private readonly string _portName;
+        private FileStream _stream;
+
+        public SerialCommunicationInterface(int comPort, int baudRate, bool parity, int dataBits, bool stopBit, Handshake handshake)
+        {
+            _portName = $@"\\.\COM{comPort}";
+        }
+
+        public override Stream Open()
+        {
+            if (!File.Exists(_portName)) throw new IOException($"Port {_portName} does not exist");
+            return _stream = new FileStream(_portName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+        }
+
+        public override void Close()
+        {
+            _stream?.Dispose();
+        }
+    }
+}
