@@ -168,11 +168,14 @@ namespace ECR_API.Communication
     }
 
     /// <summary>Opens the port as the path "\\.\COM{n}" with a plain stream (as the SDK's RJCP stand-in does), so a
-    /// link of that name in the working folder to a socat pty reaches a stand-in terminal; a pty takes no line settings.</summary>
+    /// link of that name in the working folder to a socat pty reaches a stand-in terminal; a pty takes no line settings.
+    /// The device stays open with one thread reading it into the port's input buffer, so a closed link leaves no read
+    /// pending on the device that would take the next link's data.</summary>
     public class SerialCommunicationInterface : CommunicationInterface
     {
+        private static readonly Dictionary<string, Port> Ports = new Dictionary<string, Port>();
         private readonly string _portName;
-        private FileStream _stream;
+        private Stream _link;
 
         public SerialCommunicationInterface(int comPort, int baudRate, bool parity, int dataBits, bool stopBit, Handshake handshake)
         {
@@ -182,12 +185,79 @@ namespace ECR_API.Communication
         public override Stream Open()
         {
             if (!File.Exists(_portName)) throw new IOException($"Port {_portName} does not exist");
-            return _stream = new FileStream(_portName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            lock (Ports)
+            {
+                if (!Ports.TryGetValue(_portName, out var port) || port.Broken) Ports[_portName] = port = new Port(_portName);
+                return _link = new PortLink(port);
+            }
         }
 
         public override void Close()
         {
-            _stream?.Dispose();
+            _link?.Dispose();
+        }
+
+        private sealed class Port
+        {
+            public readonly FileStream Device;
+            public readonly Queue<byte> Input = new Queue<byte>();
+            public bool Broken;
+
+            public Port(string portName)
+            {
+                Device = new FileStream(portName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+                new System.Threading.Thread(ReadLoop) { IsBackground = true, Name = "ECR_API " + portName }.Start();
+            }
+
+            private void ReadLoop()
+            {
+                var buffer = new byte[4096];
+                int count;
+                try { while ((count = Device.Read(buffer, 0, buffer.Length)) > 0) lock (Input) { buffer.Take(count).ToList().ForEach(Input.Enqueue); System.Threading.Monitor.PulseAll(Input); } }
+                catch (Exception) { }
+                lock (Input) { Broken = true; System.Threading.Monitor.PulseAll(Input); }
+            }
+        }
+
+        private sealed class PortLink : Stream
+        {
+            private readonly Port _port;
+            private bool _closed;
+
+            public PortLink(Port port) { _port = port; }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                lock (_port.Input)
+                {
+                    while (_port.Input.Count == 0 && !_closed && !_port.Broken) System.Threading.Monitor.Wait(_port.Input);
+                    int read = 0;
+                    while (!_closed && read < count && _port.Input.Count > 0) buffer[offset + read++] = _port.Input.Dequeue();
+                    return read;
+                }
+            }
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (_closed || _port.Broken) throw new IOException("Port is closed");
+                _port.Device.Write(buffer, offset, count);
+            }
+
+            public override void Flush() { _port.Device.Flush(); }
+
+            protected override void Dispose(bool disposing)
+            {
+                lock (_port.Input) { _closed = true; System.Threading.Monitor.PulseAll(_port.Input); }
+                base.Dispose(disposing);
+            }
+
+            public override bool CanRead => true;
+            public override bool CanWrite => true;
+            public override bool CanSeek => false;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
         }
     }
 }
