@@ -27,6 +27,7 @@ static class Program
             if (HttpServices.Commands.Contains(args[0])) return HttpServices.Run(args);
             if (args[0] == "epay") return EPayExample.Run(args);
             if (args[0] == "command") return Commands.Run(args);
+            if (args[0] == "ecr") return Ecr.Run(args);
             var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
             var country = settings.TryGetValue("country", out var c) ? c : "HR";
             if (args[0] == "slip")
