@@ -11,6 +11,16 @@ namespace Lorvodor.Ecr.Payments.Sdk
             switch (paymentGatewayType)
             {
                 // Zalsatec family (issue 4)
+                case PaymentGatewayType.ZalsatecZaba:
+                    return new Gateways.ZalsatecZaba.ZalsatecZabaPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.ZalsatecPoba:
+                    return new Gateways.ZalsatecPoba.ZalsatecPobaPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.ZalsatecNLB:
+                    return new Gateways.ZalsatecNLB.ZalsatecNLBPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.ZalsatecIKB:
+                    return new Gateways.ZalsatecIKB.ZalsatecIKBPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.JaldavanZalsatecV2:
+                    return new Gateways.JaldavanZalsatec.JaldavanZalsatecV2PaymentGateway(countryCode, isDebugMode);
 
                 // JaldavanZalsatec v1, B-Payment, ZabaVerifone (issue 5)
 

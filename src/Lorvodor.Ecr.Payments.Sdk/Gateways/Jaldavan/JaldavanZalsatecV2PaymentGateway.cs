@@ -312,5 +312,50 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec
         {
             ValidateSequentialNumber(request.EcrSequentialNumber);
         }
+
+        public override CardStatusResponse CardStatus(CardStatusRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashoutResponse Cashout(CashoutRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override TopUpResponse TopUp(TopUpRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override InitializeResponse Initialize(InitializeRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CloseDayResponse CloseDay(CloseDayRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -338,5 +338,50 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecNLB
 
             return null;
         }
+
+        public override CardStatusResponse CardStatus(CardStatusRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashoutResponse Cashout(CashoutRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override TopUpResponse TopUp(TopUpRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override InitializeResponse Initialize(InitializeRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CloseDayResponse CloseDay(CloseDayRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

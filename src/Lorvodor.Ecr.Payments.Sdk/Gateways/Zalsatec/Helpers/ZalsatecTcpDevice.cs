@@ -143,7 +143,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
                         }
                     }
 
-                    var messages = SplitToMessages(responseData);
+                    var messages = SplitToMessages(responseData, ETX);
 
                     if (isAcknowladgeRequest != null)
                     {

@@ -116,8 +116,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecZaba
                 PaymentGatewayTransaction paymentGatewayTransaction = null;
 
 				using (Zalsatec.Helpers.ZalsatecDevice zalsatecDevice =  ZalsatecDeviceResolver.GetZalsatecDeviceByInterfaceEnum
-				                                           (deviceConfiguration: deviceConfiguration, 
-				                                            customConfigurations: posCustomConfiguration, 	                                                                      disableLRCVerification: disableLRCVerification,
+				                                           (config: deviceConfiguration, 
+				                                            posCustomConfigurations: posCustomConfiguration, 	                                                                      disableLRCVerification: disableLRCVerification,
 				                                            isDebugMode: IsDebugMode, logger: Logger, eventAggregator: EventAggregator))
 				{
 					try
@@ -237,8 +237,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecZaba
             this.LogInformation("omitSequentialNumber=" + omitSequentialNumber);
 
 			using (Zalsatec.Helpers.ZalsatecDevice zalsatecDevice =  Zalsatec.Helpers.ZalsatecDeviceResolver.GetZalsatecDeviceByInterfaceEnum
-			                                           (deviceConfiguration:  configuration,
-			                                            customConfigurations: customConfigurations,
+			                                           (config:  configuration,
+			                                            posCustomConfigurations: customConfigurations,
 			                                            disableLRCVerification:  disableLRCVerification,
 			                                            isDebugMode: this.IsDebugMode, logger: this.Logger, eventAggregator: this.EventAggregator))
 			{
