@@ -33,6 +33,7 @@ namespace Terminals
         private CashlogyTerminal(int port)
         {
             _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // a rerun within TIME_WAIT may bind again
             _listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
         }

@@ -74,6 +74,7 @@ namespace Terminals
         static EpayTerminal Listen(int port, bool webSocket)
         {
             var terminal = new EpayTerminal { _listener = new TcpListener(IPAddress.Loopback, port), _webSocket = webSocket };
+            terminal._listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // a rerun within TIME_WAIT may bind again
             terminal._listener.Start();
             new Thread(terminal.AcceptLoop) { IsBackground = true }.Start();
             return terminal;

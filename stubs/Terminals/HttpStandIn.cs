@@ -35,6 +35,7 @@ namespace Terminals
             _handler = handler;
             _certificate = certificate;
             _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // a rerun within TIME_WAIT may bind again
             _listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
         }

@@ -61,6 +61,7 @@ namespace Terminals
             if (int.TryParse(portOrTty, out int port))
             {
                 terminal._listener = new TcpListener(IPAddress.Loopback, port);
+                terminal._listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // a rerun within TIME_WAIT may bind again
                 terminal._listener.Start();
                 new Thread(terminal.Accept) { IsBackground = true }.Start();
             }

@@ -43,6 +43,7 @@ namespace Terminals
             CardUid = cardUid;
             _balances[cardUid] = (long)(balance * 100);
             _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // a rerun within TIME_WAIT may bind again
             _listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
         }

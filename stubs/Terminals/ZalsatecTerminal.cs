@@ -42,6 +42,7 @@ namespace Terminals
         public static ZalsatecTerminal StartTcp(int port)
         {
             var terminal = new ZalsatecTerminal { _listener = new TcpListener(IPAddress.Loopback, port) };
+            terminal._listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // a rerun within TIME_WAIT may bind again
             terminal._listener.Start();
             new Thread(terminal.AcceptLoop) { IsBackground = true }.Start();
             return terminal;
