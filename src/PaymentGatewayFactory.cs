@@ -13,6 +13,12 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 // Zalsatec family (issue 4)
 
                 // JaldavanZalsatec v1, B-Payment, ZabaVerifone (issue 5)
+                case PaymentGatewayType.JaldavanZalsatec:
+                    return new Gateways.JaldavanZalsatec.JaldavanZalsatecPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.BPayment:
+                    return new Gateways.BPayment.BpPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.ZabaVerifone:
+                    return new Gateways.ZabaVerifone.ZabaVerifonePaymentGateway(countryCode, isDebugMode);
 
                 // Lorvodor ePay family (issue 6)
 

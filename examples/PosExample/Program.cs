@@ -56,7 +56,7 @@ static class Program
         switch (operation)
         {
             case "pay":
-                var pay = adapter.Authorize(new AuthorizeRequest { AccountingDate = DateTime.Now, AuthorizeAmount = amount, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo });
+                var pay = adapter.Authorize(new AuthorizeRequest { AccountingDate = DateTime.Now, AuthorizeAmount = amount, User = new User { Id = 1, Name = "Cashier" }, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo });
                 transaction = pay.PaymentGatewayTransaction; response = pay; break;
             case "cancel":
                 var cancel = adapter.CancelTransaction(new CancelTransactionRequest { AccountingDate = DateTime.Now, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo,

@@ -4,7 +4,6 @@ using Lorvodor.Ecr.Payments.Sdk.Enums;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
-using Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Models;
 using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Messaging;
@@ -267,6 +266,51 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec
         void ValidateRequest(CancelTransactionRequest request)
         {
             ValidateSequentialNumber(request.EcrSequentialNumber);
+        }
+
+        public override CardStatusResponse CardStatus(CardStatusRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashierSignInResponse CashierSignIn(CashierSignInRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CashoutResponse Cashout(CashoutRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override TopUpResponse TopUp(TopUpRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override InitializeResponse Initialize(InitializeRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override CloseDayResponse CloseDay(CloseDayRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ExecuteCommandResponse ExecuteCommand(ExecuteCommandRequest request)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override PaymentGatewayCommand[] GetCommandList()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ActivateCardResponse ActivateCard(ActivateCardRequest request)
+        {
+            throw new NotImplementedException();
         }
     }
 }
