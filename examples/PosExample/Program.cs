@@ -23,7 +23,7 @@ static class Program
         {
             if (args.Length == 0) { Console.WriteLine("usage: PosExample catalogue | <type> <operation> [amount] [device] [Key=Value...] | slip <type> <transaction.json> [merchant] [copy]"); return 2; }
             if (args[0] == "catalogue") { Console.WriteLine(new ComPaymentGatewayAdapter().GetPaymentGatewaysInfoJson()); return 0; }
-            var type = (PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true);
+            var type = args[0] == "slip" ? (PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true) : default(PaymentGatewayType);
             var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
             var country = settings.TryGetValue("country", out var c) ? c : "HR";
             if (args[0] == "slip")
@@ -56,7 +56,7 @@ static class Program
         switch (operation)
         {
             case "pay":
-                var pay = adapter.Authorize(new AuthorizeRequest { AccountingDate = DateTime.Now, AuthorizeAmount = amount, User = new User { Id = 1, Name = "Cashier" }, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo });
+                var pay = adapter.Authorize(new AuthorizeRequest { AccountingDate = DateTime.Now, AuthorizeAmount = amount, User = new User { Id = 1, Name = "Cashier" }, Order = new Order { PaymentMethod = new PaymentMethod { Id = 1, Name = "Card" } }, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo });
                 transaction = pay.PaymentGatewayTransaction; response = pay; break;
             case "cancel":
                 var cancel = adapter.CancelTransaction(new CancelTransactionRequest { AccountingDate = DateTime.Now, DeviceConfiguration = device, PosCustomConfigurations = configs, EcrSequentialNumber = seq, POS = pos, ExtraInfo = extraInfo,

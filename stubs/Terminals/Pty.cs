@@ -17,7 +17,8 @@ namespace Terminals
             TerminalEnd = terminalEnd;
             File.Delete(sdkEnd);
             File.Delete(terminalEnd);
-            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link=\"{sdkEnd}\" pty,raw,echo=0,link=\"{terminalEnd}\"") { UseShellExecute = false });
+            // Mono splits the arguments by shell rules and socat unescapes its addresses: each halves the backslashes of "\\.\COM5".
+            _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link=\"{sdkEnd.Replace(@"\", @"\\\\")}\" pty,raw,echo=0,link=\"{terminalEnd.Replace(@"\", @"\\\\")}\"") { UseShellExecute = false });
             var deadline = DateTime.Now.AddSeconds(10);
             while (!(File.Exists(sdkEnd) && File.Exists(terminalEnd)))
             {
