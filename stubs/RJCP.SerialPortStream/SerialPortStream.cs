@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -74,8 +75,12 @@ namespace RJCP.IO.Ports
             var buffer = new byte[4096];
             try
             {
+                // read only what poll says is there: a read left pending on a closed port would take the next opener's bytes
+                var fds = new[] { new PollFd { fd = (int)stream.SafeFileHandle.DangerousGetHandle(), events = 1 } };
                 while (true)
                 {
+                    while (poll(fds, 1, 100) <= 0) if (_stream != stream) return;
+                    if (_stream != stream) return;
                     int count = stream.Read(buffer, 0, buffer.Length);
                     if (count <= 0) return;
                     lock (_input)
@@ -91,6 +96,12 @@ namespace RJCP.IO.Ports
                 if (_stream == stream) ErrorReceived?.Invoke(this, new SerialErrorReceivedEventArgs(SerialError.Frame));
             }
         }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PollFd { public int fd; public short events; public short revents; }
+
+        [DllImport("libc")]
+        private static extern int poll([In, Out] PollFd[] fds, uint nfds, int timeout);
 
         public override int Read(byte[] buffer, int offset, int count)
         {

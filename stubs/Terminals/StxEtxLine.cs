@@ -42,6 +42,7 @@ namespace Terminals
         {
             var comPort = int.Parse(args[1]);
             Listen(comPort);
+            Console.CancelKeyPress += (sender, e) => Dispose();
             Console.WriteLine($"{args[0]} terminal on {_pty.SdkEnd} (serial:{comPort}); Ctrl+C stops it");
             Thread.Sleep(Timeout.Infinite);
         }
