@@ -76,7 +76,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
             return (stx, Encoding.GetEncoding("iso-8859-1").GetString(body.ToArray()), Lrc(body.ToArray().Concat(new[] { ETX })) == lrc);
         }
 
-        public void Write(params byte[] bytes) => _stream.Write(bytes, 0, bytes.Length);
+        public void Write(params byte[] bytes)
+        {
+            _stream.Write(bytes, 0, bytes.Length);
+            _stream.Flush();
+        }
 
         public void SendFrame(string body, bool badLrc = false)
         {
