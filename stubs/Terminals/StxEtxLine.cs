@@ -53,9 +53,6 @@ namespace Terminals
         /// <summary>True to answer a well-formed request with NAK.</summary>
         protected virtual bool Refuse(string request) => false;
 
-        /// <summary>STX characters that lead a frame this terminal sends.</summary>
-        protected virtual int LeadingStx => 1;
-
         protected static string Cents(string amount) => amount.Length >= 2 ? amount.Substring(amount.Length - 2) : amount.PadLeft(2, '0');
 
         private void ReadLoop()
@@ -115,7 +112,7 @@ namespace Terminals
         private void Send(string body)
         {
             var payload = _encoding.GetBytes(body + ETX);
-            var frame = Enumerable.Repeat((byte)STX, LeadingStx).Concat(payload).Concat(new[] { Lrc(payload) }).ToArray();
+            var frame = new[] { (byte)STX }.Concat(payload).Concat(new[] { Lrc(payload) }).ToArray();
             for (int attempt = 1; attempt <= 3; attempt++)
             {
                 Thread.Sleep(150); // the SDK reads what has arrived at once: a frame must not follow its ACK in the same read
