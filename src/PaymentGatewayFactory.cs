@@ -21,14 +21,42 @@ namespace Lorvodor.Ecr.Payments.Sdk
                     return new Gateways.ZabaVerifone.ZabaVerifonePaymentGateway(countryCode, isDebugMode);
 
                 // Lorvodor ePay family (issue 6)
+                case PaymentGatewayType.LORVODOREpay:
+                    return new Gateways.LorvodorEpay.LorvodorEpayPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.LORVODOREpayOfflineCashless:
+                    return new Gateways.LorvodorEpayOfflineCashless.LorvodorEpayOfflineCashlessPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.LorvodorEpayOnlineCashless:
+                    return new Gateways.LorvodorEpayOnlineCashless.LorvodorEpayOnlineCashlessPaymentGateway(countryCode, isDebugMode);
 
                 // Cashlogy, Tenzor, PBZ (issue 7)
+                case PaymentGatewayType.Cashlogy: return new Gateways.Cashlogy.CashlogyPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.TenzorCashless: return new Gateways.Tenzor.TenzorCashlessPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.PBZ: return new Gateways.PBZ.PBZPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.PBZ_SLIP: return new Gateways.PBZ.PBZSlipPaymentGateway(countryCode, isDebugMode);
 
                 // HTTP services (issue 8)
+                case PaymentGatewayType.HandpointCloud:
+                    return new Gateways.HandpointCloud.HandpointCloudPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.KEKS:
+                    return new Gateways.KEKS.KeksPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.VnePaymentMachine:
+                    return new Gateways.VnePaymentMachine.VnePaymentGateway(countryCode, isDebugMode);
 
                 // WCF services (issue 9)
+                case PaymentGatewayType.Glownet:
+                    return new Gateways.Glownet.GlownetPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.M2PAY:
+                    return new Gateways.M2Pay.M2PayPaymentGateway(countryCode, isDebugMode);
 
                 // SIX, Trilix (issue 10)
+                case PaymentGatewayType.SIX:
+                    return new Gateways.SixPayments.SixPaymentsPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.SixPaymentsV2:
+                    return new Gateways.SixPayments.SixPaymentsPaymentV2Gateway(countryCode, isDebugMode);
+                case PaymentGatewayType.TrilixNfc:
+                    return new Gateways.TrilixNfc.TrilixNfcPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.TrilixDigitalGoods:
+                    return new Gateways.TrilixDigitalGoods.TrilixDigitalGoodsPaymentGateway(countryCode, isDebugMode);
 
                 // Types with no gateway class
                 case PaymentGatewayType.ECR:
