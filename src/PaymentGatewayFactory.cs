@@ -23,6 +23,12 @@ namespace Lorvodor.Ecr.Payments.Sdk
                     return new Gateways.JaldavanZalsatec.JaldavanZalsatecV2PaymentGateway(countryCode, isDebugMode);
 
                 // JaldavanZalsatec v1, B-Payment, ZabaVerifone (issue 5)
+                case PaymentGatewayType.JaldavanZalsatec:
+                    return new Gateways.JaldavanZalsatec.JaldavanZalsatecPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.BPayment:
+                    return new Gateways.BPayment.BpPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.ZabaVerifone:
+                    return new Gateways.ZabaVerifone.ZabaVerifonePaymentGateway(countryCode, isDebugMode);
 
                 // Lorvodor ePay family (issue 6)
                 case PaymentGatewayType.LORVODOREpay:
