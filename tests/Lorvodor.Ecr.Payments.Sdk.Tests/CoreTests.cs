@@ -8,6 +8,9 @@ using Lorvodor.Ecr.Payments.Sdk.Models.Settings.Countries;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+// The stand-ins listen on fixed loopback ports and some jobs wait on timeouts: run one test class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lorvodor.Ecr.Payments.Sdk.Tests
 {
     public class CoreTests
