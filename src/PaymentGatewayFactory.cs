@@ -10,7 +10,7 @@ namespace Lorvodor.Ecr.Payments.Sdk
         {
             switch (paymentGatewayType)
             {
-                // Zalsatec family (issue 4)
+                // Zalsatec family
                 case PaymentGatewayType.ZalsatecZaba:
                     return new Gateways.ZalsatecZaba.ZalsatecZabaPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.ZalsatecPoba:
@@ -22,7 +22,7 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 case PaymentGatewayType.JaldavanZalsatecV2:
                     return new Gateways.JaldavanZalsatec.JaldavanZalsatecV2PaymentGateway(countryCode, isDebugMode);
 
-                // JaldavanZalsatec v1, B-Payment, ZabaVerifone (issue 5)
+                // JaldavanZalsatec v1, B-Payment, ZabaVerifone
                 case PaymentGatewayType.JaldavanZalsatec:
                     return new Gateways.JaldavanZalsatec.JaldavanZalsatecPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.BPayment:
@@ -30,7 +30,7 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 case PaymentGatewayType.ZabaVerifone:
                     return new Gateways.ZabaVerifone.ZabaVerifonePaymentGateway(countryCode, isDebugMode);
 
-                // Lorvodor ePay family (issue 6)
+                // Lorvodor ePay family
                 case PaymentGatewayType.LORVODOREpay:
                     return new Gateways.LorvodorEpay.LorvodorEpayPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.LORVODOREpayOfflineCashless:
@@ -38,13 +38,13 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 case PaymentGatewayType.LorvodorEpayOnlineCashless:
                     return new Gateways.LorvodorEpayOnlineCashless.LorvodorEpayOnlineCashlessPaymentGateway(countryCode, isDebugMode);
 
-                // Cashlogy, Tenzor, PBZ (issue 7)
+                // Cashlogy, Tenzor, PBZ
                 case PaymentGatewayType.Cashlogy: return new Gateways.Cashlogy.CashlogyPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.TenzorCashless: return new Gateways.Tenzor.TenzorCashlessPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.PBZ: return new Gateways.PBZ.PBZPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.PBZ_SLIP: return new Gateways.PBZ.PBZSlipPaymentGateway(countryCode, isDebugMode);
 
-                // HTTP services (issue 8)
+                // HTTP services
                 case PaymentGatewayType.HandpointCloud:
                     return new Gateways.HandpointCloud.HandpointCloudPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.KEKS:
@@ -52,13 +52,13 @@ namespace Lorvodor.Ecr.Payments.Sdk
                 case PaymentGatewayType.VnePaymentMachine:
                     return new Gateways.VnePaymentMachine.VnePaymentGateway(countryCode, isDebugMode);
 
-                // WCF services (issue 9)
+                // WCF services
                 case PaymentGatewayType.Glownet:
                     return new Gateways.Glownet.GlownetPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.M2PAY:
                     return new Gateways.M2Pay.M2PayPaymentGateway(countryCode, isDebugMode);
 
-                // SIX, Trilix (issue 10)
+                // SIX, Trilix
                 case PaymentGatewayType.SIX:
                     return new Gateways.SixPayments.SixPaymentsPaymentGateway(countryCode, isDebugMode);
                 case PaymentGatewayType.SixPaymentsV2:

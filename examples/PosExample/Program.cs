@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 //   PosExample catalogue
 //   PosExample <type> <pay|cancel|topup|cashout|status|signin|init|closeday> [amount] [tcp:HOST:PORT|serial:N|dll] [Key=Value ...]
 //   PosExample slip <type> <transaction.json> [merchant] [copy]
-// Reserved keys: country=HR (default), seq=N (ECR sequential number), uid=CARD (card UID for cashless cards). A pay saves its transaction to last-transaction.json,
+// Reserved keys: country=HR (default), seq=N (ECR sequential number), uid=CARD (card UID for cashless cards), tip=T (tip). A pay saves its transaction to last-transaction.json,
 // which cancel reads. Other Key=Value pairs become POS custom configurations (numbers as decimals, the rest as strings).
 static class Program
 {
@@ -51,11 +51,12 @@ static class Program
         adapter.SetPaymentGateway(type, country, false);
         decimal amount = rest.Length > 0 ? decimal.Parse(rest[0], System.Globalization.CultureInfo.InvariantCulture) : 0;
         var device = Device(type, rest.Length > 1 ? rest[1] : "dll");
-        var configs = settings.Where(s => s.Key != "country" && s.Key != "seq" && s.Key != "uid").Select(s => decimal.TryParse(s.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d)
+        var configs = settings.Where(s => s.Key != "country" && s.Key != "seq" && s.Key != "uid" && s.Key != "tip").Select(s => decimal.TryParse(s.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d)
             ? new PosCustomConfiguration { Name = s.Key, DecimalValue = d } : new PosCustomConfiguration { Name = s.Key, StringValue = s.Value }).ToArray();
         int seq = settings.TryGetValue("seq", out var s1) ? int.Parse(s1) : 1;
         var pos = new POS { Id = 1, Name = "POS 1" };
-        var extraInfo = new PaymentGatewayExtraInfo { Uid = settings.TryGetValue("uid", out var uid) ? uid : null };
+        var extraInfo = new PaymentGatewayExtraInfo { Uid = settings.TryGetValue("uid", out var uid) ? uid : null,
+            ForcedTipAmount = settings.TryGetValue("tip", out var tip) ? decimal.Parse(tip, System.Globalization.CultureInfo.InvariantCulture) : (decimal?)null };
         object response;
         PaymentGatewayTransaction transaction = null;
         switch (operation)

@@ -108,11 +108,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
         [Fact]
         public void SixV2_pay_with_tip_and_dcc()
         {
-            var gateway = new PaymentGatewayFactory().CreatePaymentGateway(PaymentGatewayType.SixPaymentsV2, "HR");
-            var request = ComMapper.MapToRequest(Pay(120.00m, 201));
+            var request = Pay(120.00m, 201);
             request.ExtraInfo.ForcedTipAmount = 5.00m;
 
-            var paid = gateway.Authorize(request).PaymentGatewayTransaction;
+            var paid = new ComPaymentGatewayAdapter(PaymentGatewayType.SixPaymentsV2, "HR", false).Authorize(request).PaymentGatewayTransaction;
 
             Assert.Equal(PaymentGatewayResultCode.Success, paid.TransactionResult);
             Assert.Equal(PaymentGatewayTransactionType.DccSale, paid.TransactionType);

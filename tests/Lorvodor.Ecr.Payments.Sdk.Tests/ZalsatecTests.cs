@@ -104,11 +104,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
         [Fact]
         public void Tip_goes_out_as_amount_2_and_comes_back_as_tip()
         {
-            var gateway = new PaymentGatewayFactory().CreatePaymentGateway(PaymentGatewayType.ZalsatecIKB, "HR");
-            var request = Pay(Tcp(PaymentGatewayType.ZalsatecIKB), 10.00m).MapToRequest();
+            var request = Pay(Tcp(PaymentGatewayType.ZalsatecIKB), 10.00m);
             request.ExtraInfo.ForcedTipAmount = 2.00m;
 
-            var sale = gateway.Authorize(request).PaymentGatewayTransaction;
+            var sale = new ComPaymentGatewayAdapter(PaymentGatewayType.ZalsatecIKB, "HR", false).Authorize(request).PaymentGatewayTransaction;
 
             Assert.Equal(PaymentGatewayResultCode.Success, sale.TransactionResult);
             Assert.Equal(12.00m, sale.Amount);
@@ -229,10 +228,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
         public void Ikb_slip_of_a_sale_with_tip_and_of_its_storno()
         {
             var device = Tcp(PaymentGatewayType.ZalsatecIKB);
-            var gateway = new PaymentGatewayFactory().CreatePaymentGateway(PaymentGatewayType.ZalsatecIKB, "HR");
-            var request = Pay(device, 10.00m).MapToRequest();
+            var request = Pay(device, 10.00m);
             request.ExtraInfo.ForcedTipAmount = 1.50m;
-            var sale = gateway.Authorize(request).PaymentGatewayTransaction.MapToComModel();
+            var sale = new ComPaymentGatewayAdapter(PaymentGatewayType.ZalsatecIKB, "HR", false).Authorize(request).PaymentGatewayTransaction;
 
             var lines = SlipLines(PaymentGatewayType.ZalsatecIKB, sale, SlipRecipientType.Merchant);
             Assert.Contains("TERMINAL ID: TID00042", lines);

@@ -21,6 +21,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Com.Mapping
                 LastInvoiceDateTime = comModel.LastInvoiceDateTime,
                 LastTransactionId = comModel.LastTransactionId,
                 LorvodorEpayOfflineCashlessEcrData = comModel.LorvodorEpayOfflineCashlessEcrData,
+                ForcedTipAmount = comModel.ForcedTipAmount,
                 LorvodorEpayPaymentRestriction = comModel.LorvodorEpayPaymentRestriction,
                 LorvodorEpayTipConfiguration = comModel.LorvodorEpayTipConfiguration,
                 Uid = comModel.Uid

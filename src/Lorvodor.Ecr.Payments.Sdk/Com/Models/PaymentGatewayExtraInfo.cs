@@ -9,6 +9,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Com.Models
 		public DateTime? LastInvoiceDateTime { get; set; }
 		public string LorvodorEpayTipConfiguration { get; set; }
 		public byte? LorvodorEpayOfflineCashlessEcrData { get; set; }
+		public decimal? ForcedTipAmount { get; set; }
 		public string LorvodorEpayPaymentRestriction { get; set; }
 	}
 }
