@@ -12,7 +12,7 @@ static class Commands
 {
     public static int Run(string[] args)
     {
-        var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
+        var settings = Program.Settings(args);
         var gateway = new PaymentGatewayFactory().CreatePaymentGateway((PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true), settings.TryGetValue("country", out var c) ? c : "HR");
         gateway.Logger = (level, message, data, exception) => Console.WriteLine($"log {level}: {message} {exception?.Message}");
         var commands = gateway.GetCommandList();

@@ -22,7 +22,7 @@ static class EPayExample
         var type = (PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true);
         var operation = args[2];
         var rest = args.Skip(3).Where(a => !a.Contains("=")).ToArray();
-        var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
+        var settings = Program.Settings(args);
         string Setting(string key) => settings.TryGetValue(key, out var value) ? value : null;
         var own = new[] { "country", "seq", "cashier", "password", "tip", "restriction" };
         var configs = settings.Where(s => !own.Contains(s.Key)).Select(s => decimal.TryParse(s.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d)
@@ -68,12 +68,7 @@ static class EPayExample
             default:
                 throw new ArgumentException("unknown operation " + operation);
         }
-        Console.WriteLine("response: " + JsonConvert.SerializeObject(response, Formatting.Indented));
-        if (operation != "activate")
-        {
-            Console.WriteLine("events: " + adapter.PopEventsJson());
-            foreach (var log in adapter.FetchLogs()) Console.WriteLine($"log {log.Level}: {log.Message} {log.ExceptionMessage}");
-        }
+        Program.PrintResponse(adapter, response, operation != "activate");
         if (transaction != null)
         {
             if (operation == "pay" || operation == "topup") File.WriteAllText("last-transaction.json", JsonConvert.SerializeObject(transaction));

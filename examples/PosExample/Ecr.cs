@@ -13,7 +13,7 @@ static class Ecr
 {
     public static int Run(string[] args)
     {
-        var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
+        var settings = Program.Settings(args);
         var rest = args.Skip(2).Where(a => !a.Contains("=")).ToArray();
         var amount = rest.Length > 1 ? decimal.Parse(rest[0], System.Globalization.CultureInfo.InvariantCulture) : 0;
         var device = rest.Last().Split(':');

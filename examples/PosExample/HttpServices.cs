@@ -31,7 +31,7 @@ static class HttpServices
 
     public static int Run(string[] args)
     {
-        var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
+        var settings = Program.Settings(args);
         var plain = args.Where(a => !a.Contains("=")).ToArray();
         switch (plain[0])
         {
@@ -74,9 +74,7 @@ static class HttpServices
                 Transaction = JsonConvert.DeserializeObject<PaymentGatewayTransaction>(File.ReadAllText(LastTransactionFile)) });
             transaction = cancel.PaymentGatewayTransaction; response = cancel;
         }
-        Console.WriteLine("response: " + JsonConvert.SerializeObject(response, Formatting.Indented));
-        Console.WriteLine("events: " + adapter.PopEventsJson());
-        foreach (var log in adapter.FetchLogs()) Console.WriteLine($"log {log.Level}: {log.Message} {log.ExceptionMessage}");
+        Program.PrintResponse(adapter, response);
         if (transaction != null) File.WriteAllText(plain[2] == "pay" ? LastTransactionFile : "last-cancel.json", JsonConvert.SerializeObject(transaction));
         return 0;
     }

@@ -15,7 +15,7 @@ static class OrderCommand
     public static int Run(string[] args)
     {
         var type = (PaymentGatewayType)Enum.Parse(typeof(PaymentGatewayType), args[1], true);
-        var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
+        var settings = Program.Settings(args);
         var rest = args.Skip(3).Where(a => !a.Contains("=")).ToArray();
         var amount = rest.Length > 0 ? decimal.Parse(rest[0], System.Globalization.CultureInfo.InvariantCulture) : 0;
         var tcp = rest.Length > 1 && rest[1].StartsWith("tcp:") ? rest[1].Split(':') : null;
@@ -41,9 +41,7 @@ static class OrderCommand
                 ExtraInfo = new PaymentGatewayExtraInfo { LastTransactionId = settings.TryGetValue("last", out var id) ? long.Parse(id) : last.Id.Value } });
             transaction = cancel.PaymentGatewayTransaction; response = cancel;
         }
-        Console.WriteLine("response: " + JsonConvert.SerializeObject(response, Formatting.Indented));
-        Console.WriteLine("events: " + adapter.PopEventsJson());
-        foreach (var log in adapter.FetchLogs()) Console.WriteLine($"log {log.Level}: {log.Message} {log.ExceptionMessage}");
+        Program.PrintResponse(adapter, response);
         if (transaction != null && args[2] == "pay")
             File.WriteAllText("last-transaction.json", JsonConvert.SerializeObject(transaction));
         return 0;

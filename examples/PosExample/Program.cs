@@ -28,7 +28,7 @@ static class Program
             if (args[0] == "epay") return EPayExample.Run(args);
             if (args[0] == "command") return Commands.Run(args);
             if (args[0] == "ecr") return Ecr.Run(args);
-            var settings = args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
+            var settings = Settings(args);
             var country = settings.TryGetValue("country", out var c) ? c : "HR";
             if (args[0] == "slip")
             {
@@ -85,15 +85,28 @@ static class Program
             default:
                 throw new ArgumentException("unknown operation " + operation);
         }
-        Console.WriteLine("response: " + JsonConvert.SerializeObject(response, Formatting.Indented));
-        Console.WriteLine("events: " + adapter.PopEventsJson());
-        foreach (var log in adapter.FetchLogs()) Console.WriteLine($"log {log.Level}: {log.Message} {log.ExceptionMessage}");
+        PrintResponse(adapter, response);
         if (transaction != null)
         {
             if (operation == "pay") File.WriteAllText(LastTransactionFile, JsonConvert.SerializeObject(transaction));
             PrintSlip(type, country, transaction, false, false);
         }
         return 0;
+    }
+
+    /// <summary>The Key=Value arguments.</summary>
+    internal static System.Collections.Generic.Dictionary<string, string> Settings(string[] args)
+    {
+        return args.Where(a => a.Contains("=")).Select(a => a.Split(new[] { '=' }, 2)).ToDictionary(a => a[0], a => a[1]);
+    }
+
+    /// <summary>Prints the response, the device events and the logs the adapter gathered.</summary>
+    internal static void PrintResponse(ComPaymentGatewayAdapter adapter, object response, bool withEventsAndLogs = true)
+    {
+        Console.WriteLine("response: " + JsonConvert.SerializeObject(response, Formatting.Indented));
+        if (!withEventsAndLogs) return;
+        Console.WriteLine("events: " + adapter.PopEventsJson());
+        foreach (var log in adapter.FetchLogs()) Console.WriteLine($"log {log.Level}: {log.Message} {log.ExceptionMessage}");
     }
 
     static PaymentGatewayDeviceConfiguration Device(PaymentGatewayType type, string device)

@@ -15,7 +15,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
     public class SlipTests
     {
         /// <summary>The slip of a transaction as the POS gets it through ComSlipBuilderAdapter, one string a print command.</summary>
-        public static List<string> Slip(PaymentGatewayType type, PaymentGatewayTransaction transaction, bool merchant = false, bool copy = false, string country = "HR")
+        public static List<string> Slip(PaymentGatewayType type, PaymentGatewayTransaction transaction, bool merchant = false, bool copy = false, string country = "HR", params PosCustomConfiguration[] configs)
         {
             var response = new ComSlipBuilderAdapter(type, country, false).BuildSlip(new BuildSlipRequest
             {
@@ -23,7 +23,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 RowLength = 40,
                 IsCopy = copy,
                 SlipRecipientType = merchant ? SlipRecipientType.Merchant : SlipRecipientType.Customer,
-                PosCustomConfigurations = new PosCustomConfiguration[0]
+                PosCustomConfigurations = configs
             });
             Assert.True(response.Success, response.ErrorMessage);
             return Lines(JObject.Parse(response.PrintDocument));

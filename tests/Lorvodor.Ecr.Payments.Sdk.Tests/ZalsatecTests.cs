@@ -215,15 +215,6 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
             Assert.Equal("TRANSAKCIJA ODBIJENA", failed.TransactionDisclaimer.Trim());
         }
 
-        static string[] SlipLines(PaymentGatewayType type, PaymentGatewayTransaction transaction, SlipRecipientType recipient, params PosCustomConfiguration[] configs)
-        {
-            var slip = new ComSlipBuilderAdapter(type, "HR", false).BuildSlip(new BuildSlipRequest
-            { PaymentGatewayTransaction = transaction, RowLength = 40, SlipRecipientType = recipient, PosCustomConfigurations = configs });
-            Assert.True(slip.Success, slip.ErrorMessage);
-            return JObject.Parse(slip.PrintDocument)["Commands"].Select(c => string.Join(" ", c.Children<JProperty>()
-                .Where(p => p.Name != "PrintDocumentComandType" && p.Value.Type == JTokenType.String).Select(p => (string)p.Value))).ToArray();
-        }
-
         [Fact]
         public void Ikb_slip_of_a_sale_with_tip_and_of_its_storno()
         {
@@ -232,7 +223,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
             request.ExtraInfo.ForcedTipAmount = 1.50m;
             var sale = new ComPaymentGatewayAdapter(PaymentGatewayType.ZalsatecIKB, "HR", false).Authorize(request).PaymentGatewayTransaction;
 
-            var lines = SlipLines(PaymentGatewayType.ZalsatecIKB, sale, SlipRecipientType.Merchant);
+            var lines = SlipTests.Slip(PaymentGatewayType.ZalsatecIKB, sale, merchant: true);
             Assert.Contains("TERMINAL ID: TID00042", lines);
             Assert.Contains("BROJ POTVRDE: " + sale.TransactionNumberString, lines);
             Assert.Contains("AID: A0000000041010 APN: MASTERCARD", lines);
@@ -243,8 +234,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
             Assert.Contains("*** PRIMJERAK ZA TRGOVCA ***", lines);
 
             var storno = new ComPaymentGatewayAdapter(PaymentGatewayType.ZalsatecIKB, "HR", false).CancelTransaction(Storno(device, sale)).PaymentGatewayTransaction;
-            Assert.Contains("POTPIS TRGOVCA", SlipLines(PaymentGatewayType.ZalsatecIKB, storno, SlipRecipientType.Customer));
-            Assert.DoesNotContain("POTPIS TRGOVCA", SlipLines(PaymentGatewayType.ZalsatecIKB, storno, SlipRecipientType.Customer, new PosCustomConfiguration { Name = "IKB.Storno.PrintSignatureLine", DecimalValue = 0 }));
+            Assert.Contains("POTPIS TRGOVCA", SlipTests.Slip(PaymentGatewayType.ZalsatecIKB, storno));
+            Assert.DoesNotContain("POTPIS TRGOVCA", SlipTests.Slip(PaymentGatewayType.ZalsatecIKB, storno, configs: new PosCustomConfiguration { Name = "IKB.Storno.PrintSignatureLine", DecimalValue = 0 }));
         }
 
         [Fact]
@@ -252,7 +243,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
         {
             var sale = new ComPaymentGatewayAdapter(PaymentGatewayType.ZalsatecZaba, "HR", false).Authorize(Pay(Tcp(PaymentGatewayType.ZalsatecZaba), 23.40m)).PaymentGatewayTransaction;
 
-            var lines = SlipLines(PaymentGatewayType.ZalsatecZaba, sale, SlipRecipientType.Customer);
+            var lines = SlipTests.Slip(PaymentGatewayType.ZalsatecZaba, sale);
             Assert.Contains("MID MID0000042", lines);
             Assert.Contains("TVR 0000008000 TSI E800", lines);
             Assert.Contains($"Date/Time: {sale.DateTime}", lines);

@@ -27,6 +27,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
                 int tagStart = position;
                 if ((bytes[position++] & 0x1F) == 0x1F)
                     while (position < bytes.Length && (bytes[position++] & 0x80) == 0x80) { }
+                var hexTag = BitConverter.ToString(bytes, tagStart, position - tagStart).Replace("-", "");
 
                 int length = bytes[position++];
                 if ((length & 0x80) == 0x80)
@@ -44,20 +45,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
 
                 result.Add(new Tlv
                 {
-                    HexTag = BitConverter.ToString(bytes, tagStart, TagLength(bytes, tagStart)).Replace("-", ""),
+                    HexTag = hexTag,
                     HexValue = BitConverter.ToString(value).Replace("-", ""),
                     StringValue = Encoding.ASCII.GetString(value)
                 });
             }
             return result;
-        }
-
-        private static int TagLength(byte[] bytes, int tagStart)
-        {
-            int position = tagStart;
-            if ((bytes[position++] & 0x1F) == 0x1F)
-                while (position < bytes.Length && (bytes[position++] & 0x80) == 0x80) { }
-            return position - tagStart;
         }
     }
 }
