@@ -39,10 +39,14 @@ namespace Lorvodor.Ecr.Payments.Sdk
                     return new Gateways.LorvodorEpayOnlineCashless.LorvodorEpayOnlineCashlessPaymentGateway(countryCode, isDebugMode);
 
                 // Cashlogy, Tenzor, PBZ
-                case PaymentGatewayType.Cashlogy: return new Gateways.Cashlogy.CashlogyPaymentGateway(countryCode, isDebugMode);
-                case PaymentGatewayType.TenzorCashless: return new Gateways.Tenzor.TenzorCashlessPaymentGateway(countryCode, isDebugMode);
-                case PaymentGatewayType.PBZ: return new Gateways.PBZ.PBZPaymentGateway(countryCode, isDebugMode);
-                case PaymentGatewayType.PBZ_SLIP: return new Gateways.PBZ.PBZSlipPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.Cashlogy:
+                    return new Gateways.Cashlogy.CashlogyPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.TenzorCashless:
+                    return new Gateways.Tenzor.TenzorCashlessPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.PBZ:
+                    return new Gateways.PBZ.PBZPaymentGateway(countryCode, isDebugMode);
+                case PaymentGatewayType.PBZ_SLIP:
+                    return new Gateways.PBZ.PBZSlipPaymentGateway(countryCode, isDebugMode);
 
                 // HTTP services
                 case PaymentGatewayType.HandpointCloud:

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 // The ecr subcommand: mStart ECR terminals have no gateway class, the POS drives EcrDeviceManager itself.
 //   PosExample ecr <pay|cancel|balance|topup|cashout|logon|reset> [amount] <tcp:HOST:PORT|serial:N> [seq=N] [cashier=C] [password=P] [Key=Value ...]
-// pay saves its transaction to last-transaction.json, which cancel reverses and `slip ECR last-transaction.json` prints.
+// pay saves its transaction to last-transaction.json, which cancel reverses.
 // Other Key=Value pairs (e.g. ECR.MSTART.TransactionTimeout=5) become POS custom configurations.
 static class Ecr
 {

@@ -21,10 +21,10 @@ static class OrderCommand
         var tcp = rest.Length > 1 && rest[1].StartsWith("tcp:") ? rest[1].Split(':') : null;
         var device = new PaymentGatewayDeviceConfiguration { PaymentGatewayType = type, DeviceId = "1", TerminalId = 1, InterfaceType = tcp != null ? PaymentGatewayInterfaceType.Tcp : PaymentGatewayInterfaceType.DLL,
             TcpDeviceIpAddress = tcp?[1], TcpDeviceIpPort = tcp != null ? int.Parse(tcp[2]) : 0 };
-        var configs = settings.Where(s => s.Key != "code" && s.Key != "last").Select(s => new PosCustomConfiguration { Name = s.Key, StringValue = s.Value }).ToArray();
+        var configs = settings.Where(s => s.Key != "code" && s.Key != "last" && s.Key != "country").Select(s => new PosCustomConfiguration { Name = s.Key, StringValue = s.Value }).ToArray();
         var pos = new POS { Id = 1, Name = "POS 1" };
         var user = new User { Id = 7, Name = "blagajnik" };
-        var adapter = new ComPaymentGatewayAdapter(type, "HR", false);
+        var adapter = new ComPaymentGatewayAdapter(type, settings.TryGetValue("country", out var country) ? country : "HR", false);
         PaymentGatewayTransaction transaction;
         object response;
         if (args[2] == "pay")

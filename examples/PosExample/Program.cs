@@ -79,9 +79,9 @@ static class Program
             case "signin":
                 response = adapter.CashierSignIn(new CashierSignInRequest { DeviceConfiguration = device, PosCustomConfigurations = configs, POS = pos }); break;
             case "init":
-                response = adapter.Initialize(new InitializeRequest { DeviceConfiguration = device, PosCustomConfigurations = configs }); break;
+                response = adapter.Initialize(new InitializeRequest { TerminalId = device.TerminalId, DeviceConfiguration = device, PosCustomConfigurations = configs }); break;
             case "closeday":
-                response = adapter.CloseDay(new CloseDayRequest { DeviceConfiguration = device, PosCustomConfigurations = configs, POS = pos }); break;
+                response = adapter.CloseDay(new CloseDayRequest { TerminalId = device.TerminalId, DeviceConfiguration = device, PosCustomConfigurations = configs, POS = pos }); break;
             default:
                 throw new ArgumentException("unknown operation " + operation);
         }

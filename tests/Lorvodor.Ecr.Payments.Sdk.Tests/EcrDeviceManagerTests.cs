@@ -109,6 +109,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
 
                 Assert.Equal(PaymentGatewayResultCode.Success, storno.TransactionResult);
                 Assert.Equal(PaymentGatewayTransactionType.Storno, storno.TransactionType);
+                Assert.Equal((15.00m, -15.00m), (sale.Amount, storno.Amount));
                 Assert.Equal(sale.TransactionGuid, storno.LinkedTransaction);
                 Assert.Equal("2", storno.EcrSequence);
                 Assert.Equal(PaymentGatewayResultCode.AuthorizationFailed, again.TransactionResult);

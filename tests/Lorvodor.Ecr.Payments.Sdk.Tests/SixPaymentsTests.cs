@@ -119,6 +119,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
             Assert.Equal(5.00m, paid.TipAmount);
             Assert.Equal("USD", paid.ForeignCurrency);
             Assert.Equal(130.20m, paid.DccAmount);
+            Assert.Equal("1,0850", paid.DccExchangeRate);
             Assert.Equal("1", paid.AccountingPeriod);
             Assert.Equal(PaymentGatewayCardDataSource.Contactless, paid.CardDataSource);
             Assert.Contains("Tip: 5.00 EUR", paid.SlipText);

@@ -116,8 +116,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 var payment = Pay(adapter, 1M, 44023);
                 reader.CardUid = 4712;
                 var otherCard = Reverse(adapter, payment, 44023).PaymentGatewayTransaction;
+                Assert.Equal(PaymentGatewayResultCode.AuthorizationFailed, otherCard.TransactionResult);
                 Assert.Equal("Storno je moguć samo s istom karticom!", otherCard.TransactionDisclaimer);
                 Assert.Equal(0M, reader.Balance(4712));
+                Assert.Equal(1M, reader.Balance(Card));
 
                 reader.CardUid = 0;
                 var noCard = Pay(adapter, 1M, 44023);

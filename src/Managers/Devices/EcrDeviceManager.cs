@@ -231,7 +231,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
             result.TransactionType = PaymentGatewayTransactionType.Storno;
             result.LinkedTransaction = paymentGatewayTransaction.TransactionGuid;
             result.PaymentMethodId = paymentGatewayTransaction.PaymentMethodId;
-            paymentGatewayTransaction.Amount = paymentGatewayTransaction.Amount * (-1);
+            result.Amount = paymentGatewayTransaction.Amount * (-1);
 
             result.EcrSequence = authorisationRequest.SequenceNumber.ToString();
 

@@ -494,7 +494,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
 
                 if (response.AmountDcc != null)
                 {
-                    string rateValue = response.AmountDcc.Value.ToString();
+                    string rateValue = response.AmountDcc.Rate.ToString();
                     paymentGatewayTransaction.DccAmount = response.AmountDcc.DecValue;
                     paymentGatewayTransaction.ForeignCurrency = response.AmountDcc.Currency;
 

@@ -226,6 +226,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                     }
                     catch (Exception ex)
                     {
+                        ok = false;
                         message = ex.Message;
                         LogError("Error: " + ex);
                     }
@@ -647,6 +648,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
             }
             catch (Exception ex)
             {
+                ok = false;
                 message = ex.ToString();
                 LogError("Error: " + message);
             }
