@@ -66,17 +66,20 @@ namespace RJCP.IO.Ports
             if (!File.Exists(PortName)) throw new IOException($"Port {PortName} does not exist");
             _stream = new FileStream(PortName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
             var stream = _stream;
-            _reader = new Thread(() => ReadLoop(stream)) { IsBackground = true, Name = "SerialPortStream " + PortName };
+            // take the handle before the reader starts: Mono's FileStream flushes and drops its write buffer the first time
+            // its handle is taken, which on the reader thread could lose or double the caller's first short write
+            var fd = (int)stream.SafeFileHandle.DangerousGetHandle();
+            _reader = new Thread(() => ReadLoop(stream, fd)) { IsBackground = true, Name = "SerialPortStream " + PortName };
             _reader.Start();
         }
 
-        private void ReadLoop(FileStream stream)
+        private void ReadLoop(FileStream stream, int fd)
         {
             var buffer = new byte[4096];
             try
             {
                 // read only what poll says is there: a read left pending on a closed port would take the next opener's bytes
-                var fds = new[] { new PollFd { fd = (int)stream.SafeFileHandle.DangerousGetHandle(), events = 1 } };
+                var fds = new[] { new PollFd { fd = fd, events = 1 } };
                 while (true)
                 {
                     while (poll(fds, 1, 100) <= 0) if (_stream != stream) return;
