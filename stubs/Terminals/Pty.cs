@@ -34,7 +34,14 @@ namespace Terminals
         public string TerminalEnd { get; }
 
         /// <summary>Opens the terminal's end as a plain read/write stream.</summary>
-        public FileStream OpenTerminalEnd() => new FileStream(TerminalEnd, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+        public FileStream OpenTerminalEnd()
+        {
+            var stream = new FileStream(TerminalEnd, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            // take the handle before the stream is handed on: Mono's FileStream then keeps no write buffer, whose unlocked
+            // flush on a read from another thread could double or drop a short write such as a one-byte ACK
+            _ = stream.SafeFileHandle;
+            return stream;
+        }
 
         public void Dispose()
         {
