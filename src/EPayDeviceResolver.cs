@@ -79,7 +79,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Models
                     timeoutSeconds = customConfiguration.DecimalValue.HasValue ? (int)customConfiguration.DecimalValue : (int?)null;
 
                 bool enableLogging = customConfigurations.Any(c => c.Name == "LorvodorEPay.WebSocket.EnableLogging");
-                bool ignoreSslCertificate = customConfigurations.Any(c => c.Name == "LorvodorEPay.WebSocket.IgnoreSslCertificate");
+                bool ignoreSslCertificate = customConfigurations.Any(c => c.Name == "LorvodorEPay.WebSocket.IgnoreSslCertificate" && c.StringValue?.Trim().ToLowerInvariant() != "false" && c.DecimalValue != 0);
 
                 if (logFactory != null) logFactory(EcrSdkLogLevel.Information, "Using Websocket for communication.", null, null);
                 return new EPayCloudEcrDevice(config, url, apiKey, cashierPassword, timeoutSeconds, enableLogging, ignoreSslCertificate, logFactory, eventAggregator, isDebugMode);
