@@ -86,7 +86,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
             int count = _serialPortStream.Read(buffer, 0, buffer.Length);
             builder.Append(buffer, 0, count);
 
-            while (_serialPortStream.BytesToRead > 0 || (builder.Length > 1 && builder.ToString()[builder.Length - 2] != ETX))
+            while (_serialPortStream.BytesToRead > 0 || (builder.Length < 2 ? (builder.Length == 0 || (builder[0] != ACK && builder[0] != NAK)) : builder[builder.Length - 2] != ETX))
             {
                 count = _serialPortStream.Read(buffer, 0, buffer.Length);
                 builder.Append(buffer, 0, count);
@@ -102,7 +102,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
                     {
                         SentSuccesfully = true
                     });
-                    return;
+                    builder.Remove(0, 1);
+                    if (builder.Length == 0)
+                    {
+                        return;
+                    }
                 }
                 else if (builder.ToString()[0] == NAK)
                 {
@@ -426,7 +430,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
         {
             char lrcChar = EcrMessage[EcrMessage.Length - 1];
             byte lrsCalculated = CalculateMessageLRC(EcrMessage.Substring(0, EcrMessage.Length - 1));
-            return (lrsCalculated == lrcChar);
+            return (lrsCalculated == this.Encoding.GetBytes(new[] { lrcChar })[0]);
         }
 
         public void Dispose()
