@@ -98,7 +98,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     BuildTwoColumnRow(Resources.PaymentGatewayTransaction.AmountCaps, $"{txn.Amount:0.00} {currency}", RowStyle.X2);
                     BuildNewLine();
 
-                    if (txn.TransactionType != PaymentGatewayTransactionType.Storno)
+                    if (enableGraphics && txn.TransactionType != PaymentGatewayTransactionType.Storno)
                     {
                         var imageBytes = GetContactLessLogo();
                         if (imageBytes != null)
