@@ -35,6 +35,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging
         public string CurrencyLabel { get; set; }
 
         [EcrField(Ordinal = 7)]	
+        [JsonIgnore]
         public string PAN { get; set; }
 
         [EcrField(Ordinal = 8)]	
@@ -68,6 +69,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging
         public string TransactionTime { get; set; }
 
         [EcrField(Ordinal = 18)]	
+        [JsonIgnore]
         public string PINBlock { get; set; }
 
         [EcrField(Ordinal = 19)]	
@@ -77,9 +79,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging
         public string LogicalID { get; set; }
 
         [EcrField(Ordinal = 21)]	
+        [JsonIgnore]
         public string Track2 { get; set; }
 
         [EcrField(Ordinal = 22)]	
+        [JsonIgnore]
         public string Track1 { get; set; }
 
         [EcrField(Ordinal = 23)]	
@@ -236,12 +240,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging
         public string CustomECRPayload { get; set; }
 
         [EcrField(Ordinal = 74)]	
+        [JsonIgnore]
         public string EncryptedPAN { get; set; }
         
         [EcrField(Ordinal = 75)]	
+        [JsonIgnore]
         public string EncryptedPANKSN { get; set; }
 
         [EcrField(Ordinal = 76)]	
+        [JsonIgnore]
         public string PANToken { get; set; }
         
         [EcrField(Ordinal = 77)]
@@ -257,9 +264,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging
         public string CardIssuer { get; set; }
 
         [EcrField(Ordinal = 81)]
+        [JsonIgnore]
         public string MerchantToken { get; set; }
 
         [EcrField(Ordinal = 82)]
+        [JsonIgnore]
         public string TerminalAuthenticationToken { get; set; }
 
         [EcrField(Ordinal = 83)]
@@ -272,6 +281,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Messaging
         public string ReversalStatus { get; set; }
 
         [EcrField(Ordinal = 86)]
+        [JsonIgnore]
         public string AcquirerPANToken { get; set; }
 
         [EcrField(Ordinal = 87)]
