@@ -319,7 +319,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
                 paymentGatewayTransaction.TransactionType = PaymentGatewayTransactionType.Storno;
                 paymentGatewayTransaction.AccountingDate = request.AccountingDate;
                 paymentGatewayTransaction.PaymentGatewayDeviceId = deviceConfiguration.DeviceId;
-                paymentGatewayTransaction.LinkedTransaction = paymentGatewayTransaction.TransactionGuid;
+                paymentGatewayTransaction.LinkedTransaction = transaction.TransactionGuid;
                 paymentGatewayTransaction.Amount = transaction.Amount * -1;
                 paymentGatewayTransaction.UserId = request.UserId;
                 paymentGatewayTransaction.TerminalId = deviceConfiguration.TerminalId;
