@@ -246,7 +246,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
                     string expectedIdentifier = "|" + propertyInfo.Attribute.Identifier;
                     int fieldIndex = currentIndex;
                     
-                    if (fieldIndex > 0)
+                    if (propertyInfo != propertyInfos[0])
                     {
                         fieldIndex = ECRMessage.IndexOf(expectedIdentifier, currentIndex);
                     }
@@ -258,7 +258,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
 
                     if (fieldIndex >= currentIndex)
                     {
-                        fieldIndex = fieldIndex + expectedIdentifier.Length;
+                        fieldIndex = fieldIndex + (propertyInfo == propertyInfos[0] ? expectedIdentifier.Length - 1 : expectedIdentifier.Length);
 
                         int end = ECRMessage.IndexOf(FS, fieldIndex);
                         if (end > 0)
@@ -268,6 +268,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
                         else
                         {
                             end = ECRMessage.IndexOf(ETX.ToString(), fieldIndex);
+                            if (end < 0)
+                            {
+                                end = ECRMessage.Length;
+                            }
                             if (end > 0)
                             {
                                 ecrFieldValue = ECRMessage.Substring(fieldIndex, end - fieldIndex);
