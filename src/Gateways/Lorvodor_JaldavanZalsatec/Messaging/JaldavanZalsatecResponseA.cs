@@ -234,14 +234,14 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
             paymentGatewayTransaction.CardExpiration = ExpirationDate;
             paymentGatewayTransaction.PosId = pos.Id;
             paymentGatewayTransaction.TerminalId = TerminalId;
-            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(this);
+            paymentGatewayTransaction.CardExtraInfo = SerializeExtraInfo();
             DateTime dt;
             if (DateTime.TryParseExact(this.TransactionDate + " " + this.TransactionTime, "yyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                 paymentGatewayTransaction.DateTime = dt;
             string resultInfo = ReflectionHelper.FindConstantName<string>(typeof(TransactionFlags), TransactionFlag);
             paymentGatewayTransaction.TransactionResultInfo = String.Format("{0}|{1}", resultInfo, TransactionFlag);
             paymentGatewayTransaction.TransactionDisclaimer = DisplayMessage;
-            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(this);
+            paymentGatewayTransaction.CardExtraInfo = SerializeExtraInfo();
 
             switch (this.TransactionType)
             {
@@ -269,6 +269,16 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
                     break;
             }
             return paymentGatewayTransaction;
+        }
+
+        private string SerializeExtraInfo()
+        {
+            JaldavanZalsatecResponseA copy = (JaldavanZalsatecResponseA)MemberwiseClone();
+            copy.CardNumber = null;
+            copy.ExpirationDate = null;
+            copy.ISO2_CardData = null;
+            copy.ISO1_ISO3_CardData = null;
+            return JsonConvert.SerializeObject(copy);
         }
     }
  }
