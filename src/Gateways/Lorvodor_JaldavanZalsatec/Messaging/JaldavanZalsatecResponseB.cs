@@ -341,7 +341,12 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
             DateTime dt;
             if (DateTime.TryParseExact(this.TransactionDate + " " + this.TransactionTime, "yyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                 paymentGatewayTransaction.DateTime = dt;
-            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(this);
+            JaldavanZalsatecResponseB extraInfo = (JaldavanZalsatecResponseB)MemberwiseClone();
+            extraInfo.PINBlock = null;
+            extraInfo.CardNumber = null;
+            extraInfo.ISO2_CardData = null;
+            extraInfo.ISO1_ISO3_CardData = null;
+            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(extraInfo);
             string resultInfo = ReflectionHelper.FindConstantName<string>(typeof(TransactionFlags), TransactionFlag);
             paymentGatewayTransaction.TransactionResultInfo = String.Format("{0}|{1}|{2}", resultInfo, TransactionFlag, VisaTicketISOResponseCode);
             paymentGatewayTransaction.TransactionDisclaimer = DisplayMessage;
