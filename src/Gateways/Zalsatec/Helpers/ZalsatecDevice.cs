@@ -148,7 +148,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
                 
                 if (!isAckTimeout)
                 {
-                    return _responseQueue.Dequeue();
+                    lock (_responseQueue)
+                    {
+                        return _responseQueue.Dequeue();
+                    }
                 }
 
                 _logger?.Invoke(EcrSdkLogLevel.Debug, $"Ack response timeout {AcknowledgeTimeout}s retry {currentRetry}/{AcknowledgeRetryCount}");            
