@@ -69,7 +69,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
 
             PaymentGatewayDeviceConfiguration deviceConfiguration = request.DeviceConfiguration;
 
-            int terminalId = deviceConfiguration.TerminalId;
+            int terminalId = deviceConfiguration?.TerminalId ?? 0;
             int currentEcrSequentialNumber = request.EcrSequentialNumber;
 
             try
