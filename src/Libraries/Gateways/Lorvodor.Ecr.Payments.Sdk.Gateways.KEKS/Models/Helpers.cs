@@ -52,8 +52,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS.Helpers
                 {
                     OrderNum = index,
                     ItemName = orderItem.Product.Name,
-                    Quantity = (int)orderItem.Quantity,
-                    Price = orderItem.Total / orderItem.Quantity
+                    Quantity = orderItem.Quantity == Math.Truncate(orderItem.Quantity) ? (int)orderItem.Quantity : 1,
+                    Price = orderItem.Quantity == Math.Truncate(orderItem.Quantity) ? orderItem.Total / orderItem.Quantity : orderItem.Total
                 });
                 index++;
             }
