@@ -130,6 +130,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.StudentMZaba.Helpers
                     if ((DateTime.Now - loopStart).TotalMilliseconds > _responseTimeout * 1000)
                     {
                         _logFactory?.Invoke(EcrSdkLogLevel.Debug, $"StudentMZabaServiceClient.WaitTransactionResponse: timeout occured");
+                        result.Failed = true;
+                        result.ErrorMessage = "Timeout occured while waiting for invoice status";
                         break;
                     }
 
@@ -162,6 +164,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.StudentMZaba.Helpers
                         result.HttpCode = getInvoiceResult.HttpCode;
                         result.ErrorMessage = getInvoiceResult.ErrorMessage;
                         result.Result = getInvoiceResult.Result;
+                        result.Failed = getInvoiceResult.Failed;
 
                         _logFactory?.Invoke(EcrSdkLogLevel.Debug, $"StudentMZabaServiceClient.WaitTransactionResponse: HTTP code: {getInvoiceResult.HttpCode}");
 
@@ -563,11 +566,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.StudentMZaba.Helpers
 
                 _logFactory?.Invoke(EcrSdkLogLevel.Error, $"Exception: {webEx.Message}");
 
+                if (webEx.Response == null) throw;
+
                 using (StreamReader streamReader = new StreamReader(webEx.Response.GetResponseStream()))
                 {
                     var responseBody = streamReader.ReadToEnd();
 
-                    responseCode = null;
+                    responseCode = (int?)(webEx.Response as HttpWebResponse)?.StatusCode;
                     responseMessage = responseBody;
 
                     return default(T);
