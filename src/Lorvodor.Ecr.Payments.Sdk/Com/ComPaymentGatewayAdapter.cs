@@ -23,7 +23,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Com
 		{
 			_logs = new SafeList<EcrSdkLog>();
 			_events = new SafeList<Com.Models.EcrDeviceEvent>();
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 		}
 
 		public ComPaymentGatewayAdapter(PaymentGatewayType paymentGatewayType, string countryCode, bool isDebugMode) : this()
