@@ -13,7 +13,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Com
 
 		public ComSlipBuilderAdapter()
 		{
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 		}
 
 		public ComSlipBuilderAdapter(PaymentGatewayType paymentGatewayType, string countryCode, bool isDebugMode)
