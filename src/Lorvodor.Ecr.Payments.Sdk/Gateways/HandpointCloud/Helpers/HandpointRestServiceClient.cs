@@ -382,7 +382,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud.Helpers
                     using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                     {
                         var result = streamReader.ReadToEnd();
-                        _logFactory?.Invoke(EcrSdkLogLevel.Debug, $"Received response, Body: {result}");
+                        _logFactory?.Invoke(EcrSdkLogLevel.Debug, $"Received response, Length: {result.Length}");
 
                         var response = JsonConvert.DeserializeObject<T>(result);
                         responseMessage = null;
@@ -398,6 +398,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud.Helpers
                     _logFactory?.Invoke(EcrSdkLogLevel.Error, $"HandpointRestServiceClient.{nameof(SendRequest)}: Url: {url}, Request: empty");
 
                 _logFactory?.Invoke(EcrSdkLogLevel.Error, $"Exception: {ex.Message}");
+
+                if (ex.Response == null)
+                {
+                    responseCode = null;
+                    responseMessage = ex.Message;
+                    return default(T);
+                }
 
                 using (var sr = new StreamReader(ex.Response.GetResponseStream()))
                 {
