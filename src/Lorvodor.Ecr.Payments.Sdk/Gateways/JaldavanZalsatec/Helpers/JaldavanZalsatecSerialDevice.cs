@@ -100,7 +100,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
             sb.Append(buffer, 0, bytesRead);
 
             // Continue reading while data is available
-            while (_serialPortStream.BytesToRead > 0 || sb.Length > 1 && sb.ToString()[sb.Length - 2] != ETX)
+            while (_serialPortStream.BytesToRead > 0 || sb.Length > 0 && !IsMessageComplete(sb.ToString()))
             {
                 bytesRead = _serialPortStream.Read(buffer, 0, buffer.Length);
                 sb.Append(buffer, 0, bytesRead);
@@ -112,12 +112,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
                 if (sb.ToString()[0] == ACK)
                 {
                     _responseQueue.Enqueue(new DeviceResponse { SentSuccesfully = true });
-                    return;
+                    sb.Remove(0, 1);
+                    if (sb.Length == 0)
+                        return;
                 }
                 else if (sb.ToString()[0] == NAK)
                 {
                     _responseQueue.Enqueue(new DeviceResponse { SentSuccesfully = false });
-                    return;
+                    sb.Remove(0, 1);
+                    if (sb.Length == 0)
+                        return;
                 }
             }
 
@@ -149,6 +153,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
                 _logger?.Invoke(EcrSdkLogLevel.Information, $"Incomplete message received!", default, default);
                 return;
             }
+        }
+
+        private static bool IsMessageComplete(string data)
+        {
+            var message = data.TrimStart(ACK, NAK);
+            return message.Length == 0 || message.Length > 1 && message[message.Length - 2] == ETX;
         }
 
         public object SendRequest(object request, out string errorMessage)
@@ -301,7 +311,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
             }
 
             sb.Append(ETX);
-            sb.Append((char)CalculateMessageLRC(sb.ToString()));
+            sb.Append(Encoding.GetChars(new[] { CalculateMessageLRC(sb.ToString()) })[0]);
             return sb.ToString();
         }
 
@@ -393,7 +403,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
             {
                 return true;
             }
-            char LRC = EcrMessage[EcrMessage.Length - 1];
+            byte LRC = Encoding.GetBytes(EcrMessage.Substring(EcrMessage.Length - 1))[0];
             return CalculateMessageLRC(EcrMessage.Substring(0, EcrMessage.Length - 1)) == LRC;
         }
 
