@@ -11,7 +11,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
 {
     internal class EPaySerialDevice : EPayDevice
     {
-        private static SerialPortStream _serialPortStream;
+        private SerialPortStream _serialPortStream;
         private IEventAggregator _eventAggregator;
         private EcrSdkLogFactory _logger;
 
