@@ -52,6 +52,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
 
                 int receivedBytesCount = _networkStream.Read(receivedBytes, 0, BUFFER_SIZE);
 
+                if (receivedBytesCount == 0)
+                {
+                    throw new IOException("Connection closed by the terminal before a final response was received.");
+                }
+
                 // Convert byte array to string
                 using (MemoryStream ms = new MemoryStream())
                 {
