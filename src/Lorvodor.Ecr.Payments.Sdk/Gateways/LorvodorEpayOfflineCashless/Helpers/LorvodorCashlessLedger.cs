@@ -28,15 +28,25 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless.Helpers
                 {
                     foreach (var p in parts)
                     {
-                        var detailParts = p.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                        ret.Add(new LorvodorCashlessLedger()
+                        try
                         {
-                            DayOfMonth = Int32.Parse(detailParts[0]),
-                            Hour= Int32.Parse(detailParts[1]),
-                            Minute = Int32.Parse(detailParts[2]),
-                            Amount = decimal.Parse(detailParts[3]) / 100M,
-                            TerminalId = Int32.Parse(detailParts[4])
-                        });
+                            var detailParts = p.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                            ret.Add(new LorvodorCashlessLedger()
+                            {
+                                DayOfMonth = Int32.Parse(detailParts[0]),
+                                Hour= Int32.Parse(detailParts[1]),
+                                Minute = Int32.Parse(detailParts[2]),
+                                Amount = decimal.Parse(detailParts[3]) / 100M,
+                                TerminalId = Int32.Parse(detailParts[4])
+                            });
+                        }
+                        catch (Exception ex)
+                        {
+                            if (logger != null)
+                            {
+                                logger(Enums.EcrSdkLogLevel.Error, ex.Message, null, ex);
+                            }
+                        }
                     }
                 }
             }
