@@ -164,6 +164,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless
 					}
 
 					gt.TransactionType = PaymentGatewayTransactionType.Storno;
+					gt.AccountingDate = request.AccountingDate;
 					gt.PaymentGatewayDeviceId = configuration.DeviceId;
 					gt.LinkedTransaction = originalTransaction.TransactionGuid;
 					gt.Amount = originalTransaction.Amount * -1;
