@@ -37,7 +37,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless.Messagi
             paymentGatewayTransaction.CardCompanyName = "SolnenorEventCard";
             paymentGatewayTransaction.DateTime = DateTime.Now;
             paymentGatewayTransaction.CardDataSource = PaymentGatewayCardDataSource.Contactless;
-            paymentGatewayTransaction.Balance = decimal.Parse(this.Balance) / 100M;
+            if (!string.IsNullOrWhiteSpace(this.Balance))
+            {
+                paymentGatewayTransaction.Balance = decimal.Parse(this.Balance) / 100M;
+            }
             paymentGatewayTransaction.BrandID = this.EcrData;
             paymentGatewayTransaction.CardExtraInfo = this.Ledger;
             var transactionId = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
