@@ -152,7 +152,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.M2Pay
             var transaction = client.Sale(new SaleRequest
             {
                 Amount = (long)(amount * 100),
-                Device = JsonConvert.DeserializeObject<PaymentGatewayDeviceConfigurationDTO>(JsonConvert.SerializeObject(configuration))
+                Device = new PaymentGatewayDeviceConfigurationDTO
+                {
+                    DeviceId = configuration.DeviceId,
+                    BlagajnikPassword = configuration.CashierPassword,
+                    Interface = (int)configuration.InterfaceType,
+                    Type = (int)configuration.PaymentGatewayType,
+                    TerminalId = configuration.TerminalId
+                }
             });
             if (transaction == null)
             {
