@@ -305,7 +305,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.PBZ.Models
             paymentGatewayTransaction.EcrSequence = UniqueTransactionID;
             paymentGatewayTransaction.PosId = pos.Id;
             paymentGatewayTransaction.TerminalId = TerminalId;
-            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(this);
+            var _extraInfo = (EcrTransaction)MemberwiseClone();
+            _extraInfo.PAN = PAN?.Length > 4 ? PAN.Substring(PAN.Length - 4).PadLeft(PAN.Length, '*') : PAN;
+            _extraInfo.Track1Data = null;
+            _extraInfo.Track2Data = null;
+            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(_extraInfo);
 
             if (DateTime.TryParseExact(TransactionDate + " " + TransactionTime, "yyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None,out DateTime _dt))
             {
