@@ -195,11 +195,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                 {
                     FillPaymentGatewayTransaction(paymentGatewayTransaction, _terminal, _transactionResponse);
 
-                    if (transactionType == TransactionType.Reversal)
+                    if (_transactionResponse != null && transactionType == TransactionType.Reversal)
                     {
                         paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.Success;
                     }
-                    else
+                    else if (_transactionResponse != null)
                     {
                         paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.Success;
                         paymentGatewayTransaction.TransactionResultInfo = Resources.PaymentGatewayTransaction.ApprovedCaps;
