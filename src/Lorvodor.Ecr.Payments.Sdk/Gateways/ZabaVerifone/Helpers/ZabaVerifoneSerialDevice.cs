@@ -77,6 +77,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
         /// <summary> Ako zapne ručno serial port pa hoće Open ponovno </summary>
         public void ReOpen()
         {
+            var portName = _serialPortStream.PortName;
+            var baudRate = _serialPortStream.BaudRate;
+            var dataBits = _serialPortStream.DataBits;
+            var parity = _serialPortStream.Parity;
+            var stopBits = _serialPortStream.StopBits;
+
             try
             {
                 Dispose();
@@ -86,6 +92,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
                 // ignored
             }
 
+            _serialPortStream = new SerialPortStream(portName, baudRate, dataBits, parity, stopBits);
             Open();
         }
 
