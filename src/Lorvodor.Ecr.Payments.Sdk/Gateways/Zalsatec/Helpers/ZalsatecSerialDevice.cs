@@ -120,7 +120,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
                         SentSuccesfully = true
                     });
 
-                    return;
+                    if (input.Length == 1)
+                        return;
+
+                    input.Remove(0, 1);
                 }
                 else if (input.ToString()[0] == '\x15')
                 {
