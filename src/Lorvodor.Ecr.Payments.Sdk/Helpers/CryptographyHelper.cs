@@ -55,7 +55,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
         {
             var cspParams = new CspParameters
             {
-                KeyContainerName = "MyKeyContainer"
+                Flags = CspProviderFlags.CreateEphemeralKey
             };
 
             var rsaKey = new RSACryptoServiceProvider(cspParams);
@@ -75,6 +75,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
             };
 
             var keypair = new PemReader(new StringReader(pemstr)).ReadObject();
+
+            if (keypair is RsaPrivateCrtKeyParameters)
+            {
+                return getprivatekey(rsaKey, (RsaPrivateCrtKeyParameters)keypair);
+            }
 
             if (keypair.GetType().GetProperty("Private") == null)
             {
