@@ -112,7 +112,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
                                 configs.Add(new PosCustomConfiguration()
                                 {
                                     Name = key,
-                                    Blob = Convert.FromBase64String((string)val)
+                                    Blob = Convert.FromBase64String((string)val),
+                                    StringValue = (string)val
                                 });
                             }
                             else
@@ -180,9 +181,20 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
                             continue;
                         }
 
+                        if (val is DateTime)
+                        {
+                            configs.Add(new PosCustomConfiguration()
+                            {
+                                Name = key,
+                                DateTimeValue = (DateTime)val
+                            });
+                            continue;
+                        }
+
                         configs.Add(new PosCustomConfiguration()
                         {
                             Name = key,
+                            StringValue = JsonConvert.SerializeObject(val)
                         });
                         continue;
                     }
