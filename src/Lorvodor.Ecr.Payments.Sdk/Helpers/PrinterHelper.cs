@@ -12,7 +12,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
 				return "";
 			}
 
-			return $"{ver.Major}.{ver.Minor}.{ver.Build}{(ver.Revision > 0 ? ver.Revision : 0)}";
+			return $"{ver.Major}.{ver.Minor}.{ver.Build}.{(ver.Revision > 0 ? ver.Revision : 0)}";
 		}
 	}
 }
