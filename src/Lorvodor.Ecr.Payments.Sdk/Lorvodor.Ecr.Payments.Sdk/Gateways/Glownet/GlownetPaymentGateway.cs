@@ -141,7 +141,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Glownet
                         TransactionId = transactionId,
                         TransactionNumberString = externalIdString,
                         TransactionResultInfo = status == StatusCodes.OK ? "ODOBRENO" : "ODBIJENO - " + GetStatusMessage(status),
-                        TransactionResult = isErrorState ? PaymentGatewayResultCode.Error : PaymentGatewayResultCode.Success,
+                        TransactionResult = authorizeOrderResult.Failed ? PaymentGatewayResultCode.Error : PaymentGatewayResultCode.Success,
                         TransactionType = PaymentGatewayTransactionType.Sale,
                         UserId = request.User?.Id,
                         PaymentMethodId = order.PaymentMethod.Id,
@@ -275,7 +275,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Glownet
                 resp.CurrentEcrSequentialNumber = ecrSequentialNumber;
                 resp.PaymentGatewayTransaction = cancelTransactionResult;
 
-                resp.Success = true;
+                resp.Success = cancelTransactionResult.TransactionResult == PaymentGatewayResultCode.Success;
             }
             catch (EcrSdkException e)
             {
