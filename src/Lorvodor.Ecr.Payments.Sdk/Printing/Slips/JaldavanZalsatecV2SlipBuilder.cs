@@ -202,7 +202,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     BuildNewLine();
                 }
 
-                if (paymentGatewayTransaction.DccAmount > 0)
+                if (paymentGatewayTransaction.DccAmount > 0 && !paymentGatewayTransaction.DccNote.IsNullOrEmpty())
                 {
                     BuildNewLine();
 
