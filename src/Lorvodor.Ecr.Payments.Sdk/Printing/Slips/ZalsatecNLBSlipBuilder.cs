@@ -168,7 +168,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     BuildNewLine();
                 }
 
-                if (transaction.DccAmount > 0)
+                if (transaction.DccAmount > 0 && !transaction.DccNote.IsNullOrEmpty())
                 {
                     BuildNewLine();
                     if (!transaction.DccNote.IsNullOrEmpty())
