@@ -161,13 +161,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                                 }
                             }
                             
-                            result = driver.Commit(true);
-
-                            if (result != 0)
+                            if (result == 0)
                             {
-                                LogError($"SixError: {result} \"{driver.ExceptionMessage}\"");
+                                result = driver.Commit(true);
 
-                                saveOrderResult.Failed = true;
+                                if (result != 0)
+                                {
+                                    LogError($"SixError: {result} \"{driver.ExceptionMessage}\"");
+
+                                    saveOrderResult.Failed = true;
+                                }
                             }
                         }
                     }
@@ -183,7 +186,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                     : PaymentGatewayTransactionType.Debit;
                 transaction.PosId = pos.Id;
                 transaction.TerminalId = terminalId;
-                transaction.PaymentMethodId = order.PaymentMethod.Id;
+                if (order != null)
+                    transaction.PaymentMethodId = order.PaymentMethod.Id;
                 transaction.Amount = authorizeAmount.Value;
                 transaction.RequiresSignature =
                     driver.ReceiptSignatureFlag != 0 ||
@@ -367,7 +371,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                     }
                     else
                     {
-                        driver.DeviceControl(2, 2);
+                        result = driver.DeviceControl(2, 2);
 
                         if (result != 0)
                         {
@@ -453,7 +457,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
                         {
                             receiptText.AppendLine(driver.ReceiptText);
 
-                            driver.Balance();
+                            result = driver.Balance();
 
                             if (result != 0)
                                 LogError($"SixError: {result} \"{driver.ExceptionMessage}\"");
