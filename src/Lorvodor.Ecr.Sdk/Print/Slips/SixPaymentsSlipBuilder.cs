@@ -64,7 +64,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     BuildTextRow(String.Format(Resources.General.AccountingPeriodText, txn.AccountingPeriod), FontType.Regular, null, RowAlign.Left);
                 }
 
-                foreach (var line in txn.SlipText.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
+                foreach (var line in (txn.SlipText ?? string.Empty).Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                 {
                     BuildTextRow(line, FontType.Regular, null, RowAlign.Left);
                 }
