@@ -57,8 +57,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
         this._logger(EcrSdkLogLevel.Information, string.Format("Sending command: {0} to TerminalId {1}", (object) command, (object) pgConfig.TerminalId), (object) null, (Exception) null);
       this._socketPool[pgConfig.TerminalId].Send(bytes);
       byte[] buffer = new byte[50];
-      this._socketPool[pgConfig.TerminalId].Receive(buffer);
-      string input = Encoding.Default.GetString(buffer);
+      int received = this._socketPool[pgConfig.TerminalId].Receive(buffer);
+      string input = Encoding.Default.GetString(buffer, 0, received);
       if (input.IsNullOrEmpty())
       {
         if (this._logger != null)
@@ -113,7 +113,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
         string response = (string) null;
         for (int index = 0; index <= 3; ++index)
         {
-          response = this.SendCommand(initCommand, pgConfig);
+          response = this.SendCommand(initCommand, pgConfig, true);
           if (!response.IsNullOrEmpty() && response.StartsWith("#0#"))
           {
             if (this._logger != null)
