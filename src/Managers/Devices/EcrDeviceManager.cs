@@ -219,7 +219,17 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             SendMessage(authorisationRequest);
 
-            var response = (AuthorisationResponse)this._responseMessage;
+            if (this._responseMessage is Error ecrError)
+            {
+                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
+            }
+
+            var response = this._responseMessage as AuthorisationResponse;
+
+            if (response == null)
+            {
+                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
+            }
 
             var result = response.FromECRAuthorizationResponse();
 
@@ -270,7 +280,17 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             SendMessage(authorisationRequest);
 
-            var tAuthorisationResponse = (AuthorisationResponse)this._responseMessage;
+            if (this._responseMessage is Error ecrError)
+            {
+                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
+            }
+
+            var tAuthorisationResponse = this._responseMessage as AuthorisationResponse;
+
+            if (tAuthorisationResponse == null)
+            {
+                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
+            }
             var result = tAuthorisationResponse.FromECRAuthorizationResponse();
 
             result.AccountingDate = accountingDate;
@@ -606,8 +626,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             _master.Send(message);
 
+            DateTime start = DateTime.Now;
+
             while (!this._responseReceived)
             {
+                if (DateTime.Now.AddSeconds(-transactonTimeout) > start)
+                {
+                    this.LastErrorMessage = $"Response timeout";
+                    break;
+                }
                 System.Threading.Thread.Sleep(1);
             }
         }
@@ -652,6 +679,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
             catch (Exception ex)
             {
                 this.LogError($"ECRMasterMessageHandler: {ex}", ex);
+            }
+            if (message is CardInsertEvent || message is CardRemovedEvent || message is EMVApplicationEvent || message is Hold || message is PINEntryEvent)
+            {
+                return;
             }
             this._responseMessage = message;
             this._responseReceived = true;
