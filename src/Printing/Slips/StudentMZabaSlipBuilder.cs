@@ -131,7 +131,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         BuildRowsWithWordWrap(paymentGatewayTransaction.TransactionDisclaimer, RowAlign.Left);
                     }
 
-                    if (getInvoiceResponse == null || (getInvoiceResponse.InvoiceStatus != null && getInvoiceResponse.InvoiceStatus.IsNullOrEmpty())) 
+                    if (getInvoiceResponse == null || getInvoiceResponse.InvoiceStatus.IsNullOrEmpty()) 
                     {
                         BuildDashRow();
                         BuildCenteredTextRow("ODBIJENO", FontType.Regular, RowStyle.X2);
