@@ -57,11 +57,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                             if ((balanceResponse.Response.Amount.Value / 100M - amount.Value) < 0)
                             {
                                 ok = false;
+                                saveOrderResult.Failed = true;
                                 balance = balanceResponse.Response.Amount.Value / 100M;
                                 message = "Nedovoljno sredstava / Insufficient amount!";
                             }
                             else
                             {
+                                ok = false;
                                 var authorizeResponse = SendDecreaseBail(conf, uiD.Value, (int)(amount.Value * 100), ref ok, ref message);
                                 message = $"Code: {authorizeResponse.Response.ErrorCode}, Const: {authorizeResponse.Response.ErrorConst}, Message: {authorizeResponse.Response.ErrorMessage}";
                                 saveOrderResult.PaymentGatewayAuthorizationMessage = ok ? "ODOBRENO" : "ODBIJENO";
@@ -93,6 +95,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                         else
                         {
                             message = $"Code: {balanceResponse.Response.ErrorCode}, Const: {balanceResponse.Response.ErrorConst}, Message: {balanceResponse.Response.ErrorMessage}";
+                            saveOrderResult.Failed = true;
                         }
                     }
                     else
@@ -102,6 +105,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                 }
                 catch (Exception ex)
                 {
+                    saveOrderResult.Failed = !ok;
                     LogError(ex.Message);
                 }
                 #endregion
@@ -298,13 +302,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                     if (ok)
                     {
                         uiD = cardResponse.Response.UID.Value;
+                        ok = false;
                         var increaseResponse = SendIncreaseBail(conf, uiD.Value, (int)(request.Amount * 100), ref ok, ref message);
                         message = $"Code: {increaseResponse.Response.ErrorCode}, Const: {increaseResponse.Response.ErrorConst}, Message: {increaseResponse.Response.ErrorMessage}";
                         SendBeepAndLed(conf);
                         if (ok)
                         {
-                            var balanceResponse = GetCardBalance(conf, uiD.Value, ref ok, ref message);
-                            balance = balanceResponse.Response.Amount.Value / 100M;
+                            bool cardBalanceOk = false;
+                            var balanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref message);
+                            if (cardBalanceOk)
+                            {
+                                balance = balanceResponse.Response.Amount.Value / 100M;
+                            }
                         }
                     }
                     else
@@ -393,6 +402,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                             }
                             else
                             {
+                                ok = false;
                                 var authorizeResponse = SendDecreaseBail(conf, uiD.Value, (int)(amount * 100), ref ok, ref message);
                                 message = $"Code: {authorizeResponse.Response.ErrorCode}, Const: {authorizeResponse.Response.ErrorConst}, Message: {authorizeResponse.Response.ErrorMessage}";
 
