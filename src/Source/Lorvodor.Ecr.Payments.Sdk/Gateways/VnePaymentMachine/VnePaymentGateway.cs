@@ -375,6 +375,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 						transaction.AuthorizationCode      = beginPayment.UniqueTransactionId;
 						transaction.TransactionResultInfo = message;
 						transaction.TransactionDisclaimer = message;
+						transaction.TransactionResult     = PaymentGatewayResultCode.AuthorizationFailed;
+						saveOrderResult.PaymentGatewayResultCode   = (int)POS.SaveTransactionResult.Unsusccesstful;
+						saveOrderResult.Failed            = true;
 					}
 				}
 				else
@@ -488,6 +491,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 						// Pool refund cycle
 
 						var tryPool = true;
+						var lastRefundProgressTime = DateTime.Now;
+						decimal previousRefunded = -1;
 
 						while (tryPool)
 						{
@@ -539,6 +544,24 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 									else
 									{
 										// retry refund
+
+										if ((decimal)poolRefund.Refunded != previousRefunded)
+										{
+											previousRefunded = (decimal)poolRefund.Refunded;
+											lastRefundProgressTime = DateTime.Now;
+										}
+										else if (_machinePoolTimeoutSeconds > 0 && (DateTime.Now - lastRefundProgressTime).TotalMilliseconds > (_machinePoolTimeoutSeconds * 1000))
+										{
+											LogError("Refund not completed. Timeout");
+
+											const string message = "Refund timeout - cannot return amount";
+											refundTransaction.TransactionResult     = PaymentGatewayResultCode.AuthorizationFailed;
+											refundTransaction.TransactionResultInfo = message;
+											refundTransaction.TransactionDisclaimer = message;
+											refundTransaction.AuthorizationCode      = poolRefund.UniqueTransactionId;
+
+											break;
+										}
 
 										LogInformation("Refund not completed. Retrying refund...");
 									}
