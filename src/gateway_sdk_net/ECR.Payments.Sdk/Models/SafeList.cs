@@ -44,7 +44,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Models
         {
             lock (_lock)
             {
-                return _list;
+                return new List<T>(_list);
             }
         }
     }
