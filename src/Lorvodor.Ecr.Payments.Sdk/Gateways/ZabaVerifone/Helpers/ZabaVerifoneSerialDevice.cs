@@ -111,7 +111,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
             stringBuilder.Append(buffer, 0, bytesRead);
 
             while (_serialPortStream.BytesToRead > 0 ||
-                   stringBuilder.Length > 1 && stringBuilder.ToString()[stringBuilder.Length - 2] != ETX)
+                   (stringBuilder.Length == 1 ? stringBuilder[0] != ACK && stringBuilder[0] != NAK : stringBuilder.Length > 1 && stringBuilder.ToString()[stringBuilder.Length - 2] != ETX))
             {
                 bytesRead = _serialPortStream.Read(buffer, 0, buffer.Length);
                 stringBuilder.Append(buffer, 0, bytesRead);
@@ -124,7 +124,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
                 if (stringBuilder.ToString()[0] == ACK)
                 {
                     _responseQueue.Enqueue(new DeviceResponse {SentSuccesfully = true});
-                    return;
+                    stringBuilder.Remove(0, 1);
+                    if (stringBuilder.Length == 0)
+                        return;
                 }
 
                 if (stringBuilder.ToString()[0] == NAK)
@@ -238,7 +240,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
 
                 if (!hasTimeouted)
                 {
-                    return _responseQueue.Dequeue();
+                    lock (_responseQueue)
+                    {
+                        return _responseQueue.Dequeue();
+                    }
                 }
                 _logger?.Invoke(EcrSdkLogLevel.Error, $"Ack response timeout {timeout}s retry {retryCount}/{AcknowledgeRetryCount}");
             }
