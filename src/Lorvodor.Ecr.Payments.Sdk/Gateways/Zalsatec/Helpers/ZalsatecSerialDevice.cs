@@ -103,7 +103,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
             var length = _serialPortStream.Read(dataIn, 0, dataIn.Length);
             input.Append(dataIn, 0, length);
 
-            while (_serialPortStream.BytesToRead > 0 || (input.Length > 1 && input.ToString()[input.Length - 2] != '\x03')) //End of text, at the end of pos transaction
+            while (_serialPortStream.BytesToRead > 0 || (input.Length == 1 ? input[0] != '\x06' && input[0] != '\x15' : input.Length > 1 && input.ToString()[input.Length - 2] != '\x03')) //End of text, at the end of pos transaction
             {
                 length = _serialPortStream.Read(dataIn, 0, dataIn.Length);
                 input.Append(dataIn, 0, length);
