@@ -250,7 +250,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
 
             requestString.Append(ETX);
 
-            requestString.Append((char)CalculateMessageLRC(requestString.ToString()));
+            requestString.Append(Encoding.GetChars(new[] { CalculateMessageLRC(requestString.ToString()) })[0]);
 
             return requestString.ToString();
         }
@@ -413,7 +413,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
                 return true;
             }
 
-            var receivedMessageLRC = EcrMessage[EcrMessage.Length - 1];
+            var receivedMessageLRC = Encoding.GetBytes(EcrMessage.Substring(EcrMessage.Length - 1))[0];
             var calculatedMessageLRC = CalculateMessageLRC(EcrMessage.Substring(0, EcrMessage.Length - 1));
             return calculatedMessageLRC == receivedMessageLRC;
         }
