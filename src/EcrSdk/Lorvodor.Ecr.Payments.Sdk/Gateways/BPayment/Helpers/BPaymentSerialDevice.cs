@@ -254,7 +254,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
                 }
                 if (!timeout)
                 {
-                    return _responseQueue.Dequeue();
+                    lock (_responseQueue)
+                    {
+                        return _responseQueue.Dequeue();
+                    }
                 }
 
                 _logFactory?.Invoke(EcrSdkLogLevel.Debug, $"Ack response timeout {AcknowledgeTimeout}s retry {i}/{AcknowledgeRetryCount}");
@@ -323,7 +326,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
             }
 
             poruka.Append(ETX);
-            poruka.Append((char)this.CalculateMessageLRC(poruka.ToString()));
+            poruka.Append(this.Encoding.GetChars(new[] { this.CalculateMessageLRC(poruka.ToString()) })[0]);
 
             return poruka.ToString();
         }
