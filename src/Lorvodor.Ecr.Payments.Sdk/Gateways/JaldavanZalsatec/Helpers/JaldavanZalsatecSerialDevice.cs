@@ -244,7 +244,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
 
                 if (!timeout)
                 {
-                    return _responseQueue.Dequeue();
+                    lock (_responseQueue)
+                    {
+                        return _responseQueue.Dequeue();
+                    }
                 }
                 else
                 {
