@@ -172,7 +172,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 BuildTwoColumnRow(transaction.MaskedCardId, string.Format("{0} {1}", PaymentGatewayTransaction.ValidUntil, "**/**"));
                 var contactLessLogo = GetContactLessLogo();
-                if (contactLessLogo != null)
+                if (graphicsEnabled && contactLessLogo != null)
                     BuildImage(contactLessLogo);
 
                 BuildTextRow(typeOfSlip, FontType.Regular, RowStyle.X2);
@@ -213,7 +213,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     BuildNewLine();
                 }
 
-                if (transaction.DccAmount > 0)
+                if (transaction.DccAmount > 0 && !transaction.DccNote.IsNullOrEmpty())
                 {
                     BuildNewLine();
                     if (!transaction.DccNote.IsNullOrEmpty())
