@@ -176,7 +176,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 var logo = GetContactLessLogo();
 
-                if (logo != null)
+                if (enableGraphics && logo != null)
                 {
                     BuildImage(logo);
                 }
@@ -219,7 +219,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 }
 
                 // dcc message
-                if (trn.DccAmount > 0)
+                if (trn.DccAmount > 0 && !trn.DccNote.IsNullOrEmpty())
                 {
                     BuildNewLine();
 
