@@ -127,7 +127,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 //CL logo
                 var clLogo = GetContactLessLogo();
-                if (clLogo != null) BuildImage(clLogo);
+                if (enableGraphics && clLogo != null) BuildImage(clLogo);
 
 
                 if (paymentGatewayTransaction.TransactionType == PaymentGatewayTransactionType.Sale &&
