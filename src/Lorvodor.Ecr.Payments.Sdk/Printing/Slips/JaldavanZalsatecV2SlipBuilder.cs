@@ -156,7 +156,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 var contactLessLogo = GetContactLessLogo();
 
-                if (contactLessLogo != null)
+                if (printAsGraphics && contactLessLogo != null)
                 {
                     BuildImage(contactLessLogo);
                 }
