@@ -38,7 +38,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 }
 
                 // Append the lines of the slip text, right aligned
-                var lines = paymentGatewayTransaction.SlipText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                var lines = (paymentGatewayTransaction.SlipText ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in lines)
                 {
                     BuildTextRow(line, FontType.Regular, null, RowAlign.Right);
