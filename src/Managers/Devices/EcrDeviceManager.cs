@@ -155,7 +155,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
             }
 
             //handle that AuthorisationResponse message was not received
-            var authorisationResponse = (AuthorisationResponse)this._responseMessage;
+            var authorisationResponse = this._responseMessage as AuthorisationResponse;
 
             if (authorisationResponse == null)
             {
@@ -344,7 +344,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
                 throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
             }
 
-            var tAuthorisationResponse = (AuthorisationResponse)this._responseMessage;
+            var tAuthorisationResponse = this._responseMessage as AuthorisationResponse;
+
+            if (tAuthorisationResponse == null)
+            {
+                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
+            }
 
             var result = tAuthorisationResponse.FromECRAuthorizationResponse();
             result.AccountingDate = accountingDate;
@@ -398,7 +403,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
                 throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
             }
 
-            var tAuthorisationResponse = (AuthorisationResponse)this._responseMessage;
+            var tAuthorisationResponse = this._responseMessage as AuthorisationResponse;
+
+            if (tAuthorisationResponse == null)
+            {
+                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
+            }
 
             var result = tAuthorisationResponse.FromECRAuthorizationResponse();
             result.AccountingDate = accountingDate;
