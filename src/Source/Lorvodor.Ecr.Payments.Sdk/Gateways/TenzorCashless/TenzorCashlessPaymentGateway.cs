@@ -51,6 +51,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                     if (ok)
                     {
                         uiD = cardResponse.Response.UID.Value;
+                        ok = false;
                         var balanceResponse = GetCardBalance(conf, uiD.Value, ref ok, ref message);
                         if (ok)
                         {
@@ -101,6 +102,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                     else
                     {
                         message = $"Code: {cardResponse.Response.ErrorCode}, Const: {cardResponse.Response.ErrorConst}, Message: {cardResponse.Response.ErrorMessage}";
+                        saveOrderResult.Failed = true;
                     }
                 }
                 catch (Exception ex)
@@ -391,6 +393,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                     if (ok)
                     {
                         uiD = cardResponse.Response.UID.Value;
+                        ok = false;
                         var balanceResponse = GetCardBalance(conf, uiD.Value, ref ok, ref message);
                         if (ok)
                         {
