@@ -604,6 +604,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 						refundTransaction.AuthorizationCode      = refundTransaction.TransactionId;
 						refundTransaction.TransactionResultInfo = message;
 						refundTransaction.TransactionDisclaimer = message;
+						refundTransaction.TransactionResult     = PaymentGatewayResultCode.AuthorizationFailed;
 					}
 				}
 				else
