@@ -60,9 +60,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging
         public string CardDataSource { get; set; }
 
         [EcrField(Ordinal = 16)]
+        [JsonIgnore]
         public string CardNumber { get; set; }
 
         [EcrField(Ordinal = 17, FieldSeparatorMultiplier = 3)]
+        [JsonIgnore]
         public string ExpirationDate { get; set; }
 
         [EcrField(Ordinal = 20)]
@@ -111,6 +113,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging
         public string SPDHHostTotals { get; set; }
 
         [EcrField(Ordinal = 46)]
+        [JsonIgnore]
         public string PINBlock { get; set; }
 
         [EcrField(Ordinal = 47)]
