@@ -111,6 +111,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging
         /// Card number
         /// </summary>
         [EcrField(Ordinal = 15)]
+        [JsonIgnore]
         public string CardNumber { get; set; }
 
         /// <summary>
@@ -120,6 +121,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging
         /// AN,20
         /// </summary>
         [EcrField(Ordinal = 16, FieldSeparatorMultiplier = 3)]
+        [JsonIgnore]
         public string ExpirationDate { get; set; }
 
         /// <summary>
@@ -275,6 +277,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging
         /// AN16
         /// </summary>
         [EcrField(Ordinal = 32)]
+        [JsonIgnore]
         public string PINBlock { get; set; }
 
         /// <summary>
