@@ -104,7 +104,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
                                 configs.Add(new PosCustomConfiguration()
                                 {
                                     Name = key,
-                                    DateTimeValue = dt
+                                    DateTimeValue = dt,
+                                    StringValue = (string)val
                                 });
                             }
                             else if (IsBase64String(val.ToString()))
