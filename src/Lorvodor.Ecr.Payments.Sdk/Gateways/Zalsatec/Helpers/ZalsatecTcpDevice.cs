@@ -127,6 +127,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
             {
                 var size = _networkStream.Read(buffer, 0, BUFFER_SIZE);
 
+                if (size == 0)
+                {
+                    throw new IOException("Connection closed by the terminal before a final response was received.");
+                }
 
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
