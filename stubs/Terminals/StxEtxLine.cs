@@ -115,7 +115,7 @@ namespace Terminals
             var frame = new[] { (byte)STX }.Concat(payload).Concat(new[] { Lrc(payload) }).ToArray();
             for (int attempt = 1; attempt <= 3; attempt++)
             {
-                Thread.Sleep(150); // the SDK reads what has arrived at once: a frame must not follow its ACK in the same read
+                Thread.Sleep(150); // the terminal pauses between its ACK and its answer
                 Console.WriteLine("answer: " + Show(body));
                 Write(frame);
                 if (_input.TryTake(out var reply, 3000) && reply == ACK) return;

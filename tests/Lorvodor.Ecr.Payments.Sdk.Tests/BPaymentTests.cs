@@ -122,6 +122,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 var response = Assert.IsType<BPaymentResponse>(send.Result);
                 Assert.Equal(("000042", "1250", "2901", "AUTH42", "VISA", "Transakcija odobrena", "0", "RRN000000042"),
                     (response.TransactionNumber, response.TransactionAmount1, response.ExpirationDate, response.AuthorizationCode, response.CompanyName, response.DisplayMessage, response.SignatureLinePrintFlag, response.RRN));
+
+                var again = Task.Run(() => device.SendRequest(new BPaymentRequest("HR") { SequentialNumber = "6", TransactionType = "01", TransactionAmount1 = "1250" }, out _));
+                line.ReadFrame();
+                line.SendFrame(result, ackFirst: true);
+                Assert.Equal(ACK, line.ReadByte());
+                Assert.Equal("000042", Assert.IsType<BPaymentResponse>(again.Result).TransactionNumber);
             }
         }
     }

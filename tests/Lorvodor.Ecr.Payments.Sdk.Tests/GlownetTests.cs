@@ -70,7 +70,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 Assert.Equal(-8.40m, cancel.PaymentGatewayTransaction.Amount);
                 Assert.Equal(sale.TransactionGuid, cancel.PaymentGatewayTransaction.LinkedTransaction);
 
-                var again = Cancel(adapter, sale).PaymentGatewayTransaction;
+                var refused = Cancel(adapter, sale);
+                Assert.False(refused.Success);
+                var again = refused.PaymentGatewayTransaction;
                 Assert.Equal(PaymentGatewayResultCode.Error, again.TransactionResult);
                 Assert.Equal("ODBIJENO - Transakcija je već stornirana (-4)", again.TransactionResultInfo);
             }
@@ -103,6 +105,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 Assert.False(declined.Success);
                 Assert.Equal(3, declined.SaveOrderResult.PaymentGatewayResultCode);
                 Assert.Equal("ODBIJENO - Uređaj je odbio zahtjev jer je neispravan (-1)", declined.PaymentGatewayTransaction.TransactionResultInfo);
+                Assert.Equal(PaymentGatewayResultCode.Error, declined.PaymentGatewayTransaction.TransactionResult);
 
                 var timedOut = Pay(Adapter(), 5.97m, timeout: 1);
                 Assert.False(timedOut.Success);

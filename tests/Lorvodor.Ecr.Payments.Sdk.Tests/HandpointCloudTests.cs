@@ -42,6 +42,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 Assert.Equal(PaymentGatewayResultCode.Success, reversal.PaymentGatewayTransaction.TransactionResult);
                 Assert.Equal(PaymentGatewayTransactionType.Storno, reversal.PaymentGatewayTransaction.TransactionType);
                 Assert.Equal(-22.00m, reversal.PaymentGatewayTransaction.Amount);
+                Assert.Equal(paid.TransactionGuid, reversal.PaymentGatewayTransaction.LinkedTransaction);
 
                 var again = adapter.CancelTransaction(Cancel(paid, device, HandpointSettings(45010)));
                 Assert.Equal(PaymentGatewayResultCode.AuthorizationFailed, again.PaymentGatewayTransaction.TransactionResult);

@@ -109,6 +109,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 Assert.Equal("1250", response.TransactionAmount1);
                 Assert.Equal("AUTH42", response.AuthorizationCode);
                 Assert.Equal("MAESTRO", response.CompanyName);
+
+                var again = Task.Run(() => device.SendRequest(new JaldavanZalsatecRequest("HR") { SequentialNumber = "6", TransactionType = "01", TransactionAmount1 = "1250" }, out _));
+                line.ReadFrame();
+                line.SendFrame(result, ackFirst: true);
+                Assert.Equal(ACK, line.ReadByte());
+                Assert.Equal("000042", Assert.IsType<JaldavanZalsatecResponseB>(again.Result).TransactionNumber);
             }
         }
     }

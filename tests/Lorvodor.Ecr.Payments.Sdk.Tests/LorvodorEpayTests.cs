@@ -235,6 +235,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
 
             var error = (ErrorMessageResponse)probe.Parse(typeof(ErrorMessageResponse), "\x02" + "002|1|1001|Waiting confirm command|000007||||\x03");
             Assert.Equal(("002", "1", "1001", "000007", ""), (error.Identifier, error.TerminalId, error.EventType, error.InvoiceNumber, error.Amount));
+            Assert.Equal("0", ((TransactionConfirmResponse)probe.Parse(typeof(TransactionConfirmResponse), "\x02" + "031|1|0\x03")).ConfirmedFlag);
             var balance = (BalanceInquiryResponse)probe.Parse(typeof(BalanceInquiryResponse), "102|T|1|04A1|1550||10,9,5,-250,7|", true);
             Assert.Equal(("04A1", "1550", "", "10,9,5,-250,7"), (balance.CardNumber, balance.Balance, balance.EcrData, balance.Ledger));
 

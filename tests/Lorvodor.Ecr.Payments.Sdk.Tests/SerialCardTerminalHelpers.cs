@@ -82,11 +82,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
             _stream.Flush();
         }
 
-        public void SendFrame(string body, bool badLrc = false)
+        public void SendFrame(string body, bool badLrc = false, bool ackFirst = false)
         {
-            Thread.Sleep(150); // the SDK reads what has arrived at once: a frame must not follow an ACK in the same read
+            if (!ackFirst) Thread.Sleep(150); // lets the SDK read an ACK written before on its own
             var payload = Encoding.GetEncoding("iso-8859-1").GetBytes(body).Concat(new[] { ETX }).ToArray();
-            Write(new[] { STX }.Concat(payload).Concat(new[] { (byte)(Lrc(payload) ^ (badLrc ? 0x55 : 0)) }).ToArray());
+            Write((ackFirst ? new[] { ACK, STX } : new[] { STX }).Concat(payload).Concat(new[] { (byte)(Lrc(payload) ^ (badLrc ? 0x55 : 0)) }).ToArray());
         }
 
         private static byte Lrc(System.Collections.Generic.IEnumerable<byte> bytes) => bytes.Aggregate((byte)0, (lrc, b) => (byte)(lrc ^ b));

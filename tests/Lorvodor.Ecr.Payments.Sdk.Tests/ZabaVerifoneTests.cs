@@ -115,6 +115,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                     (verified.TransactionNumber, verified.TransactionAmount, verified.TransactionDateAndTime, verified.AuthorisationCode, verified.ReturnCodeRCOrStatusCode, verified.InformationalField));
                 Assert.Equal(ACK, unverifiedReply);
                 Assert.Equal("MC=MASTERCARD", unverified.CardName);
+
+                using (var device = new ZabaVerifoneSerialDevice(56, false, null, false))
+                {
+                    device.Open();
+                    var send = Task.Run(() => device.SendRequest(new ZabaVerifoneRequest { TransactionType = "1", TransactionAmount = "1250", ECRID = "1", ECRTransactionId = "6" }, out _));
+                    line.ReadFrame();
+                    line.SendFrame(result, ackFirst: true);
+                    Assert.Equal(ACK, line.ReadByte());
+                    Assert.Equal("000042", ((ZabaVerifoneResponse)send.Result).TransactionNumber);
+                }
             }
         }
     }
