@@ -21,7 +21,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS.Helpers
             return "?" + string.Join("&", pairs);
         }
 
-        public Response<R> RequestGet<R>(string endpoint, string remoteMethod, string apiKey, int requesTimeoutSec, Dictionary<string, string> parameters, EcrSdkLogFactory logger)
+        public Response<R> RequestGet<R>(string endpoint, string remoteMethod, string apiKey, int requestTimeoutMs, Dictionary<string, string> parameters, EcrSdkLogFactory logger)
         {
             string url = endpoint + remoteMethod + BuildQuerystring(parameters);
 
@@ -30,7 +30,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS.Helpers
                 var httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
                 httpWebRequest.ContentType = "application/json";
                 httpWebRequest.Method = "GET";
-                httpWebRequest.Timeout = requesTimeoutSec;
+                httpWebRequest.Timeout = requestTimeoutMs;
                 httpWebRequest.KeepAlive = true;
                 httpWebRequest.ServicePoint.Expect100Continue = false;
                 httpWebRequest.Headers.Add("ApiKey", apiKey);
@@ -72,7 +72,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS.Helpers
             }
         }
 
-        public Response<R> RequestPost<R, B>(string endpoint, string remoteMethod, string apiKey, int requesTimeoutSec, B requestEntity, EcrSdkLogFactory logger)
+        public Response<R> RequestPost<R, B>(string endpoint, string remoteMethod, string apiKey, int requestTimeoutMs, B requestEntity, EcrSdkLogFactory logger)
         {
             string url = endpoint + remoteMethod;
 
@@ -81,7 +81,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS.Helpers
                 var httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
                 httpWebRequest.ContentType = "application/json";
                 httpWebRequest.Method = "POST";
-                httpWebRequest.Timeout = requesTimeoutSec;
+                httpWebRequest.Timeout = requestTimeoutMs;
                 httpWebRequest.KeepAlive = true;
                 httpWebRequest.ServicePoint.Expect100Continue = false;
                 httpWebRequest.Headers.Add("ApiKey", apiKey);
