@@ -22,7 +22,7 @@ static class Ecr
         else { config.InterfaceType = Lorvodor.Ecr.Payments.Sdk.Enums.PaymentGatewayInterfaceType.Serial; config.SerialConfiguration = new DeviceSerialConfiguration(int.Parse(device[1]), false, 8, 9600, false); }
         var configs = settings.Where(s => !new[] { "seq", "cashier", "password" }.Contains(s.Key)).Select(s => decimal.TryParse(s.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d)
             ? new PosCustomConfiguration { Name = s.Key, DecimalValue = d } : new PosCustomConfiguration { Name = s.Key, StringValue = s.Value }).ToArray();
-        int seq = settings.TryGetValue("seq", out var s1) ? int.Parse(s1) : 1;
+        int seq = settings.TryGetValue("seq", out var seqText) ? int.Parse(seqText) : 1;
         var pos = new POS { Id = 1, Name = "POS 1" };
         using (var manager = new EcrDeviceManager(config, configs, (level, message, data, exception) => Console.WriteLine($"log {level}: {message}")))
         {

@@ -16,7 +16,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 
-// The HTTP payment services (issue 8), as the POS uses them:
+// The HTTP payment services (HandpointCloud, KEKS, VnePaymentMachine, Settle, Student m-Zaba), as the POS uses them:
 //   PosExample http <HandpointCloud|KEKS|VnePaymentMachine> <pay|cancel> [amount] [HOST:PORT] [cashier=X] [password=API-KEY] [tip=JSON] [trust=CERT.cer] [Key=Value ...]
 //     a card/cash payment or its reversal through ComPaymentGatewayAdapter with the device's cashier/API key, an order with one item,
 //     the tip offer and, for the VNE machine at HOST:PORT, trust in its certificate file; pay saves last-transaction.json.

@@ -53,7 +53,7 @@ static class Program
         var device = Device(type, rest.Length > 1 ? rest[1] : "dll");
         var configs = settings.Where(s => s.Key != "country" && s.Key != "seq" && s.Key != "uid" && s.Key != "tip").Select(s => decimal.TryParse(s.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d)
             ? new PosCustomConfiguration { Name = s.Key, DecimalValue = d } : new PosCustomConfiguration { Name = s.Key, StringValue = s.Value }).ToArray();
-        int seq = settings.TryGetValue("seq", out var s1) ? int.Parse(s1) : 1;
+        int seq = settings.TryGetValue("seq", out var seqText) ? int.Parse(seqText) : 1;
         var pos = new POS { Id = 1, Name = "POS 1" };
         var extraInfo = new PaymentGatewayExtraInfo { Uid = settings.TryGetValue("uid", out var uid) ? uid : null,
             ForcedTipAmount = settings.TryGetValue("tip", out var tip) ? decimal.Parse(tip, System.Globalization.CultureInfo.InvariantCulture) : (decimal?)null };

@@ -358,10 +358,10 @@ namespace Terminals
             return string.Join("|", r.Select(v => v ?? "")) + "|";
         }
 
-        List<string> OfflineCashless(string terminalName, string code, string eventKey, string[] f)
+        List<string> OfflineCashless(string tid, string code, string eventKey, string[] f)
         {
             string Field(int i) => i < f.Length ? f[i] : "";
-            var messages = new List<string> { Message("062", terminalName, "8", "5") };
+            var messages = new List<string> { Message("062", tid, "8", "5") };
             if (!_offlineCards.TryGetValue(Card, out var card)) _offlineCards[Card] = card = new CashlessCard { EventKey = eventKey };
             var result = card.EventKey == eventKey ? "1" : "0";
             var balance = card.Balance;
@@ -383,8 +383,8 @@ namespace Terminals
             }
             var ledger = string.Join(";", card.Ledger.Take(10));
             messages.Add(code == "102"
-                ? Message("102", terminalName, result, Card, balance.ToString(), card.EcrData, ledger)
-                : Message("103", terminalName, result, Card, balance.ToString(), card.EcrData, ledger, Field(9)));
+                ? Message("102", tid, result, Card, balance.ToString(), card.EcrData, ledger)
+                : Message("103", tid, result, Card, balance.ToString(), card.EcrData, ledger, Field(9)));
             return messages;
         }
 

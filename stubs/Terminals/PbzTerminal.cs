@@ -21,7 +21,7 @@ namespace Terminals
         const char FS = (char)0x1C, RS = (char)0x1E;
         static readonly Encoding Latin2 = Encoding.GetEncoding("iso-8859-2");
 
-        private readonly Stream _port, _output;
+        private readonly Stream _input, _output;
         private readonly Dictionary<string, string> _sales = new Dictionary<string, string>();
         private int _invoice;
         private volatile bool _stopped;
@@ -41,7 +41,7 @@ namespace Terminals
         // Separate streams for reading and writing: Mono's read/write FileStream on a tty writes back read-ahead bytes.
         private PbzTerminal(string tty)
         {
-            _port = new FileStream(tty, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            _input = new FileStream(tty, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
             _output = new FileStream(tty, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             new Thread(Serve) { IsBackground = true }.Start();
         }
@@ -52,16 +52,16 @@ namespace Terminals
             {
                 while (!_stopped)
                 {
-                    if (_port.ReadByte() != STX) continue;
+                    if (_input.ReadByte() != STX) continue;
                     var body = new List<byte>();
                     int b;
-                    while ((b = _port.ReadByte()) != ETX)
+                    while ((b = _input.ReadByte()) != ETX)
                     {
                         if (b < 0) return;
                         body.Add((byte)b);
                     }
                     body.Add(ETX);
-                    if (_port.ReadByte() != Lrc(body)) { Send(new[] { NAK }); continue; }
+                    if (_input.ReadByte() != Lrc(body)) { Send(new[] { NAK }); continue; }
                     Send(new[] { ACK });
                     var request = Latin2.GetString(body.ToArray(), 0, body.Count - 1);
                     var corrupt = request.Contains(FS + "A") && Field(request, "A").EndsWith("97");
@@ -73,7 +73,7 @@ namespace Terminals
                         var sent = corrupt && attempt == 0 ? Frame(answer.Replace(FS + "J000", FS + "J076")) : reply;
                         if (sent != reply) sent[sent.Length - 1] = reply[reply.Length - 1];
                         Send(sent);
-                        if (_port.ReadByte() == ACK) break;
+                        if (_input.ReadByte() == ACK) break;
                     }
                 }
             }
@@ -128,7 +128,7 @@ namespace Terminals
         public void Dispose()
         {
             _stopped = true;
-            _port.Dispose();
+            _input.Dispose();
             _output.Dispose();
         }
     }

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Tests
 {
-    /// <summary>mStart ECR (issue 11): EcrDeviceManager against the mstart stand-in terminal; ports 48000-48099, COM81-89.</summary>
+    /// <summary>mStart ECR: EcrDeviceManager against the mstart stand-in terminal; ports 48000-48099, COM81-89.</summary>
     public class EcrDeviceManagerTests
     {
         private static readonly POS Pos = new POS { Id = 1, Name = "POS 1" };

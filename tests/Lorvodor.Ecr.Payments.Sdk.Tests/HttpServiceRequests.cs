@@ -7,7 +7,7 @@ using Lorvodor.Ecr.Payments.Sdk.Enums;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Tests
 {
-    /// <summary>COM requests as the POS builds them for the HTTP payment services (issue 8 tests).</summary>
+    /// <summary>COM requests as the POS builds them for the tests of the HTTP payment services (HandpointCloud, KEKS, VnePaymentMachine).</summary>
     static class HttpServiceRequests
     {
         public static ComPaymentGatewayAdapter Adapter(PaymentGatewayType type)

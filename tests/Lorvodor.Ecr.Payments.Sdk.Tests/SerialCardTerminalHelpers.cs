@@ -67,13 +67,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
         /// <summary>Reads one frame: the STX characters that lead it, its body, and whether its LRC is right.</summary>
         public (int leadingStx, string body, bool lrcOk) ReadFrame()
         {
-            int stx = 0;
+            int leadingStx = 0;
             byte b;
-            while ((b = ReadByte()) == STX) stx++;
+            while ((b = ReadByte()) == STX) leadingStx++;
             var body = new MemoryStream();
             for (; b != ETX; b = ReadByte()) body.WriteByte(b);
             var lrc = ReadByte();
-            return (stx, Encoding.GetEncoding("iso-8859-1").GetString(body.ToArray()), Lrc(body.ToArray().Concat(new[] { ETX })) == lrc);
+            return (leadingStx, Encoding.GetEncoding("iso-8859-1").GetString(body.ToArray()), Lrc(body.ToArray().Concat(new[] { ETX })) == lrc);
         }
 
         public void Write(params byte[] bytes)

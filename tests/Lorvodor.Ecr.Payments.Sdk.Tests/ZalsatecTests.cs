@@ -17,7 +17,7 @@ using EcrDeviceEventType = Lorvodor.Ecr.Payments.Sdk.Com.Models.EcrDeviceEventTy
 
 namespace Lorvodor.Ecr.Payments.Sdk.Tests
 {
-    /// <summary>The Zalsatec family (issue 4) against the stand-in terminal on 127.0.0.1:41010 and serial port 41.</summary>
+    /// <summary>The Zalsatec family (ZalsatecZaba, ZalsatecPoba, ZalsatecNLB, ZalsatecIKB, JaldavanZalsatecV2) against the stand-in terminal on 127.0.0.1:41010 and serial port 41.</summary>
     public class ZalsatecTests : IClassFixture<ZalsatecTests.TcpTerminal>
     {
         const int Port = 41010;
