@@ -14,17 +14,17 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
     {
         public static string SignContent(string content, string PrivateKeyPem)
         {
-            var responseHash = new byte[0];
+            var signature = new byte[0];
             using (var hasher = SHA256.Create())
             {
                 using (var rsa = GetRSAProviderFromPem(PrivateKeyPem))
                 {
-                    var x = new RSAPKCS1SignatureFormatter(rsa);
-                    x.SetHashAlgorithm("SHA256");
-                    responseHash = x.CreateSignature(hasher.ComputeHash(Encoding.UTF8.GetBytes(content)));
+                    var signatureFormatter = new RSAPKCS1SignatureFormatter(rsa);
+                    signatureFormatter.SetHashAlgorithm("SHA256");
+                    signature = signatureFormatter.CreateSignature(hasher.ComputeHash(Encoding.UTF8.GetBytes(content)));
                 }
             }
-            return Convert.ToBase64String(responseHash);
+            return Convert.ToBase64String(signature);
         }
 
 
@@ -63,14 +63,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
             Func<RSACryptoServiceProvider, RsaKeyParameters, RSACryptoServiceProvider> getpublickey = (rcsp, rkp) =>
             {
                 RSAParameters rsaparams = DotNetUtilities.ToRSAParameters(rkp);
-                rcsp.ImportParameters((RSAParameters)rsaparams);
+                rcsp.ImportParameters(rsaparams);
                 return rsaKey;
             };
 
             Func<RSACryptoServiceProvider, RsaPrivateCrtKeyParameters, RSACryptoServiceProvider> getprivatekey = (rcsp, rkp) =>
             {
                 RSAParameters rsaparams = DotNetUtilities.ToRSAParameters(rkp);
-                rcsp.ImportParameters((RSAParameters)rsaparams);
+                rcsp.ImportParameters(rsaparams);
                 return rsaKey;
             };
 

@@ -103,13 +103,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
         {
             if (response != null)
             {
-                var adminInfo = response.CommandResponse == CommandResponseField.Success;
+                var isSuccess = response.CommandResponse == CommandResponseField.Success;
                 var commandResponse = "|CommandResponse:" + Enum.GetName(typeof(CommandResponseField), response.CommandResponse);
                 return new PaymentGatewayTransaction
                 {                   
                     AuthorizationProvider = PaymentGatewayType.ECR,
                     TransactionResultInfo = Enum.GetName(typeof(TransactionFlagField), response.CommandType) + commandResponse,
-                    TransactionResult = adminInfo ? PaymentGatewayResultCode.Success : PaymentGatewayResultCode.AuthorizationFailed,                    
+                    TransactionResult = isSuccess ? PaymentGatewayResultCode.Success : PaymentGatewayResultCode.AuthorizationFailed,                    
                 };            
             }
             else

@@ -186,11 +186,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
             var readingPosition = 0;
             foreach (var p in properties.Where(x => x.Attribute.Identifier == null))
             {
-                string tmp;
+                string fieldValue;
                 if (!p.Attribute.UseFieldSeparator)
                 {
-                    tmp = ecrTransactionString.Substring(readingPosition, Math.Min(p.Attribute.Length, ecrTransactionString.Length - readingPosition));
-                    readingPosition += tmp.Length;
+                    fieldValue = ecrTransactionString.Substring(readingPosition, Math.Min(p.Attribute.Length, ecrTransactionString.Length - readingPosition));
+                    readingPosition += fieldValue.Length;
                 }
                 else
                 {
@@ -200,10 +200,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
                     {
                         end = ecrTransactionString.Length;
                     }
-                    tmp = ecrTransactionString.Substring(readingPosition, end - readingPosition);
+                    fieldValue = ecrTransactionString.Substring(readingPosition, end - readingPosition);
                     readingPosition = Math.Min(ecrTransactionString.Length, end + fieldSeparator.Length);
                 }
-                p.PropertyInfo.SetValue(result, tmp, null);
+                p.PropertyInfo.SetValue(result, fieldValue, null);
             }
 
             var identified = properties.Where(x => x.Attribute.Identifier != null).ToArray();

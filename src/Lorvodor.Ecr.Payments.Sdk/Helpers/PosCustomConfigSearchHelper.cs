@@ -77,16 +77,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Helpers
         {
             try
             {
-                var o = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
+                var configValues = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
 
-                if (o != null)
+                if (configValues != null)
                 {
                     List<PosCustomConfiguration> configs = new List<PosCustomConfiguration>();
 
-                    foreach (var ConfigName in o)
+                    foreach (var entry in configValues)
                     {
-                        var key = ConfigName.Key;
-                        var val = ConfigName.Value;
+                        var key = entry.Key;
+                        var val = entry.Value;
 
                         if (val == null)
                         {

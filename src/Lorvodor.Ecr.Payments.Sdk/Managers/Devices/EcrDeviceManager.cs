@@ -155,14 +155,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
             }
 
             //handle that AuthorisationResponse message was not received
-            var authorisationResponse = this._responseMessage as AuthorisationResponse;
+            var response = this._responseMessage as AuthorisationResponse;
 
-            if (authorisationResponse == null)
+            if (response == null)
             {
                 throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
             }
-
-            var response = (AuthorisationResponse)authorisationResponse;
 
             var result = response.FromECRAuthorizationResponse();
 
@@ -488,9 +486,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
                 throw new Exception(error.DisplayMessage ?? "ECR fatal error");
             }
 
-            var logonResponse = (AdministrativeResponse)this._responseMessage;
-
-            return logonResponse;
+            return (AdministrativeResponse)this._responseMessage;
         }
 
         public AdministrativeResponse ResetTerminal(int sequenceNumber)
@@ -509,9 +505,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
                 throw new Exception(error.DisplayMessage ?? "ECR fatal error");
             }
 
-            var resetResponse = (AdministrativeResponse)this._responseMessage;
-
-            return resetResponse;
+            return (AdministrativeResponse)this._responseMessage;
         }
 
         public void SendMessage(E2PMessage message)

@@ -122,14 +122,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 				if (!string.IsNullOrEmpty(transaction.TransactionDisclaimer))
 				{
 					BuildNewLine();
-					var cust = transaction.TransactionDisclaimer.Trim();
-					if (cust.Length > 20)
+					var transactionDisclaimer = transaction.TransactionDisclaimer.Trim();
+					if (transactionDisclaimer.Length > 20)
 					{
-						BuildTextRow(cust, FontType.Regular);
+						BuildTextRow(transactionDisclaimer, FontType.Regular);
 					}
 					else
 					{
-						BuildTextRow(cust, FontType.Regular, RowStyle.X2);
+						BuildTextRow(transactionDisclaimer, FontType.Regular, RowStyle.X2);
 					}
 
 					BuildNewLine();

@@ -423,7 +423,7 @@ public class GenericSlipBuilder : SlipBuilderBase
 
     private bool IsSlipPrintDisabled(Lorvodor.Ecr.Payments.Sdk.Models.PaymentGatewayTransaction pgTransaction)
     {
-        var isSlipPrintDisabledForProvider1 = pgTransaction.AuthorizationProvider == PaymentGatewayType.Glownet &&
+        var isSlipPrintDisabledForGlownet = pgTransaction.AuthorizationProvider == PaymentGatewayType.Glownet &&
             pgTransaction.TransactionType != PaymentGatewayTransactionType.TopUpAdd &&
             pgTransaction.TransactionType != PaymentGatewayTransactionType.TopUpStorno;
 
@@ -432,7 +432,7 @@ public class GenericSlipBuilder : SlipBuilderBase
             return true;
         }
 
-        if (isSlipPrintDisabledForProvider1)
+        if (isSlipPrintDisabledForGlownet)
         {
             return true;
         }

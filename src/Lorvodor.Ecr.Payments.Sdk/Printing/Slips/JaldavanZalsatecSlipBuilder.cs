@@ -109,14 +109,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     BuildNewLine();
 
-                    var custom = paymentGatewayTransaction.TransactionDisclaimer.Trim();
-                    if (custom.Length > 20)
+                    var transactionDisclaimer = paymentGatewayTransaction.TransactionDisclaimer.Trim();
+                    if (transactionDisclaimer.Length > 20)
                     {
-                        BuildTextRow(custom);
+                        BuildTextRow(transactionDisclaimer);
                     }
                     else
                     {
-                        BuildTextRow(custom, FontType.Regular, RowStyle.X2);
+                        BuildTextRow(transactionDisclaimer, FontType.Regular, RowStyle.X2);
                     }
 
                     BuildNewLine();

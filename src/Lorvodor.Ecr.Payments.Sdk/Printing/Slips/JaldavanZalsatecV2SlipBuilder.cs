@@ -48,10 +48,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 var printAsGraphics = request.EnableGraphics;
                 var printerConfigurationType = request.PrinterConfigurationType;
 
-                var hexPixTag = String.Empty;
-                String applicationProfileName = "";
+                var aid = String.Empty;
+                String applicationPreferredName = "";
                 String paymentTypeIndicatorSummary = "";
-                var language = String.Empty;
+                var cvmResults = String.Empty;
                 var hextvr = String.Empty;
                 var hextsi = String.Empty;
                 var ARQC = String.Empty;
@@ -65,7 +65,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     int numberOfInstallments;
                     if (int.TryParse(zalsatecResponse.InstallmentsNumber, out numberOfInstallments) && numberOfInstallments > 0)
                     {
-                        numberOfKrediInstallments = (int?)numberOfInstallments;
+                        numberOfKrediInstallments = numberOfInstallments;
                     }
 
                     try
@@ -83,13 +83,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                             var tlv_ARQC = tlvs.FirstOrDefault(x => x.HexTag == "9F26");
                             var tlv_cryptoInformationData = tlvs.FirstOrDefault(x => x.HexTag == "9F27");
                             if (tlv_application_identifier != null)
-                                hexPixTag = tlv_application_identifier.HexValue;
+                                aid = tlv_application_identifier.HexValue;
                             if (tlv_applicationPreferredName != null)
-                                applicationProfileName = tlv_applicationPreferredName.StringValue;
+                                applicationPreferredName = tlv_applicationPreferredName.StringValue;
                             if (tlv_terminaVerificationResults != null)
                                 hextvr = tlv_terminaVerificationResults.HexValue;
                             if (tlv_cardholderVerificationMethodResults != null)
-                                language = tlv_cardholderVerificationMethodResults.HexValue;
+                                cvmResults = tlv_cardholderVerificationMethodResults.HexValue;
                             if (tlv_transactionStateInformation != null)
                                 hextsi = tlv_transactionStateInformation.HexValue;
                             if (tlv_ARQC != null)
@@ -142,9 +142,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 // Card info row
                 BuildTwoColumnRow(paymentGatewayTransaction.CardCompanyName, paymentTypeIndicatorSummary);
 
-                if (!string.IsNullOrEmpty(hexPixTag) || !string.IsNullOrEmpty(applicationProfileName))
+                if (!string.IsNullOrEmpty(aid) || !string.IsNullOrEmpty(applicationPreferredName))
                 {
-                    BuildTwoColumnRow(string.Format("AID {0}", hexPixTag), string.Format("APN {0}", applicationProfileName));
+                    BuildTwoColumnRow(string.Format("AID {0}", aid), string.Format("APN {0}", applicationPreferredName));
                 }
 
                 if (!String.IsNullOrEmpty(hextvr) || !String.IsNullOrEmpty(hextsi))

@@ -168,10 +168,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 BuildTextRow($"{Resources.PaymentGatewayTransaction.AuthorizationCodeCaps}: {transaction.AuthorizationCode}",
                     FontType.Regular, null, RowAlign.Left);
 
-                int transactionCurrencyShortcut;
-                int.TryParse(transaction.IsDCC, out transactionCurrencyShortcut);
+                int isDcc;
+                int.TryParse(transaction.IsDCC, out isDcc);
 
-                if (transactionCurrencyShortcut == 1)
+                if (isDcc == 1)
                 {
                     BuildNewLine();
 

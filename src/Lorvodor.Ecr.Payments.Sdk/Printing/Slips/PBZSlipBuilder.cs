@@ -29,7 +29,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 var txn = request.PaymentGatewayTransaction;
                 var isCopy = request.IsCopy;
                 var enableGraphics = request.EnableGraphics;
-                var trm = request.PrinterConfigurationType;
+                var printerConfigurationType = request.PrinterConfigurationType;
 
                 var ecrTransaction = txn.DeserializeCardExtraInfo<EcrTransaction>();
 
@@ -122,7 +122,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     if (txn.TransactionResult == PaymentGatewayResultCode.Success)
                     {
-                        BuildSlipFooter(txn, trm, isCopy);
+                        BuildSlipFooter(txn, printerConfigurationType, isCopy);
                     }
                 }
 

@@ -27,7 +27,6 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 var txn = request.PaymentGatewayTransaction;
                 var isCopy = request.IsCopy;
                 var enableGraphics = request.EnableGraphics;
-                var trm = request.PrinterConfigurationType;
 
                 BuildSlipTitle(txn);
 
@@ -110,15 +109,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
         private byte[] GetLogo()
         {
-            var mic = System.Reflection.Assembly.GetAssembly(typeof(SlipBuilderBase))
+            var stream = System.Reflection.Assembly.GetAssembly(typeof(SlipBuilderBase))
                 .GetManifestResourceStream("Lorvodor.Ecr.Payments.Sdk.Resources.Images.settle.bmp");
 
             byte[] data;
-            if (mic != null)
+            if (stream != null)
             {
                 using (var ms = new System.IO.MemoryStream())
                 {
-                    mic.CopyTo(ms);
+                    stream.CopyTo(ms);
                     ms.Position = 0;
                     data = ms.ToArray();
                 }

@@ -26,7 +26,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 var txn = request.PaymentGatewayTransaction;
                 var isCopy = request.IsCopy;
                 var enableGraphics = request.EnableGraphics;
-                var trm = request.PrinterConfigurationType;
+                var printerConfigurationType = request.PrinterConfigurationType;
 
                 BuildSlipTitle(txn);
 
@@ -71,7 +71,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (CountryCode != "SLO")
                 {
-                    BuildSlipFooter(txn, trm, isCopy);
+                    BuildSlipFooter(txn, printerConfigurationType, isCopy);
                 }
 
                 BuildDashRow();

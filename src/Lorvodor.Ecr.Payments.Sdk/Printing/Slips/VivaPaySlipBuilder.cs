@@ -73,12 +73,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 {
                     if (model.TipAmount != null && model.TipAmount > 0)
                     {
-                        var azn = CountrySettingsFactory.GetCountrySettings(CountryCode).GetValute(model.DateTime);
                         BuildCenteredTextRow(Printing.BillLabel);
-                        BuildCenteredTextRow($"{(model.Amount - model.TipAmount):0.00} {azn}");
+                        BuildCenteredTextRow($"{(model.Amount - model.TipAmount):0.00} {currency}");
                         BuildNewLine();
                         BuildCenteredTextRow(Printing.TipLabel);
-                        BuildCenteredTextRow($"{model.TipAmount:0.00} {azn}");
+                        BuildCenteredTextRow($"{model.TipAmount:0.00} {currency}");
                         BuildNewLine();
                     }
 

@@ -38,7 +38,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                     rowLength = request.RowLength;
                 }
 
-                bool isSmall = request.SlipRecipientType == SlipRecipientType.Merchant;
+                bool isForMerchant = request.SlipRecipientType == SlipRecipientType.Merchant;
 
                 BuildSlipTitle(transaction);
 
@@ -65,7 +65,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 Shopinfo shopInfo = json.shopInfo;
                                 Additionaldata additionalData = json.additionalData;
 
-                                if (json.ShouldPrintElement("shopInfo", isSmall))
+                                if (json.ShouldPrintElement("shopInfo", isForMerchant))
                                 {
                                     if (shopInfo != null)
                                     {
@@ -108,19 +108,19 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                     }
                                 }
 
-                                if (json.ShouldPrintElement("timestamp", isSmall))
+                                if (json.ShouldPrintElement("timestamp", isForMerchant))
                                 {
                                     BuildTextRow($"{transaction.DateTime:dd.MM.yyyy. HH:mm:ss}", FontType.Regular,
                                         rowAlign: RowAlign.Left);
                                 }
 
-                                if (json.ShouldPrintElement("brandName", isSmall))
+                                if (json.ShouldPrintElement("brandName", isForMerchant))
                                 {
                                     BuildTextRow(transactionResponse.applicationLabel, FontType.Regular,
                                         rowAlign: RowAlign.Left);
                                 }
 
-                                if (json.ShouldPrintElement("maskedPan", isSmall))
+                                if (json.ShouldPrintElement("maskedPan", isForMerchant))
                                 {
                                     BuildTextRow(json.maskedPan, FontType.Regular,
                                         rowAlign: RowAlign.Left);
@@ -128,7 +128,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                                 if (transaction.TransactionType == PaymentGatewayTransactionType.Sale)
                                 {
-                                    if (json.ShouldPrintElement("tipAmount", isSmall))
+                                    if (json.ShouldPrintElement("tipAmount", isForMerchant))
                                     {
                                         if (transaction.TipAmount != null && transaction.TipAmount != 0)
                                         {
@@ -142,13 +142,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                         }
                                     }
 
-                                    if (json.ShouldPrintElement("amount", isSmall))
+                                    if (json.ShouldPrintElement("amount", isForMerchant))
                                     {
                                         BuildTwoColumnRow($"{PaymentGatewayTransaction.TotalAmount}:",
                                             $"{transaction.Currency} {string.Format("{0:0.00}", transaction.Amount)}");
                                     }
 
-                                    if (json.ShouldPrintElement("dcc", isSmall))
+                                    if (json.ShouldPrintElement("dcc", isForMerchant))
                                     {
                                         int isDcc;
                                         int.TryParse(transaction.IsDCC, out isDcc);
@@ -168,7 +168,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 }
                                 else
                                 {
-                                    if (json.ShouldPrintElement("amount", isSmall))
+                                    if (json.ShouldPrintElement("amount", isForMerchant))
                                     {
                                         BuildTwoColumnRow($"{transaction.Currency}", $"{string.Format("{0:0.00}", transaction.Amount)}");
                                     }
@@ -176,22 +176,22 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 BuildTextRow($"{PaymentGatewayTransaction.TransactionDetails}:", FontType.Regular,
                                     rowAlign: RowAlign.Left);
 
-                                if (json.ShouldPrintElement("transactionStatus", isSmall) && additionalData != null)
+                                if (json.ShouldPrintElement("transactionStatus", isForMerchant) && additionalData != null)
                                 {
                                     BuildTwoColumnRow("Status:", additionalData.transactionStatus);
                                 }
 
-                                if (json.ShouldPrintElement("authorizationCode", isSmall))
+                                if (json.ShouldPrintElement("authorizationCode", isForMerchant))
                                 {
                                     BuildTwoColumnRow($"{PaymentGatewayTransaction.AuthorizationCodeLong}:", json.authorizationCode);
                                 }
 
-                                if (json.ShouldPrintElement("applicationCryptogram", isSmall) && additionalData != null && additionalData.cid != null)
+                                if (json.ShouldPrintElement("applicationCryptogram", isForMerchant) && additionalData != null && additionalData.cid != null)
                                 {
                                     BuildTwoColumnRow($"{additionalData.cid}:", additionalData.applicationCryptogram);
                                 }
 
-                                if (json.ShouldPrintElement("applicationIdentifier", isSmall))
+                                if (json.ShouldPrintElement("applicationIdentifier", isForMerchant))
                                 {
                                     BuildTwoColumnRow($"AID:", json.applicationIdentifier);
                                 }
@@ -207,12 +207,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                     BuildTwoColumnRow($"{PaymentGatewayTransaction.CardDataInput}:", cardDataInput);
                                 }
 
-                                if (json.ShouldPrintElement("cardExpiration", isSmall))
+                                if (json.ShouldPrintElement("cardExpiration", isForMerchant))
                                 {
                                     BuildTwoColumnRow($"{PaymentGatewayTransaction.CardExpiryDate}:", json.cardExpiration);
                                 }
 
-                                if (json.ShouldPrintElement("transactionType", isSmall))
+                                if (json.ShouldPrintElement("transactionType", isForMerchant))
                                 {
                                     if (transaction.TransactionType == PaymentGatewayTransactionType.Sale)
                                     {
@@ -229,14 +229,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                                 }
 
-                                if (json.ShouldPrintElement("terminalIdentifier", isSmall))
+                                if (json.ShouldPrintElement("terminalIdentifier", isForMerchant))
                                 {
                                     BuildTwoColumnRow($"POS ID:", json.terminalIdentifier);
                                 }
 
                                 BuildTwoColumnRow($"MID:", transactionResponse.merchantIdentifier);
 
-                                if (json.ShouldPrintElement("reference", isSmall))
+                                if (json.ShouldPrintElement("reference", isForMerchant))
                                 {
                                     string reference = "(-)";
 
@@ -248,7 +248,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                     BuildTwoColumnRow($"{PaymentGatewayTransaction.Reference}:", reference);
                                 }
 
-                                if (json.ShouldPrintElement("brandName", isSmall) &&
+                                if (json.ShouldPrintElement("brandName", isForMerchant) &&
                                     !transactionResponse.brandName.IsNullOrEmpty())
                                 {
                                     string brandName = transactionResponse.brandName.Replace("WPI_BRAND_NAME_", "");

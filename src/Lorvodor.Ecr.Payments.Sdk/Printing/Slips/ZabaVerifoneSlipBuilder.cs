@@ -37,14 +37,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 var transaction = request.PaymentGatewayTransaction;
                 var isCopy = request.IsCopy;
 
-                var posconControlString = "";
+                var applicationId = "";
 
-                ZabaVerifoneResponse iccData = transaction.DeserializeCardExtraInfo<ZabaVerifoneResponse>();
-				if (iccData != null)
+                ZabaVerifoneResponse zabaVerifoneResponse = transaction.DeserializeCardExtraInfo<ZabaVerifoneResponse>();
+				if (zabaVerifoneResponse != null)
 				{
 					try
 					{
-						var tlvs = iccData.EMVData.IsNullOrEmpty() ? null : Tlv.ParseTlv(iccData.EMVData);
+						var tlvs = zabaVerifoneResponse.EMVData.IsNullOrEmpty() ? null : Tlv.ParseTlv(zabaVerifoneResponse.EMVData);
 						if (tlvs != null && tlvs.Count > 0)
 						{
 							Tlv AID = tlvs.FirstOrDefault(x => { return x.HexTag == "9F06"; });
@@ -54,7 +54,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
 							if (AID != null) //AID is mandatory for each card
 							{
-								posconControlString = AID.HexValue;
+								applicationId = AID.HexValue;
 							}
 						}
 					}
@@ -65,19 +65,19 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 					}
 				}
 
-                string posText = string.Empty;
+                string entryMode = string.Empty;
 
                 if (transaction.CardDataSource == PaymentGatewayCardDataSource.Contactless)
                 {
-                    posText = "(CL)";
+                    entryMode = "(CL)";
                 }
                 else if (transaction.CardDataSource == PaymentGatewayCardDataSource.SmartCard)
                 {
-                    posText = "(C)";
+                    entryMode = "(C)";
                 }
                 else if (transaction.CardDataSource == PaymentGatewayCardDataSource.MagneticStripe)
                 {
-                    posText = "(D)";
+                    entryMode = "(D)";
                 }
                                 
                 BuildSlipTitle(transaction);
@@ -99,11 +99,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 BuildNewLine();
 
-                BuildTextRow(posconControlString, FontType.Regular, rowAlign: RowAlign.Right);
+                BuildTextRow(applicationId, FontType.Regular, rowAlign: RowAlign.Right);
 
                 BuildTwoColumnRow(transaction.CardCompanyName, Resources.PaymentGatewayTransaction.ValidUntil + " **/**");
 
-                BuildTwoColumnRow(transaction.MaskedCardId, posText);
+                BuildTwoColumnRow(transaction.MaskedCardId, entryMode);
 
                 if (!String.IsNullOrEmpty(transaction.TransactionDisclaimer))
                 {

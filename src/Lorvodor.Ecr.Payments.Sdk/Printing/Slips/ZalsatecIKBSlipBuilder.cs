@@ -35,7 +35,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 var tr = request.PaymentGatewayTransaction;
                 var isCopy = request.IsCopy;
                 var printerConfigurationType = request.PrinterConfigurationType;
-                var rowLenght = request.RowLength == 0 ? 40 : request.RowLength;
+                var rowLenght = request.RowLength == 0 ? DEFAULT_ROW_LENGTH : request.RowLength;
 
                 var aid = "";
                 var apn = "";
@@ -47,12 +47,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 LoadConfiguration(request.PosCustomConfigurations);
 
-                var trgx = tr.DeserializeCardExtraInfo<ZalsatecResponse>();
+                var zalsatecResponse = tr.DeserializeCardExtraInfo<ZalsatecResponse>();
 
                 // Deserialize card extra info fields
-                if (trgx != null)
+                if (zalsatecResponse != null)
                 {
-                    if (int.TryParse(trgx.InstallmentsNumber, out var inst))
+                    if (int.TryParse(zalsatecResponse.InstallmentsNumber, out var inst))
                     {
                         if (inst > 0)
                         {
@@ -62,7 +62,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                     try
                     {
-                        var emvData = trgx.EMVData;
+                        var emvData = zalsatecResponse.EMVData;
                         var tlvList = Helpers.Tlv.ParseTlv(emvData);
                         if (tlvList.Count > 0)
                         {
@@ -96,9 +96,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 }
 
                 var ticker = CountrySettingsFactory.GetCountrySettings(CountryCode).GetValuteISO4217(tr.AccountingDate);
-                if (trgx != null && !trgx.AmountCurrency.IsNullOrEmpty())
+                if (zalsatecResponse != null && !zalsatecResponse.AmountCurrency.IsNullOrEmpty())
                 {
-                    ticker = CurrencyConverter.ToTicker(trgx.AmountCurrency);
+                    ticker = CurrencyConverter.ToTicker(zalsatecResponse.AmountCurrency);
                 }
 
                 string sourceChipCode = "";
@@ -128,14 +128,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 BuildTwoColumnRow("TERMINAL:", tr.PaymentGatewayDeviceId);
 
-                if (trgx != null && !trgx.TIDNumber.IsNullOrEmpty())
+                if (zalsatecResponse != null && !zalsatecResponse.TIDNumber.IsNullOrEmpty())
                 {
-                    BuildTwoColumnRow("TERMINAL ID:", trgx.TIDNumber);
+                    BuildTwoColumnRow("TERMINAL ID:", zalsatecResponse.TIDNumber);
                 }
 
-                if (trgx != null && !trgx.MIDNumber.IsNullOrEmpty())
+                if (zalsatecResponse != null && !zalsatecResponse.MIDNumber.IsNullOrEmpty())
                 {
-                    BuildTwoColumnRow("TRGOVAC:", trgx.MIDNumber);
+                    BuildTwoColumnRow("TRGOVAC:", zalsatecResponse.MIDNumber);
                 }
 
                 // Transaction number
@@ -178,9 +178,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 }
 
                 // Acquirer's response code
-                if (trgx != null && !trgx.FullReponseCode.IsNullOrEmpty())
+                if (zalsatecResponse != null && !zalsatecResponse.FullReponseCode.IsNullOrEmpty())
                 {
-                    BuildTextRow($"RESP: {trgx.FullReponseCode}", FontType.Regular);
+                    BuildTextRow($"RESP: {zalsatecResponse.FullReponseCode}", FontType.Regular);
                 }
 
                 // DCC
@@ -228,18 +228,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 BuildTextRow($"{tr.Amount:N2} {ticker}", FontType.Regular, RowStyle.X2, RowAlign.Center);
 
-                if (trgx != null && !trgx.DisplayMessage.IsNullOrEmpty())
+                if (zalsatecResponse != null && !zalsatecResponse.DisplayMessage.IsNullOrEmpty())
                 {
-                    var displayMessage = trgx.DisplayMessage.Trim().ToUpper();
+                    var displayMessage = zalsatecResponse.DisplayMessage.Trim().ToUpper();
                     BuildTextRow(displayMessage, FontType.Regular, RowStyle.X2, RowAlign.Center);
 
-                    if (trgx.PINFlag == "1" && tr.TransactionType == PaymentGatewayTransactionType.Sale && tr.TransactionResult == PaymentGatewayResultCode.Success)
+                    if (zalsatecResponse.PINFlag == "1" && tr.TransactionType == PaymentGatewayTransactionType.Sale && tr.TransactionResult == PaymentGatewayResultCode.Success)
                     {
                         BuildTextRow("AUTORIZIRANO PIN-OM", FontType.Regular, RowStyle.Bold, RowAlign.Center);
                     }
                     else
                     {
-                        var availableBalance = trgx.AvailableBalance;
+                        var availableBalance = zalsatecResponse.AvailableBalance;
                         if (!availableBalance.IsNullOrEmpty())
                         {
                             availableBalance = availableBalance.Trim().ToUpper();

@@ -45,7 +45,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 string cdsString = "";
                 string transactionTypeString = "";
                 string arqc = "";
-                string applicationTransactionCounter = "";
+                string cryptogramInformationData = "";
                 // parse printing related data from EMV data
                 int? installements = null;
 
@@ -63,25 +63,25 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         var tlvs = Tlv.ParseTlv(cardExtraInfo.EMVData);
                         if (tlvs.Count() > 0)
                         {
-                            var tag5A = tlvs.FirstOrDefault(x => x.HexTag == "9F06") ?? tlvs.FirstOrDefault(x => x.HexTag == "84");
-                            var tag84 = tlvs.FirstOrDefault(x => x.HexTag == "9F12");
+                            var tag9F06 = tlvs.FirstOrDefault(x => x.HexTag == "9F06") ?? tlvs.FirstOrDefault(x => x.HexTag == "84");
+                            var tag9F12 = tlvs.FirstOrDefault(x => x.HexTag == "9F12");
                             var tag95 = tlvs.FirstOrDefault(x => x.HexTag == "95");
                             var tag9B = tlvs.FirstOrDefault(x => x.HexTag == "9B");
                             var tag9F26 = tlvs.FirstOrDefault(x => x.HexTag == "9F26");
-                            var tag9F10 = tlvs.FirstOrDefault(x => x.HexTag == "9F27");
+                            var tag9F27 = tlvs.FirstOrDefault(x => x.HexTag == "9F27");
 
-                            if (tag5A != null)
-                                aid = tag5A.HexValue;
-                            if (tag84 != null)
-                                apn = tag84.StringValue;
+                            if (tag9F06 != null)
+                                aid = tag9F06.HexValue;
+                            if (tag9F12 != null)
+                                apn = tag9F12.StringValue;
                             if (tag95 != null)
                                 tvr = tag95.HexValue;
                             if (tag9B != null)
                                 tsi = tag9B.HexValue;
                             if (tag9F26 != null)
                                 arqc = tag9F26.HexValue;
-                            if (tag9F10 != null)
-                                applicationTransactionCounter = tag9F10.HexValue;
+                            if (tag9F27 != null)
+                                cryptogramInformationData = tag9F27.HexValue;
                         }
                     }
                     catch (Exception ex)
@@ -242,7 +242,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (!string.IsNullOrEmpty(arqc))
                 {
-                    BuildTextRow($"ARQC ({applicationTransactionCounter}) {arqc}");
+                    BuildTextRow($"ARQC ({cryptogramInformationData}) {arqc}");
                 }
 
                 BuildDashRow();

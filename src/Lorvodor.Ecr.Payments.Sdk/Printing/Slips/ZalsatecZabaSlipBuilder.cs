@@ -32,15 +32,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 var graphicsEnabled = request.EnableGraphics;
                 var printerConfigurationType = request.PrinterConfigurationType;
                 var tvr = "";
-                var asi = "";
                 var apn = "";
+                var aid = "";
                 var tsi = "";
 
                 var mode = "";
                 var typeOfSlip = "";
 
                 var arqc = "";
-                var arqcModuleId = "";
+                var cryptogramInformationData = "";
 
                 // EMV tag readout
                 var zalsatecResponse = transaction.DeserializeCardExtraInfo<ZalsatecResponse>();
@@ -58,12 +58,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                         var tlvData = Tlv.ParseTlv(zalsatecResponse.EMVData);
                         if (tlvData.Count > 0)
                         {
-                            var aid = tlvData.FirstOrDefault(x => x.HexTag == "9F06"); // AID - Card Registered Application Identifier
+                            var aidTag = tlvData.FirstOrDefault(x => x.HexTag == "9F06"); // AID - Card Registered Application Identifier
 
                             // AID - Registered Application Identifier (RID + PIX)
-                            if (aid == null)
+                            if (aidTag == null)
                             {
-                                aid = tlvData.FirstOrDefault(x => x.HexTag == "84");
+                                aidTag = tlvData.FirstOrDefault(x => x.HexTag == "84");
                             }
 
                             var applicationLabel = tlvData.FirstOrDefault(x => x.HexTag == "9F12"); // APN - Application Label
@@ -71,16 +71,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                             var tvrtag = tlvData.FirstOrDefault(x => x.HexTag == "95"); // TVR - Terminal Verification Results
                             var tsitag = tlvData.FirstOrDefault(x => x.HexTag == "9B"); // TSI - Transaction Status Information
                             var arqctag = tlvData.FirstOrDefault(x => x.HexTag == "9F26"); // ARQC
-                            var arqcmoduleidtag = tlvData.FirstOrDefault(x => x.HexTag == "9F27");
+                            var cidTag = tlvData.FirstOrDefault(x => x.HexTag == "9F27");
 
-                            if (aid != null)
+                            if (aidTag != null)
                             {
-                                apn = aid.HexValue;
+                                aid = aidTag.HexValue;
                             }
 
                             if (applicationLabel != null)
                             {
-                                asi = applicationLabel.StringValue;
+                                apn = applicationLabel.StringValue;
                             }
 
                             if (tvrtag != null)
@@ -103,9 +103,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 arqc = arqctag.HexValue;
                             }
 
-                            if (arqcmoduleidtag != null)
+                            if (cidTag != null)
                             {
-                                arqcModuleId = arqcmoduleidtag.HexValue;
+                                cryptogramInformationData = cidTag.HexValue;
                             }
 
                             if (zalsatecResponse.CardDataSource != null)
@@ -158,9 +158,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 BuildTwoColumnRow("MID", transaction.ActId);
                 BuildTwoColumnRow(transaction.CardCompanyName, mode);
 
-                if (!string.IsNullOrEmpty(apn) || !string.IsNullOrEmpty(asi))
+                if (!string.IsNullOrEmpty(aid) || !string.IsNullOrEmpty(apn))
                 {
-                    BuildTwoColumnRow(string.Format("AID {0}", apn), string.Format("APN {0}", asi));
+                    BuildTwoColumnRow(string.Format("AID {0}", aid), string.Format("APN {0}", apn));
                 }
 
                 if (!string.IsNullOrEmpty(tvr) || !string.IsNullOrEmpty(tsi))
@@ -259,7 +259,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (!string.IsNullOrEmpty(arqc))
                 {
-                    BuildTextRow(string.Format("ARQC ({0}) {1}", arqcModuleId, arqc), FontType.Regular);
+                    BuildTextRow(string.Format("ARQC ({0}) {1}", cryptogramInformationData, arqc), FontType.Regular);
                 }
 
                 BuildDashRow();

@@ -41,7 +41,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                 string transactionType = "";
                 string emvData = "";
                 string emvCrytogram = "";
-                string terminalSequenceNumber = "";
+                string cryptogramInformationData = "";
 
                 int? installmentsNumber = null;
 
@@ -66,21 +66,21 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 _tlv_AID = tlvs.FirstOrDefault(x => x.HexTag == "84");
                             }
 
-                            var _tlv_IAD = tlvs.FirstOrDefault(x => x.HexTag == "9F12");
+                            var _tlv_APN = tlvs.FirstOrDefault(x => x.HexTag == "9F12");
                             var _tlv_CVM = tlvs.FirstOrDefault(x => x.HexTag == "9F34");
                             var _tlv_TVR = tlvs.FirstOrDefault(x => x.HexTag == "95");
                             var _tlv_TSI = tlvs.FirstOrDefault(x => x.HexTag == "9B");
                             var _tlv_ARQC = tlvs.FirstOrDefault(x => x.HexTag == "9F26");
-                            var _tlv_ARQCId = tlvs.FirstOrDefault(x => x.HexTag == "9F27");
+                            var _tlv_CID = tlvs.FirstOrDefault(x => x.HexTag == "9F27");
 
                             if (_tlv_AID != null)
                             {
                                 aid = _tlv_AID.HexValue;
                             }
 
-                            if (_tlv_IAD != null)
+                            if (_tlv_APN != null)
                             {
-                                apn = _tlv_IAD.StringValue;
+                                apn = _tlv_APN.StringValue;
                             }
 
                             if (_tlv_TVR != null)
@@ -104,9 +104,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
                                 emvCrytogram = _tlv_ARQC.HexValue;
                             }
 
-                            if (_tlv_ARQCId != null)
+                            if (_tlv_CID != null)
                             {
-                                terminalSequenceNumber = _tlv_ARQCId.HexValue;
+                                cryptogramInformationData = _tlv_CID.HexValue;
                             }
 
 
@@ -269,7 +269,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Printing.Slips
 
                 if (!string.IsNullOrEmpty(emvCrytogram))
                 {
-                    BuildTextRow($"ARQC ({terminalSequenceNumber}) {emvCrytogram}");
+                    BuildTextRow($"ARQC ({cryptogramInformationData}) {emvCrytogram}");
                 }
 
                 BuildDashRow();
