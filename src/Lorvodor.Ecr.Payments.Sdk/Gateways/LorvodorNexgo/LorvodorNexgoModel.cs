@@ -32,8 +32,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorNexgo
                 }
                 try
                 {
-                    var data = JsonConvert.DeserializeObject<LorvodorNexgoTransRespData>(TransRespData);
-                    return data;
+                    return JsonConvert.DeserializeObject<LorvodorNexgoTransRespData>(TransRespData);
                 }
                 catch
                 {
@@ -63,8 +62,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorNexgo
                 }
                 try
                 {
-                    var data = JsonConvert.DeserializeObject<LorvodorNexgoCustomData>(CustomData);
-                    return data;
+                    return JsonConvert.DeserializeObject<LorvodorNexgoCustomData>(CustomData);
                 }
                 catch
                 {

@@ -79,7 +79,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.PBZ
                     _Ecr.Open();
                     DateTime dt = DateTime.Now;
 
-                    var response2 = _Ecr.SendRequest<EcrTransaction>(new EcrTransaction()
+                    var ecrResponse = _Ecr.SendRequest<EcrTransaction>(new EcrTransaction()
                     {
                         UniqueTransactionID = $"{request.EcrSequentialNumber}",
                         EcrId = $"{configuration.TerminalId}",
@@ -89,11 +89,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.PBZ
                         TransactionTime = dt.ToString("HHmmss"),
                         InvoiceNumber = transactionToCancel.TransactionSequence
                     }, out string _errorMessage);
-                    if (response2 == null) throw new Exception(_errorMessage);
+                    if (ecrResponse == null) throw new Exception(_errorMessage);
 
                     DateTime accountingDate = request.AccountingDate;
 
-                    transaction = response2.ToPaymentGatewayTransaction(accountingDate, request.POS, configuration.TerminalId, PaymentGatewayType, Logger);
+                    transaction = ecrResponse.ToPaymentGatewayTransaction(accountingDate, request.POS, configuration.TerminalId, PaymentGatewayType, Logger);
                     transaction.PaymentGatewayDeviceId = configuration.DeviceId;
                     transaction.LinkedTransaction = transactionToCancel.TransactionGuid;
                     transaction.Amount = transactionToCancel.Amount * -1;
@@ -139,9 +139,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.PBZ
                 }, out string _errorMessage);
                 if (response == null) throw new Exception(_errorMessage);
 
-                DateTime accountingDateDate = accountingDate;
-
-                PaymentGatewayTransaction paymentGatewayTransaction = response.ToPaymentGatewayTransaction(accountingDateDate, pos, configuration.TerminalId, PaymentGatewayType, Logger);
+                PaymentGatewayTransaction paymentGatewayTransaction = response.ToPaymentGatewayTransaction(accountingDate, pos, configuration.TerminalId, PaymentGatewayType, Logger);
                 paymentGatewayTransaction.PaymentGatewayDeviceId = configuration.DeviceId;
                 paymentGatewayTransaction.Amount = amount;
                 paymentGatewayTransaction.UserId = UserID;

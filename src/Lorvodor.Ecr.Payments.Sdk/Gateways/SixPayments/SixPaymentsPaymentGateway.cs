@@ -628,15 +628,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.SixPayments
 
         private void SetCurrencyAndLanguage(System.Collections.Generic.IEnumerable<PosCustomConfiguration> posCustomConfigurations)
         {
-            var ppc1 =
+            var ppcCurrencyCode =
                 posCustomConfigurations.FirstOrDefault(x =>
                     x.Name == SixPaymentsPaymentGateway.SixPaymentsServiceCurrencyCode);
 
-            if (ppc1 != null && !string.IsNullOrEmpty(ppc1.StringValue))
+            if (ppcCurrencyCode != null && !string.IsNullOrEmpty(ppcCurrencyCode.StringValue))
             {
-                CURRENCY_CODE = ppc1.StringValue;
+                CURRENCY_CODE = ppcCurrencyCode.StringValue;
                 
-                LogInformation($"SixPayments CurrencyCode found and set ({ppc1.StringValue}) ...");
+                LogInformation($"SixPayments CurrencyCode found and set ({ppcCurrencyCode.StringValue}) ...");
             }
             else
             {

@@ -84,8 +84,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                                 if (ok)
                                 {
                                     bool cardBalanceOk = false;
-                                    string guid = "";
-                                    var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref guid);
+                                    string balanceMessage = "";
+                                    var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref balanceMessage);
                                     if (cardBalanceOk)
                                     {
                                         balance = newBalanceResponse.Response.Amount.Value / 100M;
@@ -211,8 +211,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                                 if (ok)
                                 {
                                     bool cardBalanceOk = false;
-                                    string guid = "";
-                                    var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref guid);
+                                    string balanceMessage = "";
+                                    var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref balanceMessage);
 
                                     if (cardBalanceOk)
                                     {
@@ -414,8 +414,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                                 if (ok)
                                 {
                                     bool cardBalanceOk = false;
-                                    string guid = "";
-                                    var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref guid);
+                                    string balanceMessage = "";
+                                    var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref balanceMessage);
                                     if (cardBalanceOk)
                                     {
                                         balance = newBalanceResponse.Response.Amount.Value / 100M;
@@ -639,8 +639,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Tenzor
                             if (ok)
                             {
                                 bool cardBalanceOk = false;
-                                string guid = "";
-                                var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref guid);
+                                string balanceMessage = "";
+                                var newBalanceResponse = GetCardBalance(conf, uiD.Value, ref cardBalanceOk, ref balanceMessage);
 
                                 if (cardBalanceOk)
                                 {

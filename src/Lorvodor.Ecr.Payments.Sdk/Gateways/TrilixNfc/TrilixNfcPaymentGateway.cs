@@ -39,12 +39,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.TrilixNfc
                 #endregion read input
 
                 #region trilix nfc payment
-                var p = new TrilixNFCPayment();
+                var nfcPayment = new TrilixNFCPayment();
                 var responseInternal = "NE";
                 PaymentGatewayTransaction trx = null;
                 try
                 {
-                    responseInternal = p.pay(amountInteger);
+                    responseInternal = nfcPayment.pay(amountInteger);
                 }
                 catch(Exception ex)
                 {

@@ -799,7 +799,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 
 			var listPendingResult = client.ListPendingPayments(listPendingRequest);
 
-			var tryPool = true;
+			var allDeleted = true;
 
 			if (listPendingResult.Result != null)
 			{
@@ -817,9 +817,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 
 						VnePoolPaymentStatusResponse paymentStatusResponse = null;
 						
-						tryPool = DeletePendingPayment(uniqueTransactionId, client, operatorName, out paymentStatusResponse);
+						allDeleted = DeletePendingPayment(uniqueTransactionId, client, operatorName, out paymentStatusResponse);
 
-						if (!tryPool)
+						if (!allDeleted)
 						{
 							break;
 						}
@@ -830,10 +830,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 			{
 				LogError($"ClearPendingPayments. Error: {listPendingResult.ErrorMessage}");
 
-				tryPool = false;
+				allDeleted = false;
 			}
 
-			return tryPool;
+			return allDeleted;
 		}
 
 		private void SetConfiguration(IEnumerable<PosCustomConfiguration> posCustomConfigurations)

@@ -47,11 +47,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
                     throw new Exception("Niti jedan ECR uređaj nije pridružen terminalu");
                 }
 
-                var configurationResult = Authorize(authorizeAmount.Value, pos, request.User.Id, request.EcrSequentialNumber, request.AccountingDate, configuration, posCustomConfigurations, request.ExtraInfo);
-                saveOrderResult.PaymentGatewayResultCode = (int)configurationResult.TransactionResult;
+                var transaction = Authorize(authorizeAmount.Value, pos, request.User.Id, request.EcrSequentialNumber, request.AccountingDate, configuration, posCustomConfigurations, request.ExtraInfo);
+                saveOrderResult.PaymentGatewayResultCode = (int)transaction.TransactionResult;
 
 
-                res.PaymentGatewayTransaction = configurationResult;
+                res.PaymentGatewayTransaction = transaction;
                 res.CurrentEcrSequentialNumber = currentSequentialNumber;
                 res.SaveOrderResult = saveOrderResult;
                 res.Success = !saveOrderResult.Failed;
@@ -98,7 +98,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
                         isDisabledLRCVeification = disableLRCVerification.DecimalValue.Value > 0;
                 }
 
-                PaymentGatewayTransaction returnConfigurationResult = null;
+                PaymentGatewayTransaction transaction = null;
                 #region Transaction
 
                 using (var zabaDevice = new ZabaVerifoneSerialDevice(configuration.SerialConfiguration.ComPort, isDisabledLRCVeification, Logger))
@@ -111,7 +111,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
                     {
                         LogError("ZabaVerifone.CancelTransaction.OpenPort ERROR: {0}", ex.ToString());
 
-                        returnConfigurationResult = new PaymentGatewayTransaction()
+                        transaction = new PaymentGatewayTransaction()
                         {
                             AuthorizationProvider = PaymentGatewayType.ZabaVerifone,
                             TerminalId = configuration.TerminalId,
@@ -130,7 +130,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
 
                     }
 
-                    if (returnConfigurationResult == null)
+                    if (transaction == null)
                     {
                         string errorMsg;
                         var response = zabaDevice.SendRequest(new ZabaVerifoneRequest()
@@ -145,20 +145,20 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
                             throw new EcrSdkException(errorMsg);
                         }
 
-                        returnConfigurationResult = ((IZabaVerifoneResponse)response).ToPaymentGatewayTransaction(request.POS, configuration.TerminalId, Logger);
-                        returnConfigurationResult.TransactionType = PaymentGatewayTransactionType.Storno;
-                        returnConfigurationResult.PaymentGatewayDeviceId = configuration.DeviceId;
-                        returnConfigurationResult.LinkedTransaction = trx.TransactionGuid;
-                        returnConfigurationResult.Amount = trx.Amount * -1m;
-                        returnConfigurationResult.UserId = request.UserId;
-                        returnConfigurationResult.AccountingDate = accountingDate;
+                        transaction = ((IZabaVerifoneResponse)response).ToPaymentGatewayTransaction(request.POS, configuration.TerminalId, Logger);
+                        transaction.TransactionType = PaymentGatewayTransactionType.Storno;
+                        transaction.PaymentGatewayDeviceId = configuration.DeviceId;
+                        transaction.LinkedTransaction = trx.TransactionGuid;
+                        transaction.Amount = trx.Amount * -1m;
+                        transaction.UserId = request.UserId;
+                        transaction.AccountingDate = accountingDate;
                     }
 
                 }
 
                 #endregion
 
-                res.PaymentGatewayTransaction = returnConfigurationResult;
+                res.PaymentGatewayTransaction = transaction;
                 res.CurrentEcrSequentialNumber = currentSequentialNumber;
                 res.Success = true;
 
@@ -225,7 +225,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
                 #region Transaction
                 string errorMsg = null;
                 object response = null;
-                var zabaResult = new ZabaVerifoneRequest()
+                var zabaRequest = new ZabaVerifoneRequest()
                 {
                     TransactionType = "1",
                     ECRID = configuration.TerminalId.ToString(),
@@ -234,7 +234,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
                 };
                 try
                 {
-                    response = zabaDevice.SendRequest(zabaResult, out errorMsg);
+                    response = zabaDevice.SendRequest(zabaRequest, out errorMsg);
                 }
                 catch (Exception ex)
                 {
@@ -246,16 +246,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone
                     throw new EcrSdkException(errorMsg);
                 }
 
-                var returnConfigurationResult = ((IZabaVerifoneResponse)response).ToPaymentGatewayTransaction(pos, configuration.TerminalId, Logger);
-                returnConfigurationResult.TransactionType = PaymentGatewayTransactionType.Sale;
-                returnConfigurationResult.PaymentGatewayDeviceId = configuration.DeviceId;
-                returnConfigurationResult.Amount = amount;
-                returnConfigurationResult.UserId = UserID;
-                returnConfigurationResult.AccountingDate = accountingDate;
+                var transaction = ((IZabaVerifoneResponse)response).ToPaymentGatewayTransaction(pos, configuration.TerminalId, Logger);
+                transaction.TransactionType = PaymentGatewayTransactionType.Sale;
+                transaction.PaymentGatewayDeviceId = configuration.DeviceId;
+                transaction.Amount = amount;
+                transaction.UserId = UserID;
+                transaction.AccountingDate = accountingDate;
 
 
                 #endregion
-                return returnConfigurationResult;
+                return transaction;
 
             }
         }

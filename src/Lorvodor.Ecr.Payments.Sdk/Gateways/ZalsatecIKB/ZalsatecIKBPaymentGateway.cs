@@ -132,7 +132,6 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecIKB
                     {
                         LogError("ZalsatecIKB.CancelTransaction.OpenPort ERROR: {0}", ex.ToString(), null);
 
-                        var AccountingDate = request.AccountingDate;
                         transactionResult = new PaymentGatewayTransaction()
                         {
                             AuthorizationProvider = PaymentGatewayType,
@@ -144,7 +143,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecIKB
                             PaymentGatewayDeviceId = configuration.DeviceId,
                             Amount = transaction.Amount * -1,
                             UserId = request.UserId,
-                            AccountingDate = AccountingDate,
+                            AccountingDate = request.AccountingDate,
                             DateTime = DateTime.Now,
                             PosId = request.POS.Id
                         };
@@ -171,39 +170,38 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecIKB
                             throw new Exception(error);
                         }
 
-                        var AccountingDate = request.AccountingDate;
-                        PaymentGatewayTransaction v = null;
+                        PaymentGatewayTransaction gatewayTransaction = null;
                         if (_response is ZalsatecResponse)
                         {
-                            v = (_response as ZalsatecResponse).ToPaymentGatewayTransaction(request.POS, configuration.TerminalId, Logger);
+                            gatewayTransaction = (_response as ZalsatecResponse).ToPaymentGatewayTransaction(request.POS, configuration.TerminalId, Logger);
                         }
                         else if (_response is ZalsatecErrorResponse22)
                         {
                             var errorResponse = _response as ZalsatecErrorResponse22;
-                            v = errorResponse.ToPaymentGatewayTransaction(request.POS, configuration.TerminalId);
+                            gatewayTransaction = errorResponse.ToPaymentGatewayTransaction(request.POS, configuration.TerminalId);
                         }
                         else if (_response is ZalsatecErrorResponse26)
                         {
                             var errorResponse = _response as ZalsatecErrorResponse26;
-                            v = errorResponse.ToPaymentGatewayTransaction(request.POS, configuration.TerminalId);
+                            gatewayTransaction = errorResponse.ToPaymentGatewayTransaction(request.POS, configuration.TerminalId);
                         }
                         else
                         {
                             throw new Exception("Invalid response");
                         }
 
-                        v.AuthorizationProvider = PaymentGatewayType;
+                        gatewayTransaction.AuthorizationProvider = PaymentGatewayType;
 
-                        v.TransactionType = PaymentGatewayTransactionType.Storno;
-                        v.PaymentGatewayDeviceId = configuration.DeviceId;
-                        v.LinkedTransaction = transaction.TransactionGuid;
+                        gatewayTransaction.TransactionType = PaymentGatewayTransactionType.Storno;
+                        gatewayTransaction.PaymentGatewayDeviceId = configuration.DeviceId;
+                        gatewayTransaction.LinkedTransaction = transaction.TransactionGuid;
 
-                        v.Amount = transaction.Amount * -1;
+                        gatewayTransaction.Amount = transaction.Amount * -1;
 
-                        v.UserId = request.UserId;
-                        v.AccountingDate = AccountingDate;
+                        gatewayTransaction.UserId = request.UserId;
+                        gatewayTransaction.AccountingDate = request.AccountingDate;
 
-                        transactionResult = v;
+                        transactionResult = gatewayTransaction;
                     }
                 }
 
@@ -261,7 +259,6 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecIKB
                 {
                     LogError("ZalsatecIKB.Authorize.OpenPort ERROR: {0}", ex.ToString(), null);
 
-                    var AccountingDate2 = accountingDate;
                     transactionResult = new PaymentGatewayTransaction()
                     {
                         AuthorizationProvider = PaymentGatewayType,
@@ -273,7 +270,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecIKB
                         PaymentGatewayDeviceId = configuration.DeviceId,
                         Amount = amount,
                         UserId = UserID, 
-                        AccountingDate = AccountingDate2,
+                        AccountingDate = accountingDate,
                         DateTime = DateTime.Now, 
                         PosId = pos.Id
                     };
@@ -311,38 +308,37 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecIKB
                         throw new Exception(error);
                     }
 
-                    var AccountingDate = accountingDate;
-                    PaymentGatewayTransaction v = null;
+                    PaymentGatewayTransaction gatewayTransaction = null;
                     if (response is ZalsatecResponse)
                     {
-                        v = (response as ZalsatecResponse).ToPaymentGatewayTransaction(pos, configuration.TerminalId, Logger);
+                        gatewayTransaction = (response as ZalsatecResponse).ToPaymentGatewayTransaction(pos, configuration.TerminalId, Logger);
                     }
                     else if (response is ZalsatecErrorResponse22)
                     {
                         var errorResponse = response as ZalsatecErrorResponse22;
-                        v = errorResponse.ToPaymentGatewayTransaction(pos, configuration.TerminalId);
+                        gatewayTransaction = errorResponse.ToPaymentGatewayTransaction(pos, configuration.TerminalId);
                     }
                     else if (response is ZalsatecErrorResponse26)
                     {
                         var errorResponse = response as ZalsatecErrorResponse26;
-                        v = errorResponse.ToPaymentGatewayTransaction(pos, configuration.TerminalId);
+                        gatewayTransaction = errorResponse.ToPaymentGatewayTransaction(pos, configuration.TerminalId);
                     }
                     else
                     {
                         throw new Exception("Invalid response");
                     }
 
-                    v.AuthorizationProvider = PaymentGatewayType;
-                    v.TransactionType = PaymentGatewayTransactionType.Sale;
-                    v.PaymentGatewayDeviceId = configuration.DeviceId;
-                    if (v.Amount == 0)
+                    gatewayTransaction.AuthorizationProvider = PaymentGatewayType;
+                    gatewayTransaction.TransactionType = PaymentGatewayTransactionType.Sale;
+                    gatewayTransaction.PaymentGatewayDeviceId = configuration.DeviceId;
+                    if (gatewayTransaction.Amount == 0)
                     {
-                        v.Amount = amount;
+                        gatewayTransaction.Amount = amount;
                     }
-                    v.UserId = UserID;
-                    v.AccountingDate = AccountingDate;
+                    gatewayTransaction.UserId = UserID;
+                    gatewayTransaction.AccountingDate = accountingDate;
 
-                    transactionResult = v;
+                    transactionResult = gatewayTransaction;
                 }
             }
 

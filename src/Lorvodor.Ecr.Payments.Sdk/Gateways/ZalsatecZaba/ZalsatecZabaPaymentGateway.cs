@@ -63,7 +63,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecZaba
 				var paymentGatewayTransaction  = this.Authorize(amount:             authorizeAmount.Value,
 																  pos:                pos,
 																  UserID:             request.User.Id,
-																  sequentialNumber:   (int) request.EcrSequentialNumber,
+																  sequentialNumber:   request.EcrSequentialNumber,
 																  accountingDate:     request.AccountingDate,
 																  customConfigurations:  posCustomConfiguration,
 																  configuration:      configuration,
@@ -352,16 +352,16 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZalsatecZaba
         {
             var customConfiguration = posCustomConfiguration.FirstOrDefault(x => x.Name == ZalsatecOmitSequentialNumber);
 
-            var disableLRCVerification = false;
+            var omitSequentialNumber = false;
             if (customConfiguration != null)
             {
                 if (customConfiguration.DecimalValue.HasValue)
                 {
-                    disableLRCVerification = customConfiguration.DecimalValue.Value > 0;
+                    omitSequentialNumber = customConfiguration.DecimalValue.Value > 0;
                 }
             }
 
-            return disableLRCVerification;
+            return omitSequentialNumber;
         }
 
         private bool GetDisableLRCVerification(IEnumerable<PosCustomConfiguration> posCustomConfiguration)

@@ -224,7 +224,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
 
             if(!ignoreControlChars)
             { 
-                if (String.IsNullOrEmpty(ECRMessage) || ECRMessage[0] != 0x2 || ECRMessage[ECRMessage.Length -1] != 0x3)
+                if (String.IsNullOrEmpty(ECRMessage) || ECRMessage[0] != STX || ECRMessage[ECRMessage.Length -1] != ETX)
                 {
                     throw new InvalidDataException("String does not start with STX or end with ETX.");
                 }
@@ -238,12 +238,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
                 string ecrFieldValue = null;
                 if (propertyInfo.Attribute.Length > 0)
                 {
-                    ecrFieldValue = ECRMessage.Substring(currentIndex, (int)propertyInfo.Attribute.Length);
+                    ecrFieldValue = ECRMessage.Substring(currentIndex, propertyInfo.Attribute.Length);
                     currentIndex += ecrFieldValue.Length;
                 }
                 else if (propertyInfo.Attribute.Length == 0)
                 {
-                    string expectedIdentifier = "|" + propertyInfo.Attribute.Identifier;
+                    string expectedIdentifier = FS + propertyInfo.Attribute.Identifier;
                     int fieldIndex = currentIndex;
                     
                     if (propertyInfo != propertyInfos[0])

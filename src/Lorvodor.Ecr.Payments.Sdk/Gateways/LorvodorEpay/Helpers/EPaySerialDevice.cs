@@ -58,11 +58,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
                     // For some messages, the response can contain more than one message sent together in one batch
                     // Batch of messages is always closed with the 3 (Message-End character) - do not alter or close with any other character!
                     // When this happens, this should be considered as one batch and processed as such
-                    var messages = SplitToMessages(response, (char)3);
+                    var messages = SplitToMessages(response, ETX);
                     foreach (var message in messages)
                     {
                         // Continue only if batch is closed
-                        if (message[message.Length - 1] != (char)3)
+                        if (message[message.Length - 1] != ETX)
                         {
                             receivedMessage += message;
                             break;

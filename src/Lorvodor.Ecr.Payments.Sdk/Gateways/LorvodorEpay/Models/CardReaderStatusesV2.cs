@@ -18,17 +18,17 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Models
 
         public static Dictionary<string, string> Messages = new Dictionary<string, string>
         {
-            { "1", "Present any card" },
-            { "2", "Insert or swipe card" },
-            { "3", "Insert card" },
-            { "4", "Swipe card" },
-            { "5", "Present NFC card" },
-            { "6", "Try NFC reader again" },
-            { "7", "Remove card from reader" },
-            { "8", "Remove card from NFC field" },
-            { "9", "Present one NFC card only" },
-            { "10", "Use another card" },
-            { "11", "See phone for instructions" }
+            { PresentAnyCard, "Present any card" },
+            { InsertOrSwipeCard, "Insert or swipe card" },
+            { InsertCard, "Insert card" },
+            { SwipeCard, "Swipe card" },
+            { PresentNFCCard, "Present NFC card" },
+            { TryNFCReaderAgain, "Try NFC reader again" },
+            { RemoveCardFromReader, "Remove card from reader" },
+            { RemoveCardFromNFCField, "Remove card from NFC field" },
+            { PresentOneNFCCardOnly, "Present one NFC card only" },
+            { UseAnotherCard, "Use another card" },
+            { SeePhoneForInstructions, "See phone for instructions" }
         };
     }
 }

@@ -63,14 +63,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Models
                         apiKey = customConfiguration.StringValue;
                 }
 
-                string cashierPassword = null;
+                string slaveId = null;
 
                 if (config != null && !config.CashierPassword.IsNullOrWhiteSpace())
-                    cashierPassword = config.CashierPassword;
+                    slaveId = config.CashierPassword;
                 else
                 {
                     if ((customConfiguration = customConfigurations.FirstOrDefault(c => c.Name == "LorvodorEPay.WebSocket.SlaveId")) != null)
-                        cashierPassword = customConfiguration.StringValue;
+                        slaveId = customConfiguration.StringValue;
                 }
 
                 int? timeoutSeconds = null;
@@ -82,7 +82,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Models
                 bool ignoreSslCertificate = customConfigurations.Any(c => c.Name == "LorvodorEPay.WebSocket.IgnoreSslCertificate" && c.StringValue?.Trim().ToLowerInvariant() != "false" && c.DecimalValue != 0);
 
                 if (logFactory != null) logFactory(EcrSdkLogLevel.Information, "Using Websocket for communication.", null, null);
-                return new EPayCloudEcrDevice(config, url, apiKey, cashierPassword, timeoutSeconds, enableLogging, ignoreSslCertificate, logFactory, eventAggregator, isDebugMode);
+                return new EPayCloudEcrDevice(config, url, apiKey, slaveId, timeoutSeconds, enableLogging, ignoreSslCertificate, logFactory, eventAggregator, isDebugMode);
             }
 
             if (logFactory != null) logFactory(EcrSdkLogLevel.Information, "Using Tcp for communication as default.", null, null);

@@ -145,9 +145,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
             }
             _logger?.Invoke(EcrSdkLogLevel.Debug, url);
             HttpWebRequest request = CreateRequest(url, METHOD);
-            string shortlinkJSON = JsonConvert.SerializeObject(requestPayload, Formatting.Indented);
-            _logger?.Invoke(EcrSdkLogLevel.Debug, shortlinkJSON);
-            byte[] BodyData = Encoding.UTF8.GetBytes(shortlinkJSON);
+            string requestJson = JsonConvert.SerializeObject(requestPayload, Formatting.Indented);
+            _logger?.Invoke(EcrSdkLogLevel.Debug, requestJson);
+            byte[] BodyData = Encoding.UTF8.GetBytes(requestJson);
 
             string result;
             try
@@ -168,7 +168,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Settle.Helpers
                 else
                     request.Headers.Add("X-Auka-User", _aukaUser);
                 request.Headers.Add("X-Auka-Timestamp", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
-                request.Headers.Add("X-Auka-Content-Digest", "SHA256=" + CryptographyHelper.SHA256Hash(requestPayload!=null ? shortlinkJSON : "")); // computed from the entire body of the HTTP request
+                request.Headers.Add("X-Auka-Content-Digest", "SHA256=" + CryptographyHelper.SHA256Hash(requestPayload!=null ? requestJson : "")); // computed from the entire body of the HTTP request
                 SignRequest(request);
 
                 if (request.ContentLength > 0)

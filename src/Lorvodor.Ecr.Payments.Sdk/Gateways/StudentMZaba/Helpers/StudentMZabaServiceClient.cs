@@ -345,14 +345,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.StudentMZaba.Helpers
                     int? responseCode = null;
                     string responseMessage = null;
 
-                    AuthRequest transactionRequest = new AuthRequest()
+                    AuthRequest authRequest = new AuthRequest()
                     {
                         grant_type = "client_credentials",
                         client_id = _clientId,
                         client_secret = _clientSecret
                     };
 
-                    TokenResponse response = SendRequest<TokenResponse>(url, "POST", transactionRequest, out responseCode, out responseMessage, null, "application/x-www-form-urlencoded");
+                    TokenResponse response = SendRequest<TokenResponse>(url, "POST", authRequest, out responseCode, out responseMessage, null, "application/x-www-form-urlencoded");
 
                     _logFactory?.Invoke(EcrSdkLogLevel.Debug, $"StudentMZabaServiceClient.Authenticate: HTTP code: {responseCode}");
                     
@@ -441,7 +441,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.StudentMZaba.Helpers
             if (!httpCode.HasValue) return true; // No response = network error, retryable
             
             // Retry on 5xx server errors, 408 and 429 (rate limit), but not on other 4xx client errors
-            return httpCode.Value >= AUTH_RETRY_BASE_DELAY_MS || 
+            return httpCode.Value >= 500 || 
                    httpCode.Value == 408 || // Timeout
                    httpCode.Value == 429;   // Too Many Requests
         }

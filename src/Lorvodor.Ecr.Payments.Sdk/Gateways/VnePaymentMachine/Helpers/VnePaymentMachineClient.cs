@@ -355,10 +355,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine.Helpers
 
                 using (var errorResponseStream = new StreamReader(webException.Response.GetResponseStream()))
                 {
-                    string responseMessage2 = errorResponseStream.ReadToEnd();
-
-                    responseCode = responseCode;
-                    responseMessage = responseMessage2;
+                    responseMessage = errorResponseStream.ReadToEnd();
                     return default(T);
                 }
             }

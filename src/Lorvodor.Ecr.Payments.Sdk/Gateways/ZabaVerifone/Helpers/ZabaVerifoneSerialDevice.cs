@@ -191,8 +191,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
 
                     try
                     {
-                        var response = Deserialize<ZabaVerifoneResponse>(transactionResponse.Response);
-                        return response;
+                        return Deserialize<ZabaVerifoneResponse>(transactionResponse.Response);
                     }
                     catch (Exception ex)
                     {
@@ -437,8 +436,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
         {
             var trimStartMessage = EcrMessage.TrimStart(STX);
             var checkedBytes = Encoding.GetBytes(trimStartMessage);
-            var lrc = CalculateLRC(checkedBytes);
-            return lrc;
+            return CalculateLRC(checkedBytes);
         }
 
         private static bool? _disableLRCVerification;

@@ -86,13 +86,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Messaging
             };
 
             var kvPair = new KeyValuePair<String, String>();
-            String[] cardIssuerDataArray = null;
+            String[] cardNameParts = null;
 
             if (!StringExtensions.IsNullOrEmpty(this.CardName))
-                cardIssuerDataArray = CardName.Split('=');
+                cardNameParts = CardName.Split('=');
 
-            if (cardIssuerDataArray != null && cardIssuerDataArray.Length >= 2 && !StringExtensions.IsNullOrEmpty(cardIssuerDataArray[0]) && !StringExtensions.IsNullOrEmpty(cardIssuerDataArray[1]))
-                kvPair = new KeyValuePair<String, String>(cardIssuerDataArray[0].Trim(), cardIssuerDataArray[1].Trim());
+            if (cardNameParts != null && cardNameParts.Length >= 2 && !StringExtensions.IsNullOrEmpty(cardNameParts[0]) && !StringExtensions.IsNullOrEmpty(cardNameParts[1]))
+                kvPair = new KeyValuePair<String, String>(cardNameParts[0].Trim(), cardNameParts[1].Trim());
 
             paymentGatewayTransaction.CardCompanyName = StringExtensions.IsNullOrEmpty(kvPair.Value) ? String.Empty : kvPair.Value;
 
@@ -111,15 +111,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Messaging
                 var tlvList = StringExtensions.IsNullOrEmpty(this.EMVData) ? null : Lorvodor.Ecr.Payments.Sdk.Helpers.Tlv.ParseTlv(this.EMVData);
                 if (tlvList != null && tlvList.Count > 0)
                 {
-                    var tlvAppLabel = tlvList.FirstOrDefault(x => x.HexTag == "9F06");
-                    if (tlvAppLabel == null)
+                    var tlvAid = tlvList.FirstOrDefault(x => x.HexTag == "9F06");
+                    if (tlvAid == null)
                     {
-                        tlvAppLabel = tlvList.FirstOrDefault(x => x.HexTag == "84");
+                        tlvAid = tlvList.FirstOrDefault(x => x.HexTag == "84");
                     }
 
-                    if (tlvAppLabel != null)
+                    if (tlvAid != null)
                     {
-                        paymentGatewayTransaction.AID = tlvAppLabel.HexValue;
+                        paymentGatewayTransaction.AID = tlvAid.HexValue;
                     }
                 }
             }

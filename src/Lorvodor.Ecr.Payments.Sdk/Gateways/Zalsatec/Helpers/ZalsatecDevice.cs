@@ -44,7 +44,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
 
         public Queue<DeviceResponse> _responseQueue = new Queue<DeviceResponse>();
 
-        protected PaymentGatewayDeviceConfiguration cq;
+        protected PaymentGatewayDeviceConfiguration _configuration;
 
         public System.Text.Encoding Encoding { get; set; }
 
@@ -55,7 +55,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
 
         public ZalsatecDevice(PaymentGatewayDeviceConfiguration deviceConfiguration, IEnumerable<PosCustomConfiguration> posCustomConfigurations, bool disableLRCVerification, EcrSdkLogFactory logger, bool isDebugMode = true)
         {
-            cq = deviceConfiguration;
+            _configuration = deviceConfiguration;
             _posCustomConfigurations = posCustomConfigurations;
 
             _isDebugMode = isDebugMode;
@@ -80,8 +80,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
             {
                 try
                 {
-                    var deviceResponse = SendRequest(request, out errorMessage);
-                    return deviceResponse;
+                    return SendRequest(request, out errorMessage);
                 }
                 catch(Exception ex)
                 {

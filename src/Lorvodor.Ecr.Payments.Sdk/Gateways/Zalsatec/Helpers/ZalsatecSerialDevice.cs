@@ -103,7 +103,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
             var length = _serialPortStream.Read(dataIn, 0, dataIn.Length);
             input.Append(dataIn, 0, length);
 
-            while (_serialPortStream.BytesToRead > 0 || (input.Length == 1 ? input[0] != '\x06' && input[0] != '\x15' : input.Length > 1 && input.ToString()[input.Length - 2] != '\x03')) //End of text, at the end of pos transaction
+            while (_serialPortStream.BytesToRead > 0 || (input.Length == 1 ? input[0] != ACK && input[0] != NAK : input.Length > 1 && input.ToString()[input.Length - 2] != ETX)) //End of text, at the end of pos transaction
             {
                 length = _serialPortStream.Read(dataIn, 0, dataIn.Length);
                 input.Append(dataIn, 0, length);
@@ -113,7 +113,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
 
             lock (_responseQueue)
             {
-                if (input.ToString()[0] == '\x06')
+                if (input.ToString()[0] == ACK)
                 {
                     _responseQueue.Enqueue(new DeviceResponse
                     {
@@ -125,7 +125,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
 
                     input.Remove(0, 1);
                 }
-                else if (input.ToString()[0] == '\x15')
+                else if (input.ToString()[0] == NAK)
                 {
                     _responseQueue.Enqueue(new DeviceResponse
                     {
@@ -137,11 +137,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
             }
             
             //Normal packet
-            if (input.Length > 2 && input.ToString()[input.Length - 2] == '\x03')
+            if (input.Length > 2 && input.ToString()[input.Length - 2] == ETX)
             {
                 if (VerifyMessageLRC(input.ToString()))
                 {
-                    _serialPortStream.Write("\x06");
+                    _serialPortStream.Write(ACK.ToString());
                     _serialPortStream.Flush();
 
                     lock (_responseQueue)
@@ -154,7 +154,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
                 }
                 else
                 {
-                    _serialPortStream.Write("\x15");
+                    _serialPortStream.Write(NAK.ToString());
                     _serialPortStream.Flush();
 
                     _logger?.Invoke(EcrSdkLogLevel.Error, "LRC check failed");

@@ -30,7 +30,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
         public ZalsatecTcpDevice(PaymentGatewayDeviceConfiguration deviceConfiguration, IEnumerable<PosCustomConfiguration> posCustomConfigurations, bool disableLRCVerification, bool isDebugMode, EcrSdkLogFactory logger, IEventAggregator eventAggregator) : base(deviceConfiguration, posCustomConfigurations, disableLRCVerification, logger, isDebugMode)
 
         {
-            cq = deviceConfiguration;
+            _configuration = deviceConfiguration;
             _logger = logger;
             _eventAggregator = eventAggregator;
             _keepAliveTime = GetTcpKeepAliveTime(posCustomConfigurations);
@@ -44,18 +44,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
                 CreateClient();
                 _logger?.Invoke(EcrSdkLogLevel.Debug, $"{nameof(ZalsatecTcpDevice)}.{nameof(Open)}()");
 
-                if (cq.TcpConfiguration == null)
+                if (_configuration.TcpConfiguration == null)
                 {
                     _logger?.Invoke(EcrSdkLogLevel.Error, $"{nameof(ZalsatecTcpDevice)}.{nameof(Open)}(): TCP configuration is not defined");
                 }
 
-                if (!cq.TcpConfiguration.IpPort.HasValue)
+                if (!_configuration.TcpConfiguration.IpPort.HasValue)
                 {
                     _logger?.Invoke(EcrSdkLogLevel.Error, $"{nameof(ZalsatecTcpDevice)}.{nameof(Open)}(): port is not defined");
                 }
 
-                _logger?.Invoke(EcrSdkLogLevel.Debug, $"Connecting to {cq.TcpConfiguration.IpAddress}:{cq.TcpConfiguration.IpPort.Value}");
-                _client.Connect(cq.TcpConfiguration.IpAddress, cq.TcpConfiguration.IpPort.Value);
+                _logger?.Invoke(EcrSdkLogLevel.Debug, $"Connecting to {_configuration.TcpConfiguration.IpAddress}:{_configuration.TcpConfiguration.IpPort.Value}");
+                _client.Connect(_configuration.TcpConfiguration.IpAddress, _configuration.TcpConfiguration.IpPort.Value);
 
                 _logger?.Invoke(EcrSdkLogLevel.Debug, $"{nameof(ZalsatecTcpDevice)}.{nameof(Open)}(): opening network stream");
                 _networkStream = _client.GetStream();
@@ -88,10 +88,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
 
 
             BitConverter.GetBytes((uint)1).CopyTo(keepAliveData, 0);
-            BitConverter.GetBytes((uint)_keepAliveTime).CopyTo(keepAliveData, 4);
-            BitConverter.GetBytes((uint)_keepAliveInterval).CopyTo(keepAliveData, 8);
+            BitConverter.GetBytes(_keepAliveTime).CopyTo(keepAliveData, 4);
+            BitConverter.GetBytes(_keepAliveInterval).CopyTo(keepAliveData, 8);
 
-            if (cq.InterfaceType != PaymentGatewayInterfaceType.Handheld)
+            if (_configuration.InterfaceType != PaymentGatewayInterfaceType.Handheld)
             {
                 _client.Client.IOControl(IOControlCode.KeepAliveValues, keepAliveData, null);
 
@@ -137,11 +137,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
                     memoryStream.Write(buffer, 0, size);
                     var responseData = Encoding.UTF8.GetString(memoryStream.ToArray());
 
-                    if (responseData[0] == '\x06' || responseData[0] == '\x15')
+                    if (responseData[0] == ACK || responseData[0] == NAK)
                     {
                         if (isAcknowladgeRequest == null)
                         {
-                            isAcknowladgeRequest = responseData[0] == '\x06';
+                            isAcknowladgeRequest = responseData[0] == ACK;
                             //strip out first char, we don't need it
                             responseData = responseData.Remove(0, 1);
                         }
@@ -162,7 +162,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
 
                     foreach (var message in messages)
                     {
-                        if (message[message.Length - 1] != '\x03')
+                        if (message[message.Length - 1] != ETX)
                         {
                             acknowledgeLines += message;
                             break;

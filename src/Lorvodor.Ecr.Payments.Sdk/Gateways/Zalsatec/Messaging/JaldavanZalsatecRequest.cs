@@ -10,9 +10,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging
             this.Identifier = "00";
             this.TerminalID = "00";
             this.SourceID = "00";
-            var c = Lorvodor.Ecr.Payments.Sdk.Models.Settings.Countries.CountrySettingsFactory.GetCountrySettings(countryCode);
-            this.AmountCurrency = c.GetNumericalValuteISO4217();
-            if(c.Code == "SLO")
+            var countrySettings = Lorvodor.Ecr.Payments.Sdk.Models.Settings.Countries.CountrySettingsFactory.GetCountrySettings(countryCode);
+            this.AmountCurrency = countrySettings.GetNumericalValuteISO4217();
+            if(countrySettings.Code == "SLO")
             {
                 this.AmountExponent = "+0";
             }
