@@ -29,17 +29,17 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment
             {
                 LogInformation("BPayment.Authorize");
 
-                var POS = request.POS;
+                var pos = request.POS;
                 var saveOrderResult = new SaveOrderResult();
-                var AuthorizeAmount = request.AuthorizeAmount;
+                var authorizeAmount = request.AuthorizeAmount;
                 var deviceConfiguration = request.DeviceConfiguration;
                 var user = request.User;
                 var currentEcrSequentialNumber = request.EcrSequentialNumber;
 
                 ValidateRequest(request);
 
-                var paymentGatewayTransaction = Authorize(AuthorizeAmount.Value,
-                      POS,
+                var paymentGatewayTransaction = Authorize(authorizeAmount.Value,
+                      pos,
                       user.Id,
                       request.EcrSequentialNumber,
                       deviceConfiguration,

@@ -7,7 +7,6 @@ using Lorvodor.Ecr.Payments.Sdk.Models.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BaseResponse = Lorvodor.Ecr.Payments.Sdk.Messaging.EcrResponseBase<Lorvodor.Ecr.Payments.Sdk.Messaging.CancelTransactionRequest>;
 
 namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
 {
@@ -32,7 +31,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
       authorizeResponse.Request = request;
       try
       {
-        this.LogInformation("Cashlogy.Authorize", (Exception) null);
+        this.LogInformation("Cashlogy.Authorize");
         POS pos = request.POS;
         SaveOrderResult saveOrderResult = new SaveOrderResult();
         decimal? amount = request.AuthorizeAmount;
@@ -52,7 +51,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
       {
         authorizeResponse.Success = false;
         authorizeResponse.ErrorMessage = ecrSdkException.Message;
-        this.LogError(ecrSdkException.Message, (Exception) ecrSdkException);
+        this.LogError(ecrSdkException.Message, ecrSdkException);
       }
       catch (Exception ex)
       {
@@ -74,8 +73,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
       PaymentGatewayTransaction gatewayTransaction = new CashlogyChargeResponse(response).ToPaymentGatewayTransaction(pos, configuration.TerminalId, CashlogyDevice.Instance.Currency);
       gatewayTransaction.Amount = amount;
       gatewayTransaction.AccountingDate = accoutingDate;
-      gatewayTransaction.UserId = new int?(UserID);
-      gatewayTransaction.PosId = new int?(pos.Id);
+      gatewayTransaction.UserId = UserID;
+      gatewayTransaction.PosId = pos.Id;
       return gatewayTransaction;
     }
 
@@ -85,7 +84,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
       transactionResponse.Request = request;
       try
       {
-        this.LogInformation("Cashlogy.CancelTransaction", (Exception) null);
+        this.LogInformation("Cashlogy.CancelTransaction");
         PaymentGatewayTransaction transaction = request.Transaction;
         int ecrSequentialNumber = request.EcrSequentialNumber;
         if (transaction == null)
@@ -94,27 +93,27 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
           throw new EcrSdkException(string.Format("Blagajni nije dodijeljen TerminalId"));
         PaymentGatewayDeviceConfiguration deviceConfiguration = request.DeviceConfiguration;
         if (deviceConfiguration == null)
-          throw new EcrSdkException(string.Format("Niti jedan Cashlogy uređaj nije pridružen terminalu {0}", (object) request.TerminalId));
-        decimal num = transaction.Amount;
+          throw new EcrSdkException(string.Format("Niti jedan Cashlogy uređaj nije pridružen terminalu {0}", request.TerminalId));
+        decimal amount = transaction.Amount;
         string response = CashlogyDevice.Instance.Dispense(this.Logger, new CashlogyDispenseRequest(deviceConfiguration)
         {
-          ReturnAmount = ((int) (num * 100M)).ToString()
+          ReturnAmount = ((int) (amount * 100M)).ToString()
         });
         if (response == null)
           throw new Exception(string.Format("Uređaj nije odgovorio"));
         PaymentGatewayTransaction gatewayTransaction = new CashlogyDispenseResponse(response).ToPaymentGatewayTransaction(request.POS, deviceConfiguration.TerminalId, CashlogyDevice.Instance.Currency);
-        gatewayTransaction.Amount = num * -1M;
+        gatewayTransaction.Amount = amount * -1M;
         gatewayTransaction.AccountingDate = request.AccountingDate;
-        gatewayTransaction.UserId = new int?(request.UserId);
-        gatewayTransaction.PosId = new int?(request.POS.Id);
+        gatewayTransaction.UserId = request.UserId;
+        gatewayTransaction.PosId = request.POS.Id;
         transactionResponse.CurrentEcrSequentialNumber = ecrSequentialNumber;
         transactionResponse.PaymentGatewayTransaction = gatewayTransaction;
-        ((BaseResponse) transactionResponse).Success = true;
+        transactionResponse.Success = true;
       }
       catch (Exception ex)
       {
-        ((BaseResponse) transactionResponse).Success = false;
-        ((BaseResponse) transactionResponse).ErrorMessage = ex.Message;
+        transactionResponse.Success = false;
+        transactionResponse.ErrorMessage = ex.Message;
         this.LogError(ex.Message, ex);
       }
       return transactionResponse;
@@ -134,7 +133,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy
           return new ExecuteCommandResponse()
           {
             Success = false,
-            ErrorMessage = string.Format("Unable to find cashlogy device command with code {0}", (object) request.CommandCode)
+            ErrorMessage = string.Format("Unable to find cashlogy device command with code {0}", request.CommandCode)
           };
       }
     }

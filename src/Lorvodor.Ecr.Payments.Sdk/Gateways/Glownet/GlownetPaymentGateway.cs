@@ -14,7 +14,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Glownet
 {
     public class GlownetPaymentGateway : PaymentGatewayBase
     {
-        private int? TIMEOUT = null;
+        private int? _transactionTimeoutSeconds = null;
         private class StatusCodes
         {
             public const string OK = "1";
@@ -95,7 +95,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Glownet
                             ExternalId = externalIdString,
                             Amount = GetAmount(orderAmount.Value),
                             Currency = CountrySettingsFactory.GetCountrySettings(CountryCode).GetValuteISO4217(null),
-                            Timeout = TIMEOUT.Value
+                            Timeout = _transactionTimeoutSeconds.Value
                         };
                         try
                         {
@@ -232,7 +232,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Glownet
                         {
                             ExternalId = externalIdString,
                             TransactionId = transaction.TransactionId,
-                            Timeout = TIMEOUT.Value
+                            Timeout = _transactionTimeoutSeconds.Value
                         };
                         try
                         {
@@ -351,21 +351,20 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Glownet
         }
         private string GetAmount(decimal currencyValue)
         {
-            int tempAmount = (int)(currencyValue * 100);
-            return tempAmount.ToString();
+            return ((int)(currencyValue * 100)).ToString();
         }
         private void InitConfig(int? posId, System.Collections.Generic.IEnumerable<PosCustomConfiguration> customConfigs)
         {
-            if (!TIMEOUT.HasValue)
+            if (!_transactionTimeoutSeconds.HasValue)
             {
                 var timeoutSetting = customConfigs.FirstOrDefault(x => x.Name == "Glownet.TransactionTimeout");
                 if (timeoutSetting == null || !timeoutSetting.DecimalValue.HasValue)
                 {
-                    TIMEOUT = 60;
+                    _transactionTimeoutSeconds = 60;
                 }
                 else
                 {
-                    TIMEOUT = (int)timeoutSetting.DecimalValue.Value;
+                    _transactionTimeoutSeconds = (int)timeoutSetting.DecimalValue.Value;
                 }
             }
         }

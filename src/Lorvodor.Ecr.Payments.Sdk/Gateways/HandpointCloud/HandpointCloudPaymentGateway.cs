@@ -47,21 +47,20 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
 
                 var pos = request.POS;
                 var order = request.Order;
-                var amount = request.AuthorizeAmount;
                 var posCustomConfigurations = request.PosCustomConfigurations;
                 var deviceConfiguration = request.DeviceConfiguration;
                 var extraInfo = request.ExtraInfo;
 
-                var srService = deviceConfiguration?.Cashier;
+                var terminalType = deviceConfiguration?.Cashier;
                 var srSifra = deviceConfiguration?.CashierPassword;
                 var deviceId = deviceConfiguration?.DeviceId.ToString();
-                var amount2 = request.AuthorizeAmount;
+                var amount = request.AuthorizeAmount;
                 var currentEcrSequentialNumber = request.EcrSequentialNumber;
 
                 if (deviceConfiguration == null)
                     throw new Exception("Niti jedan ECR uređaj nije pridružen terminalu");
 
-                if (amount2 == null || amount2 == 0m)
+                if (amount == null || amount == 0m)
                     throw new Exception("Iznos mora biti veći od 0");
 
                 SetConfiguration(posCustomConfigurations);
@@ -99,18 +98,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
                     }
                 }
 
-                var request1 =
+                var transactionRequest =
                     new TransactionRequest
                     {
                         operation = "sale", //sale, preauth, refund, saleReversal, preauthReversal, saleCompletion
-                        amount = ((int)((amount2.Value) * 100)).ToString(),
+                        amount = ((int)((amount.Value) * 100)).ToString(),
                         currency = _currencyCode,
-                        terminal_type = srService,
+                        terminal_type = terminalType,
                         serial_number = deviceId,
                         transactionReference = reference,
                         tipConfiguration = tipConfiguration,
                     };
-                var transaction = client.StartTransaction(request1);
+                var transaction = client.StartTransaction(transactionRequest);
 
                 if (transaction.Failed)
                 {
@@ -129,7 +128,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
                     var transactionResultId = transaction.Result.transactionResultId;
 
                     //when initiating tx we get a transactionResultId, which is used in WaitTransactionResponse()
-                    var txresponse = client.WaitTransactionResponse(transactionResultId, request1.transactionReference);
+                    var txresponse = client.WaitTransactionResponse(transactionResultId, transactionRequest.transactionReference);
 
                     if (txresponse.Failed)
                     {
@@ -150,7 +149,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
 
                         if (txresult.finStatus == "NoResponseFromTerminal")
                         {
-                            paymentGatewayTransaction.Amount = amount2.Value;
+                            paymentGatewayTransaction.Amount = amount.Value;
                             paymentGatewayTransaction.TransactionType = PaymentGatewayTransactionType.Sale;
                         }
 
@@ -195,7 +194,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
                 var pos = request.POS;
                 var posCustomConfigurations = request.PosCustomConfigurations;
                 var deviceConfiguration = request.DeviceConfiguration;
-                var srService = deviceConfiguration?.Cashier;
+                var terminalType = deviceConfiguration?.Cashier;
                 var srSifra = deviceConfiguration?.CashierPassword;
                 var deviceId = deviceConfiguration?.DeviceId.ToString();
                 var currentEcrSequentialNumber = request.EcrSequentialNumber;
@@ -215,7 +214,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
                 };
 
                 var client = new HandpointRestServiceClient(srSifra, _responseTimeoutSeconds, _responseCheckIntervalMs, _isSandboxMode, _verboseLoggingEnabled, Logger, _baseUrl);
-                var amount = (int)(transaction.Amount * 100);
+                var amountInCents = (int)(transaction.Amount * 100);
                 var transactionMatchingResult = true;
                 var transactionMatchingMessage = default(string);
                 var transactionResponse = default(TransactionResponse);
@@ -263,27 +262,27 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
 
                 if (transactionMatchingResult)
                 {
-                    var request1 =
+                    var transactionRequest =
                     new TransactionRequest
                     {
                         operation = "saleReversal", //sale, preauth, refund, saleReversal, preauthReversal, saleCompletion
-                        amount = amount.ToString(),
+                        amount = amountInCents.ToString(),
 
                         currency = _currencyCode,
-                        terminal_type = srService,
+                        terminal_type = terminalType,
                         serial_number = deviceId,
                         originalTransactionId = transactionId
                     };
-                    var transaction1 = client.StartTransaction(request1);
+                    var startResult = client.StartTransaction(transactionRequest);
 
-                    if (transaction1.Failed)
+                    if (startResult.Failed)
                     {
                         paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.AuthorizationFailed;
-                        paymentGatewayTransaction.TransactionDisclaimer = transaction1.Result != null ? transaction1.Result.statusMessage : transaction1.ErrorMessage;
+                        paymentGatewayTransaction.TransactionDisclaimer = startResult.Result != null ? startResult.Result.statusMessage : startResult.ErrorMessage;
                     }
                     else
                     {
-                        var transactionResultId = transaction1.Result.transactionResultId;
+                        var transactionResultId = startResult.Result.transactionResultId;
 
                         //when initiating tx we get a TransactionResultId, which is used in WaitTransactionResponse()
                         var txresponse = client.WaitTransactionResponse(transactionResultId, transactionReference);
@@ -300,7 +299,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
 
                             if (txresult.finStatus == "NoResponseFromTerminal")
                             {
-                                paymentGatewayTransaction.Amount = amount;
+                                paymentGatewayTransaction.Amount = amountInCents;
                                 paymentGatewayTransaction.TransactionType = PaymentGatewayTransactionType.Storno;
                             }
                         }
@@ -401,9 +400,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.HandpointCloud
             }
             else
             {
-                var currencyCode2 = CountrySettingsFactory.GetCountrySettings(CountryCode).GetValuteISO4217();
-                _currencyCode = currencyCode2;
-                LogInformation($"No HandpointCloud CurrencyCode configuration, default ({currencyCode2}) will be used ...");
+                var defaultCurrencyCode = CountrySettingsFactory.GetCountrySettings(CountryCode).GetValuteISO4217();
+                _currencyCode = defaultCurrencyCode;
+                LogInformation($"No HandpointCloud CurrencyCode configuration, default ({defaultCurrencyCode}) will be used ...");
             }
 
             //podešava se da li se proizvođač terminala koristi sandbox mode ili produkciju.

@@ -33,7 +33,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec
 
                 ValidateRequest(request);
 
-                var terminalSerialNumber = request.POS;
+                var pos = request.POS;
                 SaveOrderResult saveOrderResult = new SaveOrderResult();
                 var authorizeAmount = request.AuthorizeAmount;
                 var order = request.Order;
@@ -47,10 +47,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec
                     throw new Exception(msg);
                 }
 
-                var sqlAuthorize = Authorize(authorizeAmount.Value, terminalSerialNumber, request.User.Id, request.EcrSequentialNumber, request.AccountingDate , configuration, customConfigurations, request.ExtraInfo);
-                saveOrderResult.PaymentGatewayResultCode = (int)sqlAuthorize.TransactionResult;
+                var paymentGatewayTransaction = Authorize(authorizeAmount.Value, pos, request.User.Id, request.EcrSequentialNumber, request.AccountingDate , configuration, customConfigurations, request.ExtraInfo);
+                saveOrderResult.PaymentGatewayResultCode = (int)paymentGatewayTransaction.TransactionResult;
                 response.CurrentEcrSequentialNumber = currentEcrSequentalNumber;
-                response.PaymentGatewayTransaction = sqlAuthorize;
+                response.PaymentGatewayTransaction = paymentGatewayTransaction;
                 response.SaveOrderResult = saveOrderResult;
                 response.Success = !saveOrderResult.Failed;
             }

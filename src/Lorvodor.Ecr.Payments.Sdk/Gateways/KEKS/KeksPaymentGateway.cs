@@ -27,8 +27,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
             TransactionNotFound = -3
         }
 
-        private int _transactionTimeout;
-        private int _requestTimeout;
+        private int _transactionTimeoutMs;
+        private int _requestTimeoutMs;
 
 		private const string KEKS_PAY_TRANSACTION_TIMEOUT = "KeksPay.TransactionTimeout";
 		private const string KEKS_PAY_ENDPOINT = "KeksPay.Endpoint";
@@ -41,14 +41,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
             if (isDebugMode)
             {
                 _endpoint = "https://kekspaytest.example/";
-                _transactionTimeout = 30000;
-                _requestTimeout = 10000;
+                _transactionTimeoutMs = 30000;
+                _requestTimeoutMs = 10000;
             }
             else
             {
                 _endpoint = "https://kekspay.example/";
-                _transactionTimeout = 30000;
-                _requestTimeout = 10000;
+                _transactionTimeoutMs = 30000;
+                _requestTimeoutMs = 10000;
             }
         }
 
@@ -84,9 +84,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
                 if (kekspayTimeout != null)
                 {
                     //decimalValue is in seconds
-                    _transactionTimeout = (int)(kekspayTimeout.DecimalValue.Value * 1000);
+                    _transactionTimeoutMs = (int)(kekspayTimeout.DecimalValue.Value * 1000);
 
-                    LogInformation(string.Format("Custom timeout read {0}", _transactionTimeout));
+                    LogInformation(string.Format("Custom timeout read {0}", _transactionTimeoutMs));
                 }
 
                 string billId = Guid.NewGuid().ToString();
@@ -104,13 +104,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
                     Currency = CountrySettingsFactory.GetCountrySettings(this.CountryCode).GetValuteISO4217(request.AccountingDate),
                     Epochtime = DateTime.Now,
                     Tid = deviceConfiguration.DeviceId,
-                    TimeoutInMilliseconds = _transactionTimeout,
+                    TimeoutInMilliseconds = _transactionTimeoutMs,
                     Basket = BasketItem.FromOrderItems(order.OrderItems)
                 };
 
                 KeksWebAPI api = new KeksWebAPI();
 
-                var basketResponse = api.RequestPost<BasketResponse, BasketRequest>(_endpoint, "basket", deviceConfiguration.CashierPassword, this._requestTimeout, basketRequest, this.Logger);
+                var basketResponse = api.RequestPost<BasketResponse, BasketRequest>(_endpoint, "basket", deviceConfiguration.CashierPassword, this._requestTimeoutMs, basketRequest, this.Logger);
 
                 LogInformation($"Sending basket request:\r\n{JsonConvert.SerializeObject(basketRequest, Newtonsoft.Json.Formatting.Indented)}");
 
@@ -128,7 +128,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
                 //loop status requests until received status success (0)
                 Response<StatusResponse> statusResponse = null;
 
-                for (int i = 0; i < (_transactionTimeout / 1000); i++)
+                for (int i = 0; i < (_transactionTimeoutMs / 1000); i++)
                 {
                     Thread.Sleep((int)TimeSpan.FromSeconds(1).TotalMilliseconds);
 
@@ -142,7 +142,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
                         Tid = deviceConfiguration.DeviceId
                     };
 
-                    statusResponse = api.RequestPost<StatusResponse, StatusRequest>(_endpoint, "statusbasket", deviceConfiguration.CashierPassword, this._requestTimeout, statusRequest, this.Logger);
+                    statusResponse = api.RequestPost<StatusResponse, StatusRequest>(_endpoint, "statusbasket", deviceConfiguration.CashierPassword, this._requestTimeoutMs, statusRequest, this.Logger);
 
                     if (statusResponse.Payload.StatusCode == (int)StatusCodes.Approved)
                     {
@@ -259,7 +259,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS
 
                 KeksWebAPI api = new KeksWebAPI();
 
-                Response<RefundResponse> refundResponse = api.RequestPost<RefundResponse, RefundRequest>(_endpoint, "keksrefund", deviceConfiguration.CashierPassword, this._requestTimeout, refundRequest, this.Logger);
+                Response<RefundResponse> refundResponse = api.RequestPost<RefundResponse, RefundRequest>(_endpoint, "keksrefund", deviceConfiguration.CashierPassword, this._requestTimeoutMs, refundRequest, this.Logger);
 
                 LogInformation($"Refund response:\r\n{JsonConvert.SerializeObject(refundResponse, Newtonsoft.Json.Formatting.Indented)}");
 

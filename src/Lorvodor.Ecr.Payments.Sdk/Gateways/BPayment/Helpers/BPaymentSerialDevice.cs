@@ -361,10 +361,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
                 else if (property.Attribute.UseFieldSeparator)
                 {
                     string fieldSeparator = "".PadLeft(property.Attribute.FieldSeparatorMultiplier, this.CustomFieldSeparator ?? FS);
-                    int propertyValueLength = ecrTransactionString.IndexOf(fieldSeparator, index);
-                    if (propertyValueLength > 0)
+                    int fieldSeparatorIndex = ecrTransactionString.IndexOf(fieldSeparator, index);
+                    if (fieldSeparatorIndex > 0)
                     {
-                        propertyValue = ecrTransactionString.Substring(index, propertyValueLength - index);
+                        propertyValue = ecrTransactionString.Substring(index, fieldSeparatorIndex - index);
                         index += propertyValue.Length + fieldSeparator.Length;
                     }
                 }

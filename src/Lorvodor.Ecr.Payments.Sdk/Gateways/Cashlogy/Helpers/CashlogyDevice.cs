@@ -50,32 +50,32 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
       bool deviceInitializationExecuted = false)
     {
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.SendCommand", (object) null, (Exception) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.SendCommand", null, null);
       this.InitializeSocket(pgConfig);
       byte[] bytes = Encoding.ASCII.GetBytes(command);
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, string.Format("Sending command: {0} to TerminalId {1}", (object) command, (object) pgConfig.TerminalId), (object) null, (Exception) null);
+        this._logger(EcrSdkLogLevel.Information, string.Format("Sending command: {0} to TerminalId {1}", command, pgConfig.TerminalId), null, null);
       this._socketPool[pgConfig.TerminalId].Send(bytes);
       byte[] buffer = new byte[50];
       int received = this._socketPool[pgConfig.TerminalId].Receive(buffer);
-      string input = Encoding.Default.GetString(buffer, 0, received);
-      if (input.IsNullOrEmpty())
+      string response = Encoding.Default.GetString(buffer, 0, received);
+      if (response.IsNullOrEmpty())
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, string.Format("No response from Cashlogy device on TerminalId {0}", (object) pgConfig.TerminalId), (object) null, (Exception) null);
+          this._logger(EcrSdkLogLevel.Information, string.Format("No response from Cashlogy device on TerminalId {0}", pgConfig.TerminalId), null, null);
         throw new Exception(string.Format("Nema odgovora od Cashlogy uređaja"));
       }
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, string.Format("Response: {0} from TerminalId {1}", (object) input, (object) pgConfig.TerminalId), (object) null, (Exception) null);
-      if (!deviceInitializationExecuted && input.Contains("ILLEGAL"))
+        this._logger(EcrSdkLogLevel.Information, string.Format("Response: {0} from TerminalId {1}", response, pgConfig.TerminalId), null, null);
+      if (!deviceInitializationExecuted && response.Contains("ILLEGAL"))
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, string.Format("Device on TerminalId {0} not initialized", (object) pgConfig.TerminalId), (object) null, (Exception) null);
-        string str = this.Initialize(pgConfig);
-        if (!str.IsNullOrEmpty() && str.StartsWith("#0#"))
+          this._logger(EcrSdkLogLevel.Information, string.Format("Device on TerminalId {0} not initialized", pgConfig.TerminalId), null, null);
+        string initializeResponse = this.Initialize(pgConfig);
+        if (!initializeResponse.IsNullOrEmpty() && initializeResponse.StartsWith("#0#"))
           return this.SendCommand(command, pgConfig, true);
       }
-      return input;
+      return response;
     }
 
     private void LoggerInit(EcrSdkLogFactory logger)
@@ -88,8 +88,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
     public ExecuteCommandResponse Initialize(EcrSdkLogFactory logger, ExecuteCommandRequest request)
     {
       this.LoggerInit(logger);
-      string str = this.Initialize(request.DeviceConfiguration);
-      if (str.IsNullOrEmpty())
+      string initializeResponse = this.Initialize(request.DeviceConfiguration);
+      if (initializeResponse.IsNullOrEmpty())
         return new ExecuteCommandResponse()
         {
           Success = false,
@@ -99,7 +99,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
       return new ExecuteCommandResponse()
       {
         Success = true,
-        ErrorMessage = str,
+        ErrorMessage = initializeResponse,
         Request = request
       };
     }
@@ -107,57 +107,57 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
     private string Initialize(PaymentGatewayDeviceConfiguration pgConfig)
     {
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Initialize", (object) null, (Exception) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Initialize", null, null);
       try
       {
-        string response = (string) null;
+        string response = null;
         for (int index = 0; index <= 3; ++index)
         {
           response = this.SendCommand(initCommand, pgConfig, true);
           if (!response.IsNullOrEmpty() && response.StartsWith("#0#"))
           {
             if (this._logger != null)
-              this._logger(EcrSdkLogLevel.Information, "Device initialized", (object) null, (Exception) null);
+              this._logger(EcrSdkLogLevel.Information, "Device initialized", null, null);
             return response;
           }
           Thread.Sleep(2000);
         }
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, "Failed to initialize device", (object) null, (Exception) null);
+          this._logger(EcrSdkLogLevel.Information, "Failed to initialize device", null, null);
       }
       catch (Exception ex)
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Error, "Unable to initialize cashlogy device: {0}", (object) null, ex);
+          this._logger(EcrSdkLogLevel.Error, "Unable to initialize cashlogy device: {0}", null, ex);
       }
-      return (string) null;
+      return null;
     }
 
     public ExecuteCommandResponse Close(EcrSdkLogFactory logger, ExecuteCommandRequest request)
     {
       this.LoggerInit(logger);
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Close", (object) null, (Exception) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.Close", null, null);
       try
       {
         this.SendCommand(closeCommand, request.DeviceConfiguration);
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Information, "Device closed", (object) null, (Exception) null);
+          this._logger(EcrSdkLogLevel.Information, "Device closed", null, null);
         return new ExecuteCommandResponse()
         {
           Success = true,
-          ErrorMessage = (string) null,
+          ErrorMessage = null,
           Request = request
         };
       }
       catch (Exception ex)
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Error, "Unable to Close cashlogy device: {0}", (object) null, ex);
+          this._logger(EcrSdkLogLevel.Error, "Unable to Close cashlogy device: {0}", null, ex);
         return new ExecuteCommandResponse()
         {
           Success = false,
-          ErrorMessage = string.Format("Failed to close Cashlogy device. {0}", (object) ex.Message),
+          ErrorMessage = string.Format("Failed to close Cashlogy device. {0}", ex.Message),
           Request = request
         };
       }
@@ -183,15 +183,15 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
     {
       this.LoggerInit(logger);
       if (this._logger != null)
-        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.OpenBackOffice", (object) null, (Exception) null);
+        this._logger(EcrSdkLogLevel.Information, "CashlogyDevice.OpenBackOffice", null, null);
       try
       {
-        PosCustomConfiguration customConfiguration = ((IEnumerable<PosCustomConfiguration>) request.PosCustomConfigurations).FirstOrDefault<PosCustomConfiguration>((Func<PosCustomConfiguration, bool>) (x => x.Name == CashlogyBackOfficeConfigName));
+        PosCustomConfiguration customConfiguration = request.PosCustomConfigurations.FirstOrDefault(x => x.Name == CashlogyBackOfficeConfigName);
         if (customConfiguration == null || customConfiguration.StringValue.IsNullOrEmpty())
         {
           string logMessage = "Unable to read Cashlogy back office command from Custom Config";
           if (this._logger != null)
-            this._logger(EcrSdkLogLevel.Error, logMessage, (object) null, (Exception) null);
+            this._logger(EcrSdkLogLevel.Error, logMessage, null, null);
           return new ExecuteCommandResponse()
           {
             Success = false,
@@ -203,18 +203,18 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
         return new ExecuteCommandResponse()
         {
           Success = true,
-          ErrorMessage = (string) null,
+          ErrorMessage = null,
           Request = request
         };
       }
       catch (Exception ex)
       {
         if (this._logger != null)
-          this._logger(EcrSdkLogLevel.Error, "Unable to open cashlogy back office: {0}", (object) null, ex);
+          this._logger(EcrSdkLogLevel.Error, "Unable to open cashlogy back office: {0}", null, ex);
         return new ExecuteCommandResponse()
         {
           Success = false,
-          ErrorMessage = string.Format("Failed to open Cashlogy back office. {0}", (object) ex.Message),
+          ErrorMessage = string.Format("Failed to open Cashlogy back office. {0}", ex.Message),
           Request = request
         };
       }
@@ -235,7 +235,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
         if (this._socketPool[pgConfig.TerminalId].Connected)
           return;
         IPEndPoint remoteEP = new IPEndPoint(IPAddress.Parse(pgConfig.TcpConfiguration.IpAddress), pgConfig.TcpConfiguration.IpPort.Value);
-        this._socketPool[pgConfig.TerminalId].Connect((EndPoint) remoteEP);
+        this._socketPool[pgConfig.TerminalId].Connect(remoteEP);
       }
       catch (Exception ex)
       {
@@ -251,7 +251,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Helpers
         this._socketPool[pgConfig.TerminalId].Shutdown(SocketShutdown.Both);
       this._socketPool[pgConfig.TerminalId].Close();
       this._socketPool[pgConfig.TerminalId].Dispose();
-      this._socketPool[pgConfig.TerminalId] = (Socket) null;
+      this._socketPool[pgConfig.TerminalId] = null;
     }
   }
 }

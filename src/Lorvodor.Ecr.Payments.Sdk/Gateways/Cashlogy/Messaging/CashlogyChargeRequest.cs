@@ -36,7 +36,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Messaging
       {
         if (this.AmoutToCharge.IsNullOrEmpty())
           throw new Exception("Nema iznosa za naplatu");
-        return string.Format("#C#{0}#{1}#{2}#{3}#{4}#{5}#{6}#{7}#{8}#{9}#{10}#", (object) this.OperationNumber, (object) this.TillCode, (object) this.AmoutToCharge, (object) this.ShowSecondScreen, (object) this.SecondScreenPositionX, (object) this.SecondScreenPositionY, (object) this.ShowAcceptButton, (object) this.AllowPartialCharging, (object) this.SecondScreenOnTop, (object) this.ShowCashbox, (object) this.ShowManualDepositButton);
+        return string.Format("#C#{0}#{1}#{2}#{3}#{4}#{5}#{6}#{7}#{8}#{9}#{10}#", this.OperationNumber, this.TillCode, this.AmoutToCharge, this.ShowSecondScreen, this.SecondScreenPositionX, this.SecondScreenPositionY, this.ShowAcceptButton, this.AllowPartialCharging, this.SecondScreenOnTop, this.ShowCashbox, this.ShowManualDepositButton);
       }
     }
 
@@ -45,13 +45,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Messaging
       this.DeviceConfiguration = config;
       this.TillCode = config.TerminalId.ToString();
       this.ShowSecondScreen = "0";
-      string[] strArray = !config.Cashier.IsNullOrEmpty() && config.Cashier.Contains(",") ? config.Cashier.Split(',') : new string[2]
+      string[] secondScreenPosition = !config.Cashier.IsNullOrEmpty() && config.Cashier.Contains(",") ? config.Cashier.Split(',') : new string[2]
       {
         "0",
         "0"
       };
-      this.SecondScreenPositionX = strArray[0].IsNullOrEmpty() ? "0" : strArray[0];
-      this.SecondScreenPositionY = strArray[1].IsNullOrEmpty() ? "0" : strArray[1];
+      this.SecondScreenPositionX = secondScreenPosition[0].IsNullOrEmpty() ? "0" : secondScreenPosition[0];
+      this.SecondScreenPositionY = secondScreenPosition[1].IsNullOrEmpty() ? "0" : secondScreenPosition[1];
       this.ShowAcceptButton = "0";
       this.AllowPartialCharging = "0";
       this.SecondScreenOnTop = "1";

@@ -22,7 +22,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Cashlogy.Messaging
       {
         if (this.ReturnAmount.IsNullOrEmpty())
           throw new Exception("Nema iznosa za povrat");
-        return string.Format("#P#{0}#{1}#{2}#{3}#", (object) this.ReturnAmount, (object) this.SecondScreenOnTop, (object) this.ShowScreedDuringPayment, (object) this.OnlyDispenseCoins);
+        return string.Format("#P#{0}#{1}#{2}#{3}#", this.ReturnAmount, this.SecondScreenOnTop, this.ShowScreedDuringPayment, this.OnlyDispenseCoins);
       }
     }
 

@@ -321,7 +321,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
         private T Deserialize<T>(string ecrTransactionString)
         {
             _logger?.Invoke(EcrSdkLogLevel.Information, "JaldavanZalsatecSerialDevice.Deserialize", default, default);
-            var o = Activator.CreateInstance<T>();
+            var ecrTransaction = Activator.CreateInstance<T>();
 
             var properties = GetEcrPropertyInfos(typeof(T));
 
@@ -353,12 +353,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
 
                 if (propertyValue != null)
                 {
-                    p.PropertyInfo.SetValue(o, propertyValue, null);
+                    p.PropertyInfo.SetValue(ecrTransaction, propertyValue, null);
                 }
             }
 
-            _logger?.Invoke(EcrSdkLogLevel.Information, JsonConvert.SerializeObject(o), o, default);
-            return o;
+            _logger?.Invoke(EcrSdkLogLevel.Information, JsonConvert.SerializeObject(ecrTransaction), ecrTransaction, default);
+            return ecrTransaction;
         }
 
         private EcrPropertyInfo[] GetEcrPropertyInfos(Type ecrTransactionType)

@@ -86,8 +86,8 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.KEKS.Helpers
                 httpWebRequest.ServicePoint.Expect100Continue = false;
                 httpWebRequest.Headers.Add("ApiKey", apiKey);
 
-                using (var streamWriter = httpWebRequest.GetRequestStream())
-                using (var writer = new StreamWriter(streamWriter))
+                using (var requestStream = httpWebRequest.GetRequestStream())
+                using (var writer = new StreamWriter(requestStream))
                 {
                     GetSerializer().Serialize(writer, requestEntity);
                 }
