@@ -443,7 +443,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging
                     break;
             }
                                     
-            transaction.RequiresSignature = this.SignatureLinePrintFlag == "0";
+            transaction.RequiresSignature = this.SignatureLinePrintFlag == SignatureLinePrintFlags.SignatureRequired;
 
             if (this.CardDataSource == "C")
                 transaction.CardDataSource = PaymentGatewayCardDataSource.Contactless;

@@ -48,7 +48,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless.Messagi
             var length = 22;
             paymentGatewayTransaction.TransactionId = transactionId.Substring(0, length);
 
-            if (this.WriteOperationResult == "1")
+            if (this.WriteOperationResult == ModifyBalanceResponseReturnCodes.WRITE_SUCCESSFULLY_FINISHED)
             {
                 paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.Success;
             }
@@ -62,11 +62,11 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpayOfflineCashless.Messagi
                 paymentGatewayTransaction.SlipText = ModifyBalanceResponseReturnCodes.ErrorCodeMessages[this.WriteOperationResult];
             }
 
-            if (this.WriteOperationResult == "12")
+            if (this.WriteOperationResult == ModifyBalanceResponseReturnCodes.USER_CANCEL)
             {
                 paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.CanceledByUser;
             }
-            else if (this.WriteOperationResult == "5")
+            else if (this.WriteOperationResult == ModifyBalanceResponseReturnCodes.TIMEOUT)
             {
                 paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.PaymentGatewayTimeout;
             }

@@ -211,10 +211,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Messaging
 
             switch(this.ReturnCodeRCOrStatusCode)
             {
-                case "10":
+                case ResponseCode.Approved:
                     paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.Success;
                     break;
-                case "72":
+                case ResponseCode.CanceledByUser:
                     paymentGatewayTransaction.TransactionResult = PaymentGatewayResultCode.CanceledByUser;
                     break;
                 default:

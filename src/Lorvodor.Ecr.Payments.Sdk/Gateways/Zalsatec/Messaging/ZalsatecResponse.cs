@@ -303,13 +303,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging
 
             switch(this.TransactionFlag)
             {
-                case ( "02" ) :
-                case ( "01" ) :
+                case ( TransactionFlags.ApprovedOffline ) :
+                case ( TransactionFlags.ApprovedOnline ) :
                     result.TransactionResult = PaymentGatewayResultCode.Success;
                     break;
 
 
-                case ( "04" ) :
+                case ( TransactionFlags.Canceled ) :
                     result.TransactionResult = PaymentGatewayResultCode.CanceledByUser;
                     break;
 
