@@ -146,21 +146,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             SendMessage(authorisationRequest);
 
-            //Handle thatError message was received
-            if (this._responseMessage is Error)
-            {
-                Error ecrError = (Error)this._responseMessage;
-
-                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
-            }
-
-            //handle that AuthorisationResponse message was not received
-            var response = this._responseMessage as AuthorisationResponse;
-
-            if (response == null)
-            {
-                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
-            }
+            var response = ReceivedAuthorisationResponse();
 
             var result = response.FromECRAuthorizationResponse();
 
@@ -217,17 +203,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             SendMessage(authorisationRequest);
 
-            if (this._responseMessage is Error ecrError)
-            {
-                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
-            }
-
-            var response = this._responseMessage as AuthorisationResponse;
-
-            if (response == null)
-            {
-                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
-            }
+            var response = ReceivedAuthorisationResponse();
 
             var result = response.FromECRAuthorizationResponse();
 
@@ -278,17 +254,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             SendMessage(authorisationRequest);
 
-            if (this._responseMessage is Error ecrError)
-            {
-                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
-            }
-
-            var tAuthorisationResponse = this._responseMessage as AuthorisationResponse;
-
-            if (tAuthorisationResponse == null)
-            {
-                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
-            }
+            var tAuthorisationResponse = ReceivedAuthorisationResponse();
             var result = tAuthorisationResponse.FromECRAuthorizationResponse();
 
             result.AccountingDate = accountingDate;
@@ -336,18 +302,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             SendMessage(authorisationRequest);
 
-            if (this._responseMessage is Error)
-            {
-                Error ecrError = (Error)this._responseMessage;
-                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
-            }
-
-            var tAuthorisationResponse = this._responseMessage as AuthorisationResponse;
-
-            if (tAuthorisationResponse == null)
-            {
-                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
-            }
+            var tAuthorisationResponse = ReceivedAuthorisationResponse();
 
             var result = tAuthorisationResponse.FromECRAuthorizationResponse();
             result.AccountingDate = accountingDate;
@@ -394,19 +349,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
 
             SendMessage(authorisationRequest);
 
-            if (this._responseMessage is Error)
-            {
-                Error ecrError = (Error)this._responseMessage;
-
-                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
-            }
-
-            var tAuthorisationResponse = this._responseMessage as AuthorisationResponse;
-
-            if (tAuthorisationResponse == null)
-            {
-                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
-            }
+            var tAuthorisationResponse = ReceivedAuthorisationResponse();
 
             var result = tAuthorisationResponse.FromECRAuthorizationResponse();
             result.AccountingDate = accountingDate;
@@ -690,6 +633,25 @@ namespace Lorvodor.Ecr.Payments.Sdk.Managers.Devices
             }
             this._responseMessage = message;
             this._responseReceived = true;
+        }
+
+        private AuthorisationResponse ReceivedAuthorisationResponse()
+        {
+            //Handle thatError message was received
+            if (this._responseMessage is Error ecrError)
+            {
+                throw new Exception(ecrError.DisplayMessage ?? "ECR fatal error");
+            }
+
+            //handle that AuthorisationResponse message was not received
+            var response = this._responseMessage as AuthorisationResponse;
+
+            if (response == null)
+            {
+                throw new Exception(this.LastErrorMessage ?? "ECR fatal error");
+            }
+
+            return response;
         }
 
         public void Dispose()
