@@ -120,24 +120,28 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
          /// Card number
          /// </summary>
          [EcrField(Ordinal = 16)]
+         [JsonIgnore]
          public String CardNumber { get; set; }
 
          /// <summary>
          /// Card expiration date
          /// </summary>
          [EcrField(Ordinal = 17)]
+         [JsonIgnore]
          public String ExpirationDate { get; set; }
 
          /// <summary>
          /// ISO2 card data
          /// </summary>
          [EcrField(Ordinal = 18)]
+         [JsonIgnore]
          public String ISO2_CardData { get; set; }
 
          /// <summary>
          /// ISO1 & ISO3 card data
          /// </summary>
          [EcrField(Ordinal = 19)]
+         [JsonIgnore]
          public String ISO1_ISO3_CardData { get; set; }
 
          /// <summary>
@@ -234,14 +238,14 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
             paymentGatewayTransaction.CardExpiration = ExpirationDate;
             paymentGatewayTransaction.PosId = pos.Id;
             paymentGatewayTransaction.TerminalId = TerminalId;
-            paymentGatewayTransaction.CardExtraInfo = SerializeExtraInfo();
+            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(this);
             DateTime dt;
             if (DateTime.TryParseExact(this.TransactionDate + " " + this.TransactionTime, "yyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                 paymentGatewayTransaction.DateTime = dt;
             string resultInfo = ReflectionHelper.FindConstantName<string>(typeof(TransactionFlags), TransactionFlag);
             paymentGatewayTransaction.TransactionResultInfo = String.Format("{0}|{1}", resultInfo, TransactionFlag);
             paymentGatewayTransaction.TransactionDisclaimer = DisplayMessage;
-            paymentGatewayTransaction.CardExtraInfo = SerializeExtraInfo();
+            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(this);
 
             switch (this.TransactionType)
             {
@@ -269,16 +273,6 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
                     break;
             }
             return paymentGatewayTransaction;
-        }
-
-        private string SerializeExtraInfo()
-        {
-            JaldavanZalsatecResponseA copy = (JaldavanZalsatecResponseA)MemberwiseClone();
-            copy.CardNumber = null;
-            copy.ExpirationDate = null;
-            copy.ISO2_CardData = null;
-            copy.ISO1_ISO3_CardData = null;
-            return JsonConvert.SerializeObject(copy);
         }
     }
  }

@@ -90,6 +90,7 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
          /// PIN Block
          /// </summary>
          [EcrField(Ordinal = 11)]
+         [JsonIgnore]
          public String PINBlock { get; set; }
 
          /// <summary>
@@ -126,6 +127,7 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
          /// Card number
          /// </summary>
          [EcrField(Ordinal = 17)]
+         [JsonIgnore]
          public String CardNumber { get; set; }
 
          /// <summary>
@@ -138,12 +140,14 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
          /// ISO2 card data
          /// </summary>
          [EcrField(Ordinal = 19)]
+         [JsonIgnore]
          public String ISO2_CardData { get; set; }
 
          /// <summary>
          /// ISO1 & ISO3 card data
          /// </summary>
          [EcrField(Ordinal = 20)]
+         [JsonIgnore]
          public String ISO1_ISO3_CardData { get; set; }
 
          [EcrField(Ordinal = 21)]
@@ -341,12 +345,7 @@ using Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Models;
             DateTime dt;
             if (DateTime.TryParseExact(this.TransactionDate + " " + this.TransactionTime, "yyMMdd HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                 paymentGatewayTransaction.DateTime = dt;
-            JaldavanZalsatecResponseB extraInfo = (JaldavanZalsatecResponseB)MemberwiseClone();
-            extraInfo.PINBlock = null;
-            extraInfo.CardNumber = null;
-            extraInfo.ISO2_CardData = null;
-            extraInfo.ISO1_ISO3_CardData = null;
-            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(extraInfo);
+            paymentGatewayTransaction.CardExtraInfo = JsonConvert.SerializeObject(this);
             string resultInfo = ReflectionHelper.FindConstantName<string>(typeof(TransactionFlags), TransactionFlag);
             paymentGatewayTransaction.TransactionResultInfo = String.Format("{0}|{1}|{2}", resultInfo, TransactionFlag, VisaTicketISOResponseCode);
             paymentGatewayTransaction.TransactionDisclaimer = DisplayMessage;
