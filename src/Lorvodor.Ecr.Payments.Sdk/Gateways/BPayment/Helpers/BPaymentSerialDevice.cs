@@ -1,5 +1,6 @@
 using Lorvodor.Ecr.Payments.Sdk.Attributes;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
+using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models;
 using Lorvodor.Ecr.Payments.Sdk.Models.Devices;
@@ -86,7 +87,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
             int count = _serialPortStream.Read(buffer, 0, buffer.Length);
             builder.Append(buffer, 0, count);
 
-            while (_serialPortStream.BytesToRead > 0 || (builder.Length < 2 ? (builder.Length == 0 || (builder[0] != ACK && builder[0] != NAK)) : builder[builder.Length - 2] != ETX))
+            while (_serialPortStream.BytesToRead > 0 || builder.Length > 0 && !StxEtxFrame.IsComplete(builder.ToString()))
             {
                 count = _serialPortStream.Read(buffer, 0, buffer.Length);
                 builder.Append(buffer, 0, count);

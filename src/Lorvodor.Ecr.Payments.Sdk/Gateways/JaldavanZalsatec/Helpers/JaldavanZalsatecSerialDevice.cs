@@ -4,6 +4,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
     using Lorvodor.Ecr.Payments.Sdk.Models.Devices;
     using Lorvodor.Ecr.Payments.Sdk.Attributes;
     using Lorvodor.Ecr.Payments.Sdk.Enums;
+    using Lorvodor.Ecr.Payments.Sdk.Helpers;
     using Newtonsoft.Json;
     using RJCP.IO.Ports;
     using System;
@@ -100,7 +101,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
             sb.Append(buffer, 0, bytesRead);
 
             // Continue reading while data is available
-            while (_serialPortStream.BytesToRead > 0 || sb.Length > 0 && !IsMessageComplete(sb.ToString()))
+            while (_serialPortStream.BytesToRead > 0 || sb.Length > 0 && !StxEtxFrame.IsComplete(sb.ToString()))
             {
                 bytesRead = _serialPortStream.Read(buffer, 0, buffer.Length);
                 sb.Append(buffer, 0, bytesRead);
@@ -153,12 +154,6 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.JaldavanZalsatec.Helpers
                 _logger?.Invoke(EcrSdkLogLevel.Information, $"Incomplete message received!", default, default);
                 return;
             }
-        }
-
-        private static bool IsMessageComplete(string data)
-        {
-            var message = data.TrimStart(ACK, NAK);
-            return message.Length == 0 || message.Length > 1 && message[message.Length - 2] == ETX;
         }
 
         public object SendRequest(object request, out string errorMessage)

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Lorvodor.Ecr.Payments.Sdk.Attributes;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
+using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Messaging;
 using Lorvodor.Ecr.Payments.Sdk.Models.Devices;
 using Newtonsoft.Json;
@@ -111,7 +112,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.ZabaVerifone.Helpers
             stringBuilder.Append(buffer, 0, bytesRead);
 
             while (_serialPortStream.BytesToRead > 0 ||
-                   (stringBuilder.Length == 1 ? stringBuilder[0] != ACK && stringBuilder[0] != NAK : stringBuilder.Length > 1 && stringBuilder.ToString()[stringBuilder.Length - 2] != ETX))
+                   stringBuilder.Length > 0 && !StxEtxFrame.IsComplete(stringBuilder.ToString()))
             {
                 bytesRead = _serialPortStream.Read(buffer, 0, buffer.Length);
                 stringBuilder.Append(buffer, 0, bytesRead);

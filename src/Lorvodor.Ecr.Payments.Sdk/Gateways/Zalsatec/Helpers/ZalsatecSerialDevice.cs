@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text;
 using Lorvodor.Ecr.Payments.Sdk.Enums;
+using Lorvodor.Ecr.Payments.Sdk.Helpers;
 using Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Messaging;
 using Newtonsoft.Json;
 using RJCP.IO.Ports;
@@ -103,7 +104,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.Zalsatec.Helpers
             var length = _serialPortStream.Read(dataIn, 0, dataIn.Length);
             input.Append(dataIn, 0, length);
 
-            while (_serialPortStream.BytesToRead > 0 || (input.Length == 1 ? input[0] != ACK && input[0] != NAK : input.Length > 1 && input.ToString()[input.Length - 2] != ETX)) //End of text, at the end of pos transaction
+            while (_serialPortStream.BytesToRead > 0 || input.Length > 0 && !StxEtxFrame.IsComplete(input.ToString())) //End of text, at the end of pos transaction
             {
                 length = _serialPortStream.Read(dataIn, 0, dataIn.Length);
                 input.Append(dataIn, 0, length);
