@@ -492,7 +492,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 
 						var tryPool = true;
 						var lastRefundProgressTime = DateTime.Now;
-						decimal previousRefunded = -1;
+						int previousRefunded = -1;
 
 						while (tryPool)
 						{
@@ -545,9 +545,9 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 									{
 										// retry refund
 
-										if ((decimal)poolRefund.Refunded != previousRefunded)
+										if (poolRefund.Refunded != previousRefunded)
 										{
-											previousRefunded = (decimal)poolRefund.Refunded;
+											previousRefunded = poolRefund.Refunded;
 											lastRefundProgressTime = DateTime.Now;
 										}
 										else if (_machinePoolTimeoutSeconds > 0 && (DateTime.Now - lastRefundProgressTime).TotalMilliseconds > (_machinePoolTimeoutSeconds * 1000))
