@@ -3,7 +3,8 @@
 // booleans sent as 1/0. It serves TLS with a self-signed certificate it makes at start (written to a .cer file by Run).
 // A payment is pending while 10.00 is inserted per status poll, and completes once the amount is covered (change in "rest").
 // Rules on the amount: ending .99 the customer stops 1.00 short (the gateway times out and the money is returned),
-// .98 the customer cancels on the machine (notCompleted). A refund pays back at most 100.00 (the change the machine holds).
+// .98 the customer cancels on the machine (notCompleted), .97 stops short as .99 and the machine never finishes returning
+// the money (delete stays in progress). A refund pays back at most 100.00 (the change the machine holds).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -67,7 +68,7 @@ namespace Terminals
                             if (cents == 98) { payment.Status = "notCompleted"; payment.CancelledBy = "customer"; }
                             else
                             {
-                                payment.Inserted = Math.Min(payment.Inserted + 1000, cents == 99 ? Math.Max(payment.Amount - 100, 0) : int.MaxValue);
+                                payment.Inserted = Math.Min(payment.Inserted + 1000, cents == 99 || cents == 97 ? Math.Max(payment.Amount - 100, 0) : int.MaxValue);
                                 if (payment.Inserted >= payment.Amount) payment.Status = "completed";
                             }
                         }
@@ -75,7 +76,7 @@ namespace Terminals
                     case 2:
                         if (payment == null) return HttpStandIn.Reply(200, new { tipo, req_status = 2 });
                         if (payment.Status != "pending") return HttpStandIn.Reply(200, new { tipo, req_status = 1, payment_status = 3 });
-                        if (!payment.Returning) { payment.Returning = true; return HttpStandIn.Reply(200, new { tipo, req_status = 1, payment_status = 2 }); }
+                        if (!payment.Returning || payment.Amount % 100 == 97) { payment.Returning = true; return HttpStandIn.Reply(200, new { tipo, req_status = 1, payment_status = 2 }); }
                         payment.Status = "notCompleted";
                         payment.CancelledBy = "operator";
                         return HttpStandIn.Reply(200, new { tipo, req_status = 1, payment_status = 1 });

@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -80,6 +81,10 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 var noOperator = Adapter(PaymentGatewayType.VnePaymentMachine).Authorize(Pay(5m, device, VneSettings(withOperator: false)));
                 Assert.False(noOperator.Success);
                 Assert.Equal("Naziv operatera nije definiran", noOperator.ErrorMessage);
+
+                var stuck = System.Threading.Tasks.Task.Run(() => adapter.Authorize(Pay(15.97m, device, VneSettings())));
+                Assert.True(stuck.Wait(TimeSpan.FromSeconds(30)), "the delete that the machine never finishes did not end");
+                Assert.Equal("User timeout - cannot delete payment", stuck.Result.PaymentGatewayTransaction.TransactionResultInfo);
             }
         }
 

@@ -690,6 +690,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 
 			var  tryCancellation   = true;
 			var  paymentDeleted    = false;
+			var  deleteStartTime   = DateTime.Now;
 			paymentStatusResponse  = null;
 
 			VneDeletePendingPaymentResponse deletePendingPaymentResult = null;
@@ -753,6 +754,13 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.VnePaymentMachine
 				else
 				{
 					LogError($"DeletePendingPayment ID: {uniqueTransactionId} failed. Result is null");
+
+					tryCancellation = false;
+				}
+
+				if (tryCancellation && (DateTime.Now - deleteStartTime).TotalMilliseconds > (_machinePoolTimeoutSeconds * 1000))
+				{
+					LogError($"DeletePendingPayment ID: {uniqueTransactionId} failed. Timeout");
 
 					tryCancellation = false;
 				}
