@@ -204,6 +204,12 @@ namespace Lorvodor.Ecr.Payments.Sdk.Tests
                 Assert.Equal(PaymentGatewayResultCode.Success, response.PaymentGatewayTransaction.TransactionResult);
                 Assert.Equal(3.30m, response.PaymentGatewayTransaction.Amount);
             }
+            using (new Pty(Path.Combine(Environment.CurrentDirectory, @"\\.\COM62"), Path.Combine(Environment.CurrentDirectory, "epay-COM62")))
+            {
+                var silent = System.Threading.Tasks.Task.Run(() => Epay.Adapter(Type).Authorize(Epay.Pay(3.30m, new PaymentGatewayDeviceConfiguration { PaymentGatewayType = Type, DeviceId = "1", TerminalId = 7, InterfaceType = PaymentGatewayInterfaceType.Serial, SerialDeviceComPort = 62 })));
+                Assert.True(silent.Wait(TimeSpan.FromSeconds(60)), "the wait for a terminal that never answers did not end");
+                Assert.False(silent.Result.Success);
+            }
         }
 
         [Fact]

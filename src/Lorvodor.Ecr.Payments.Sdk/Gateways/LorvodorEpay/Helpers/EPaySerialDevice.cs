@@ -22,6 +22,7 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.LorvodorEpay.Helpers
             _logger = logger;
 
             _serialPortStream = new SerialPortStream($"\\\\.\\COM{deviceConfiguration.SerialConfiguration.ComPort}", 115200, 8, Parity.None, StopBits.One);
+            _serialPortStream.ReadTimeout = 31000;
             _serialPortStream.Open();
         }
 
