@@ -1,7 +1,8 @@
 // Stand-in for RJCP.IO.Ports.SerialPortStream (RJCP.SerialPortStream, not served by any registry): only the members the
 // SDK calls. It opens the port name as a device path with a plain stream (no ioctl), so a link named like the port
 // (e.g. "\\.\COM5" in the working folder) to a pty made by socat reaches a stand-in terminal. A reader thread fills
-// an input buffer and raises DataReceived; Read blocks for data up to ReadTimeout.
+// an input buffer and raises DataReceived; Read blocks for data up to ReadTimeout. Close disposes the stream, as Stream.Close
+// does, so a closed instance cannot be opened again.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,6 +37,7 @@ namespace RJCP.IO.Ports
         private readonly Queue<byte> _input = new Queue<byte>();
         private FileStream _stream;
         private Thread _reader;
+        private bool _closed;
 
         public SerialPortStream(string port, int baud, int data, Parity parity, StopBits stopbits)
         {
@@ -63,6 +65,7 @@ namespace RJCP.IO.Ports
 
         public void Open()
         {
+            if (_closed) throw new ObjectDisposedException(PortName);
             if (!File.Exists(PortName)) throw new IOException($"Port {PortName} does not exist");
             _stream = new FileStream(PortName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
             var stream = _stream;
@@ -149,6 +152,7 @@ namespace RJCP.IO.Ports
         {
             var stream = _stream;
             _stream = null;
+            _closed = true;
             stream?.Dispose();
             base.Close();
         }

@@ -67,12 +67,14 @@ namespace Lorvodor.Ecr.Payments.Sdk.Gateways.BPayment.Helpers
 
         public void ReOpen()
         {
+            var reopened = new SerialPortStream(_serialPortStream.PortName, _serialPortStream.BaudRate, _serialPortStream.DataBits, _serialPortStream.Parity, _serialPortStream.StopBits);
             try
             {
                 this.Dispose();
             }
             catch { }
 
+            _serialPortStream = reopened;
             this.Open();
         }
 
